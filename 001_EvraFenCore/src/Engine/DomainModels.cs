@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using System.Linq;
+using EvraFen.Core.Backup;
+using EvraFen.Core.Model;
+using EvraFen.Core.Recovery;
+
+namespace EvraFen.Core.Engine;
+
+/// <summary>Outcome of one tweak in a batch.</summary>
+/// <param name="Id">Registry id of the tweak.</param>
+/// <param name="Outcome">What the engine did with it.</param>
+/// <param name="Detail">Human-readable detail: verification result, skip reason, or error message.</param>
+public sealed record TweakReport(string Id, TweakOutcome Outcome, string? Detail = null);
+
+/// <summary>
+/// The structured result of an apply run.
+/// </summary>
+/// <param name="BatchId">Id of the batch written to the registry (equals the recovery session's).</param>
+/// <param name="Recovery">The recovery session snapshotted before the apply ran.</param>
+/// <param name="Tweaks">Per-tweak outcomes, in execution order.</param>
+public sealed record BatchReport(
+    string BatchId,
+    RecoveryReport Recovery,
+    IReadOnlyList<TweakReport> Tweaks)
+{
+    /// <summary>Status of the system restore point for this batch.</summary>
+    public RestorePointStatus RestorePoint { get; init; }
+
+    /// <summary>Whether any tweak failed or was skipped due to a safety refusal.</summary>
+    public bool HasFailures =>
+        Tweaks.Any(t => t.Outcome is TweakOutcome.Failed or TweakOutcome.SkippedSafety);
+}
+
+/// <summary>Which batches the engine should undo.</summary>
+public sealed record RevertSelection
+{
+    /// <summary>Revert everything the OptiX Framework has ever applied.</summary>
+    public static RevertSelection Everything { get; } = new() { All = true };
+
+    /// <summary>Revert every batch ever applied.</summary>
+    public bool All { get; init; }
+
+    /// <summary>Revert these specific tweak ids.</summary>
+    public IReadOnlyList<string> Ids { get; init; } = [];
+
+    /// <summary>Revert every batch touching a tweak in this category.</summary>
+    public TweakCategory? Category { get; init; }
+
+    /// <summary>Revert the batch of the most recent session.</summary>
+    public bool Session { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace EvraFen.Core.Licensing;
+
+/// <summary>
+/// The outcome of checking the installed product key.
+/// </summary>
+public sealed record LicenseCheck(LicenseState State, LicenseInfo? Info);

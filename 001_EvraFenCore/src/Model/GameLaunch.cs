@@ -1,0 +1,6 @@
+namespace EvraFen.Core.Model;
+
+/// <summary>
+/// Records how an installed game is started: the kind of launch and its target.
+/// </summary>
+public sealed record GameLaunch(GameLaunchKind Kind, string Target);

@@ -1,0 +1,8 @@
+using EvraFen.Core.Common;
+
+namespace EvraFen.Core.Model;
+
+/// <summary>
+/// Media records the disk kind holding Path.
+/// </summary>
+public sealed record GameLibraryInfo(string Launcher, string Path, DiskMediaKind Media);

@@ -1,0 +1,112 @@
+using EvraFen.Core.Abstractions;
+using EvraFen.Core.Engine;
+
+namespace EvraFen.App.ViewModels;
+
+/// <summary>Resultat de l'application d'un lot ou d'une restauration.</summary>
+public sealed record ReportViewModel(string Title, IReadOnlyList<ReportLine> Lines, string Summary)
+{
+    public static ReportViewModel FromBatch(BatchReport report, ITweakLookup catalog)
+    {
+        var vm = From(Localization.UiText.Format("Report.ApplyTitle", report.BatchId), report.Recovery, report.Tweaks, catalog);
+        // Only batch reports carry a restore point, added on its own line under the summary.
+        return report.RestorePoint is { } rp
+            ? vm with { Summary = vm.Summary + Environment.NewLine + Texts.DomainText.RestorePoint(rp) }
+            : vm;
+    }
+
+    public static ReportViewModel FromRevert(RevertReport report, ITweakLookup catalog) =>
+        From(Localization.UiText.Format("Report.RevertTitle", report.BatchId), report.Recovery, report.Tweaks, catalog);
+
+    /// <summary>Ligne de compte-rendu d'un tweak.</summary>
+    public static ReportLine Line(TweakReport tweak, ITweakLookup catalog)
+    {
+        // Error text is checked before the outcome, so "not-confirmed" maps to its label even on a
+        // degraded action. Any other degraded error must start with "guided:", because those seven
+        // characters are sliced off unchecked. A missing After value shows as "?".
+        var actions = tweak.Actions.Select(a => new ActionLine(
+            a.Target, a.Before, a.After ?? "?",
+            a.Error switch
+            {
+                "not-confirmed" => Texts.DomainText.NotConfirmed,
+                not null when a.Outcome == ActionOutcome.Degradee =>
+                    Localization.UiText.Format("Report.GuidedRevert", a.Error["guided:".Length..]),
+                _ => a.Error,
+            },
+            a.Outcome is ActionOutcome.Success or ActionOutcome.Changed or ActionOutcome.NotRevertible
+                ? Tone.Faint : Tone.Neutral)).ToList();
+
+        // The activation hint only appears when an activation applies and the tweak succeeded or
+        // was reverted.
+        var activation = tweak.Activation is not ReportActivation.NotApplicable
+            && tweak.Outcome is TweakOutcome.Success or TweakOutcome.Reverted
+                ? Localization.UiText.Format("Report.Activation", Texts.DomainText.Activation(tweak.Activation))
+                : null;
+
+        // Falls back to the raw id when the catalog has no entry.
+        return new ReportLine(tweak.TweakId,
+            catalog.Find(tweak.TweakId)?.Name ?? tweak.TweakId,
+            new StatusText(Texts.DomainText.Outcome(tweak.Outcome), OutcomeTone(tweak.Outcome)),
+            actions, activation,
+            tweak.Error == "not-confirmed" ? Texts.DomainText.NotConfirmed : tweak.Error);
+    }
+
+    /// <summary>
+    /// Any outcome not listed here gets the error tone.
+    /// </summary>
+    public static Tone OutcomeTone(TweakOutcome outcome) => outcome switch
+    {
+        TweakOutcome.Success or TweakOutcome.Reverted => Tone.Success,
+        TweakOutcome.AlreadyOptimized => Tone.Faint,
+        TweakOutcome.NotApplicable => Tone.Warning,
+        _ => Tone.Error,
+    };
+
+    private static ReportViewModel From(string title, RecoveryReport recovery, IReadOnlyList<TweakReport> tweaks, ITweakLookup catalog)
+    {
+        // Recovered tweaks are listed first but never counted in the summary, which only covers
+        // this batch's tweaks. Every outcome outside the three counted as done counts as not done,
+        // NotApplicable included. Example: 3 Success, 1 AlreadyOptimized and 1 NotApplicable give
+        // 4 done and 1 not done.
+        var lines = recovery.Recovered.Concat(tweaks)
+            .Select(t => Line(t, catalog)).ToList();
+        var done = tweaks.Count(t => t.Outcome is TweakOutcome.Success or TweakOutcome.Reverted
+            or TweakOutcome.AlreadyOptimized);
+        return new ReportViewModel(title, lines,
+            Localization.UiText.Format("Report.Summary", done, tweaks.Count - done));
+    }
+}
+
+/// <summary>Une ligne du compte-rendu : outcome + actions detaillees.</summary>
+public sealed record ReportLine(string TweakId, string Name, StatusText Outcome, IReadOnlyList<ActionLine> Actions,
+    string? Activation, string? Error);
+
+public sealed record ActionLine(string Target, string Before, string After, string? Note = null, Tone Tone = Tone.Neutral);
+
+/// <summary>Libelles et tons des rapports - mappages presentation purs.</summary>
+internal static class Tones
+{
+    public static Tone Of(FindingLevel level) => level switch
+    {
+        FindingLevel.Ok => Tone.Success,
+        FindingLevel.Warning => Tone.Warning,
+        FindingLevel.NotApplicable => Tone.Faint,
+        _ => Tone.Info,
+    };
+
+    public static Tone Of(PertinenceKind kind) => kind switch
+    {
+        PertinenceKind.Configured => Tone.Accent,
+        PertinenceKind.PresentConfigured or PertinenceKind.AbsentDesired => Tone.Success,
+        PertinenceKind.PresentNotConfigured => Tone.Error,
+        PertinenceKind.PresentDesired or PertinenceKind.AbsentNotConfigured => Tone.Info,
+        _ => Tone.Faint,
+    };
+
+    public static Tone Of(RevertPrediction prediction) => prediction switch
+    {
+        RevertPrediction.Exact => Tone.Success,
+        RevertPrediction.Unverified => Tone.Warning,
+        _ => Tone.Faint,
+    };
+}

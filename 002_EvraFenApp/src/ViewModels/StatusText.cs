@@ -1,0 +1,4 @@
+namespace EvraFen.App.ViewModels;
+
+/// <summary>Texte d'etat/resultat, avec son ton.</summary>
+public sealed record StatusText(string Text, Tone Tone);

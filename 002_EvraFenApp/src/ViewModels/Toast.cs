@@ -1,0 +1,6 @@
+namespace EvraFen.App.ViewModels;
+
+/// <summary>
+/// Notification transitoire : elle confirme en un coin et s'efface.
+/// </summary>
+public sealed record Toast(string Title, string Message, Tone Tone, string Glyph = "✓");

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using EvraFen.App.ViewModels;
+using EvraFen.Catalog.Launching;
+
+namespace EvraFen.App.Views;
+
+public partial class AuditView : UserControl
+{
+    public AuditView()
+    {
+        // Builds the layout declared in XAML; named elements are unset until this call.
+        InitializeComponent();
+    }
+}
