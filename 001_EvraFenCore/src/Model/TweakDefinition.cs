@@ -44,7 +44,7 @@ public sealed record TweakDefinition
     /// Separate from Conditions, with the same None default, so auto-profile gating can differ from
     /// the tweak's general conditions.
     /// </summary>
-    public ConditionSet AutoProfileConditions { get; init; } = ConditionSet.None;
+    public ConditionSet? AutoProfileConditions { get; init; }
     public GuidedStep? Guided { get; init; }
     /// <summary>GPU tweaks' tunables, e.g. the SetDefaultPowerLimit wattage.
     /// Rendered as numeric fields in the Settings tile; values travel into the action's

@@ -33,7 +33,7 @@ internal sealed class RegistryKeyHelper
         IRegistry registry, IUserContext user, RegistryRoot root, string path, out Reason? unavailable)
     {
         unavailable = null;
-        if (root == RegistryRoot.Hklm)
+        if (root == RegistryRoot.LocalMachine)
         {
             return new RegistryKeyHelper(registry, new RegistryLocation(RegistryHiveRoot.LocalMachine, string.Empty), path) { RootLabel = "HKLM" };
         }

@@ -27,7 +27,7 @@ internal sealed class RegistryListTokenPrimitive : IActionPrimitive
         Target = $"regtoken:{target}!{action.Name}#{action.Token}";
         GuardRequest = new GuardRequest(GuardTargetKind.Registry, action.Name)
         {
-            Root = action.Root == RegistryRoot.Hklm ? "HKLM" : "HKCU",
+            Root = action.Root == RegistryRoot.LocalMachine ? "HKLM" : "HKCU",
             Path = action.Path,
             Value = action.IsRemove ? null : $"{action.Token}={action.Value}",
         };

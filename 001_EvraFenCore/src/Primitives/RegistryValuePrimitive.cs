@@ -20,7 +20,7 @@ internal sealed class RegistryValuePrimitive : IActionPrimitive
         Target = $"reg:{target}!{action.Name}";
         GuardRequest = new GuardRequest(GuardTargetKind.Registry, action.Name)
         {
-            Root = action.Root == RegistryRoot.Hklm ? "HKLM" : "HKCU",
+            Root = action.Root == RegistryRoot.LocalMachine ? "HKLM" : "HKCU",
             Path = action.Path,
             IsDelete = action.IsDelete,
             Value = action.Value?.Text,

@@ -95,55 +95,52 @@ public sealed class TweakCatalog : ITweakLookup
     {
         // A missing or non-boolean autoProfile defaults to true and a missing order to 0, while a
         // missing required enum such as category makes Enum throw.
-        var t = new TweakDefinition {
-            Id = Str(o, "id"),
-            Name = Str(o, "name"),
+        var conditions = o.Get("conditions") as JsonObject;
+        var actions = o.Get("actions") as JsonArray;
+        var autoProfileConditions = o.Get("autoProfileConditions") as JsonObject;
+        var guided = o.Get("guided") as JsonObject;
+        var parameters = o.Get("parameters") as JsonArray;
+        var benchMeasure = Str(o, "benchMeasure");
+        var severity = Str(o, "severity");
+        var debloatLevel = Str(o, "debloatLevel");
+        return new TweakDefinition {
+            Id = Str(o, "id")!,
+            Name = Str(o, "name")!,
             Category = Enum<TweakCategory>(o, "category"),
             Tier = Enum<Tier>(o, "tier"),
             Evidence = Enum<Evidence>(o, "evidence"),
             Impact = Enum<Impact>(o, "impact"),
             Status = Enum<VerificationStatus>(o, "status"),
-            What = Str(o, "what"),
-            Why = Str(o, "why"),
-            Tradeoff = Str(o, "tradeoff"),
+            What = Str(o, "what")!,
+            Why = Str(o, "why")!,
+            Tradeoff = Str(o, "tradeoff")!,
             Activation = Enum<Activation>(o, "activation"),
             AutoProfile = Bool(o, "autoProfile") ?? true,
             ExclusiveGroup = Str(o, "exclusiveGroup"),
-            Order = (int)(Int(o, "order") ?? 0)
+            Order = (int)(Int(o, "order") ?? 0),
+            // Absent conditions become ConditionSet.None, whereas absent autoProfileConditions
+            // stay null, so the two are handled differently downstream.
+            Conditions = conditions is null ? ConditionSet.None : MapConditions(conditions),
+            Actions = actions is null
+                ? Array.Empty<ActionDefinition>()
+                : [.. actions.Items.Cast<JsonObject>().Select(MapAction)],
+            // The sources array is required: the unguarded cast and null-forgiving operator throw
+            // if it is missing or not an array of strings.
+            Sources = [.. ((JsonArray)o.Get("sources")!).Items.Cast<JsonString>().Select(static s => s.Value)],
+            Notes = Str(o, "notes"),
+            AutoProfileConditions = autoProfileConditions is null ? null : MapConditions(autoProfileConditions),
+            Guided = guided is null
+                ? null
+                : new GuidedStep(Str(guided, "uri")!, Str(guided, "steps")!, Str(guided, "detector")),
+            Parameters = parameters is null
+                ? Array.Empty<TweakParameter>()
+                : [.. parameters.Items.Cast<JsonObject>().Select(MapParameter)],
+            // Absent values stay null; a present value must match a BenchMeasure member name or
+            // System.Enum.Parse throws.
+            BenchMeasure = benchMeasure is null ? null : System.Enum.Parse<BenchMeasure>(benchMeasure),
+            Severity = severity is null ? null : System.Enum.Parse<DetoxSeverity>(severity),
+            DebloatLevel = debloatLevel is null ? null : System.Enum.Parse<DebloatLevel>(debloatLevel)
         };
-
-        var conditions = o.Get("conditions") as JsonObject;
-        // Absent conditions become ConditionSet.None, whereas absent autoProfileConditions below
-        // stay null, so the two are handled differently downstream.
-        t.Conditions = conditions is null ? ConditionSet.None : MapConditions(conditions);
-
-        var actions = o.Get("actions") as JsonArray;
-        t.Actions = actions is null
-            ? Array.Empty<ActionDefinition>()
-            : [.. actions.Items.Cast<JsonObject>().Select(MapAction)];
-        // The sources array is required: the unguarded cast and null-forgiving operator throw if
-        // it is missing or not an array of strings.
-        t.Sources = [.. ((JsonArray)o.Get("sources")!).Items.Cast<JsonString>().Select(static s => s.Value)];
-        t.Notes = Str(o, "notes");
-        var autoProfileConditions = o.Get("autoProfileConditions") as JsonObject;
-        t.AutoProfileConditions = autoProfileConditions is null ? null : MapConditions(autoProfileConditions);
-        var guided = o.Get("guided") as JsonObject;
-        t.Guided = guided is null
-            ? null
-            : new GuidedStep(Str(guided, "uri"), Str(guided, "steps"), Str(guided, "detector"));
-        var parameters = o.Get("parameters") as JsonArray;
-        t.Parameters = parameters is null
-            ? Array.Empty<TweakParameter>()
-            : [.. parameters.Items.Cast<JsonObject>().Select(MapParameter)];
-        var benchMeasure = Str(o, "benchMeasure");
-        // Absent values stay null; a present value must match a BenchMeasure member name or
-        // System.Enum.Parse throws.
-        t.BenchMeasure = benchMeasure is null ? null : System.Enum.Parse<BenchMeasure>(benchMeasure);
-        var severity = Str(o, "severity");
-        t.Severity = severity is null ? null : System.Enum.Parse<DetoxSeverity>(severity);
-        var debloatLevel = Str(o, "debloatLevel");
-        t.DebloatLevel = debloatLevel is null ? null : System.Enum.Parse<DebloatLevel>(debloatLevel);
-        return t;
     }
 
     /// <summary>
@@ -209,7 +206,7 @@ public sealed class TweakCatalog : ITweakLookup
             "SystemParametersFlags" => new SystemParametersFlagsAction(
                 Spi(Str(a, "spi")),
                 ClearMask: (uint)Int(a, "clearMask")!.Value,
-                SkipIfAny: (uint)(Int(a, "skipIfAny") ?? 0)),
+                SkipIfAnyMask: (uint)(Int(a, "skipIfAny") ?? 0)),
             "DisplayRefreshMax" => new DisplayRefreshMaxAction(),
             "NetAdapterProperty" => new NetAdapterPropertyAction(
                 Enum<NetAdapterKind>(a, "adapterKind"), Str(a, "keyword"), Str(a, "value")),
@@ -308,19 +305,19 @@ public sealed class TweakCatalog : ITweakLookup
     /// Names must match exactly, including case; any other SPI name throws.
     /// </summary>
     private static SpiSetting Spi(string name) => name switch {
-        "SPI_SETMOUSE" => SpiSetting.SetMouse,
-        "SPI_SETANIMATION" => SpiSetting.SetAnimation,
-        "SPI_SETMENUANIMATION" => SpiSetting.SetMenuAnimation,
-        "SPI_SETTOOLTIPANIMATION" => SpiSetting.SetTooltipAnimation,
-        "SPI_SETCOMBOBOXANIMATION" => SpiSetting.SetComboBoxAnimation,
-        "SPI_SETLISTBOXSMOOTHSCROLLING" => SpiSetting.SetListBoxSmoothScrolling,
-        "SPI_SETCLIENTAREAANIMATION" => SpiSetting.SetClientAreaAnimation,
-        "SPI_SETCURSORSHADOW" => SpiSetting.SetCursorShadow,
-        "SPI_SETDROPSHADOW" => SpiSetting.SetDropShadow,
-        "SPI_SETMENUSHOWDELAY" => SpiSetting.SetMenuShowDelay,
-        "SPI_SETSTICKYKEYS" => SpiSetting.SetStickyKeys,
-        "SPI_SETFILTERKEYS" => SpiSetting.SetFilterKeys,
-        "SPI_SETTOGGLEKEYS" => SpiSetting.SetToggleKeys,
+        "SPI_SETMOUSE" => SpiSetting.Mouse,
+        "SPI_SETANIMATION" => SpiSetting.MinAnimate,
+        "SPI_SETMENUANIMATION" => SpiSetting.MenuAnimation,
+        "SPI_SETTOOLTIPANIMATION" => SpiSetting.TooltipAnimation,
+        "SPI_SETCOMBOBOXANIMATION" => SpiSetting.ComboBoxAnimation,
+        "SPI_SETLISTBOXSMOOTHSCROLLING" => SpiSetting.ListBoxSmoothScrolling,
+        "SPI_SETCLIENTAREAANIMATION" => SpiSetting.ClientAreaAnimation,
+        "SPI_SETCURSORSHADOW" => SpiSetting.CursorShadow,
+        "SPI_SETDROPSHADOW" => SpiSetting.DropShadow,
+        "SPI_SETMENUSHOWDELAY" => SpiSetting.MenuShowDelay,
+        "SPI_SETSTICKYKEYS" => SpiSetting.StickyKeys,
+        "SPI_SETFILTERKEYS" => SpiSetting.FilterKeys,
+        "SPI_SETTOGGLEKEYS" => SpiSetting.ToggleKeys,
         _ => throw new InvalidOperationException($"Unsupported SPI {name}.")
     };
 
@@ -337,8 +334,8 @@ public sealed class TweakCatalog : ITweakLookup
     /// hive, maps to HKCU.
     /// </summary>
     private static RegistryRoot Root(JsonObject a) => Str(a, "hive") == "HKLM"
-        ? RegistryRoot.HKLM
-        : RegistryRoot.HKCU;
+        ? RegistryRoot.LocalMachine
+        : RegistryRoot.CurrentUser;
 
     /// <summary>
     /// Null when the property is absent or is not a JSON string.

@@ -603,7 +603,7 @@ internal static class CatalogValidator
                 // The whole display state is one target, so any two tweaks with this action
                 // conflict unless they share an exclusive group.
                 target = "display:all";
-                guard = new GuardRequest(GuardTargetKind.DisplayState, "all");
+                guard = new GuardRequest(GuardTargetKind.Display, "all");
                 break;
 
             case "NetAdapterProperty":
@@ -616,7 +616,7 @@ internal static class CatalogValidator
                 // the same target.
                 ValidateParameterReference(ctx, obj, "provider", "Choice", parameters);
                 target = "dns:active";
-                guard = new GuardRequest(GuardTargetKind.DnsConfiguration, "active");
+                guard = new GuardRequest(GuardTargetKind.Dns, "active");
                 break;
 
             case "StartupItems":
@@ -625,14 +625,14 @@ internal static class CatalogValidator
                 // and each of these kinds has a single fixed target.
                 ValidateParameterReference(ctx, obj, "items", "List", parameters);
                 target = "startup:items";
-                guard = new GuardRequest(GuardTargetKind.StartupApproved, "items");
+                guard = new GuardRequest(GuardTargetKind.Startup, "items");
                 break;
 
             case "SearchExclusions":
                 ctx.CheckUnknown(obj, new[] { "kind", "folders", "optional" }, "SearchExclusions action");
                 ValidateParameterReference(ctx, obj, "folders", "List", parameters);
                 target = "search:exclusions";
-                guard = new GuardRequest(GuardTargetKind.SearchExclusions, "exclusions");
+                guard = new GuardRequest(GuardTargetKind.SearchIndex, "exclusions");
                 break;
 
             case "IfeoPerfOptions":
@@ -643,7 +643,7 @@ internal static class CatalogValidator
                 // The guard request is a fixed HKLM write of CpuPriorityClass under a PerfOptions
                 // key. It is independent of the executables and priority parameters, so every
                 // IfeoPerfOptions action gets the same guardrail verdict.
-                guard = new GuardRequest(GuardTargetKind.RegistryValue, "CpuPriorityClass")
+                guard = new GuardRequest(GuardTargetKind.Registry, "CpuPriorityClass")
                     { Root = "HKLM", Path = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\game.exe\PerfOptions", Value = "3" };
                 break;
 
@@ -653,7 +653,7 @@ internal static class CatalogValidator
                 target = "gpupref:usergpupreferences";
                 // As with IfeoPerfOptions, the request is fixed: an HKCU write under
                 // UserGpuPreferences, whatever executables the parameter holds.
-                guard = new GuardRequest(GuardTargetKind.RegistryValue, "C:\\Games\\game.exe")
+                guard = new GuardRequest(GuardTargetKind.Registry, "C:\\Games\\game.exe")
                     { Root = "HKCU", Path = @"Software\Microsoft\DirectX\UserGpuPreferences", Value = "GpuPreference=2" };
                 break;
 
@@ -683,7 +683,7 @@ internal static class CatalogValidator
                 // The target and guard request are fixed; this action has no fields beyond kind
                 // and optional.
                 target = @"agenttask:\EVRAFEN Agent";
-                guard = new GuardRequest(GuardTargetKind.AgentLogonTask, @"\EVRAFEN Agent")
+                guard = new GuardRequest(GuardTargetKind.AgentTask, @"\EVRAFEN Agent")
                     { Value = @"C:\Program Files\SeldeVia\EvraFen\EvraFen.exe" };
                 break;
 
@@ -714,7 +714,7 @@ internal static class CatalogValidator
                 // Lowercasing makes family names that differ only in case collide as one target.
                 // IsDelete marks the request as a removal.
                 target = $"appx:{family.ToLowerInvariant()}";
-                guard = new GuardRequest(GuardTargetKind.AppxPackage, family) { IsDelete = true };
+                guard = new GuardRequest(GuardTargetKind.Appx, family) { IsDelete = true };
                 break;
 
             case "Bcd":
@@ -743,7 +743,7 @@ internal static class CatalogValidator
                 // Doubled braces in the interpolated string produce literal braces, so element
                 // 'Foo' gives 'bcd:{current}/foo'.
                 target = $"bcd:{{current}}/{element.ToLowerInvariant()}";
-                guard = new GuardRequest(GuardTargetKind.BcdElement, element) { IsDelete = true };
+                guard = new GuardRequest(GuardTargetKind.Bcd, element) { IsDelete = true };
                 break;
 
             case "DeviceInterrupt":
@@ -757,7 +757,7 @@ internal static class CatalogValidator
                 target = $"dev:{device}/msisupported";
                 // The guard request is a fixed HKLM MSISupported write with value 1 under a
                 // constant PCI device-parameters path, not a path resolved from the device kind.
-                guard = new GuardRequest(GuardTargetKind.RegistryValue, "MSISupported")
+                guard = new GuardRequest(GuardTargetKind.Registry, "MSISupported")
                 {
                     Root = "HKLM",
                     Path = @"SYSTEM\CurrentControlSet\Enum\PCI\device\instance\Device Parameters\Interrupt Management\MessageSignaledInterruptProperties",
@@ -805,7 +805,7 @@ internal static class CatalogValidator
             return;
 
         target = $"spi:{spi}";
-        guard = new GuardRequest(GuardTargetKind.SystemParametersInfo, spi);
+        guard = new GuardRequest(GuardTargetKind.SystemParameters, spi);
     }
 
     /// <summary>
@@ -829,7 +829,7 @@ internal static class CatalogValidator
             return;
 
         target = $"nic:{adapterKind}/{keyword}";
-        guard = new GuardRequest(GuardTargetKind.RegistryValue, keyword)
+        guard = new GuardRequest(GuardTargetKind.Registry, keyword)
         {
             Root = "HKLM",
             Path = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}",
@@ -919,7 +919,7 @@ internal static class CatalogValidator
         // Hive HKCU, path Software\A and name B give 'reg:HKCU\Software\A!B', which ValidateAction
         // later lowercases.
         target = $"reg:{hive}\\{path}!{name}";
-        guard = new GuardRequest(GuardTargetKind.RegistryValue, name)
+        guard = new GuardRequest(GuardTargetKind.Registry, name)
         {
             Root = hive,
             Path = path,
@@ -968,7 +968,7 @@ internal static class CatalogValidator
         // Token T on HKCU Software\A and name B gives 'regtoken:HKCU\Software\A!B#T' before
         // lowercasing.
         target = $"regtoken:{hive}\\{path}!{name}#{token}";
-        guard = new GuardRequest(GuardTargetKind.RegistryValue, name)
+        guard = new GuardRequest(GuardTargetKind.Registry, name)
         {
             Root = hive,
             Path = path,
@@ -1015,7 +1015,7 @@ internal static class CatalogValidator
         }
 
         target = $"spi:{spi}";
-        guard = new GuardRequest(GuardTargetKind.SystemParametersInfo, spi);
+        guard = new GuardRequest(GuardTargetKind.SystemParameters, spi);
     }
 
     /// <summary>
@@ -1041,7 +1041,7 @@ internal static class CatalogValidator
             return;
 
         target = $"svc:{service}";
-        guard = new GuardRequest(GuardTargetKind.ServiceStartup, service) { Value = startType };
+        guard = new GuardRequest(GuardTargetKind.Service, service) { Value = startType };
     }
 
     /// <summary>

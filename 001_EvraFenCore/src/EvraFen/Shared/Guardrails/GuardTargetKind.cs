@@ -23,4 +23,5 @@ internal enum GuardTargetKind
     Appx,
     AgentTask,
     QosPolicy,
+    ProcessEnd,
 }
