@@ -13,6 +13,7 @@ public sealed record BcdValue(
 /// <summary>Tagged BCD value type.</summary>
 public enum BcdValueKind
 {
+    Boolean,
     /// <summary>
     /// Text still carries the value; Integer marks that it holds a number written as a string.
     /// </summary>

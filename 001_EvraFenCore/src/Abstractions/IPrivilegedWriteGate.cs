@@ -16,6 +16,13 @@ public enum WriteDenialCode
     UnverifiedWriter,
     TrustChainInvalid,
     WriteFault,
+    NotATestVirtualMachine,
+    TestMarkerMissing,
+    HardwareTestFileMissing,
+    HardwareTestFileUnsafe,
+    HardwareTestFileInvalid,
+    HardwareTestNotListed,
+    HardwareTestSingleTweak,
 }
 
 /// <summary>The gate's verdict for one privileged-write request.</summary>

@@ -13,7 +13,7 @@ public interface IRegistry
     /// The value at <paramref name="key"/>: its raw data when present, or an explicit
     /// "absent" marker for an existing key without the value or a missing key.
     /// </summary>
-    RegistryData GetValue(RegistryLocation key, string name);
+    RegistryData? GetValue(RegistryLocation key, string name);
 
     /// <summary>
     /// The data carries its own kind, so a value read with GetValue can be written back unchanged
@@ -344,7 +344,7 @@ public interface ISearchScope
     /// Takes the rule captured by UserRule before Exclude, so a folder's earlier state comes back
     /// exactly.
     /// </summary>
-    void Restore(string folder, SearchScopeRule original);
+    void Restore(string folder, SearchScopeRule? original);
 }
 
 public interface ITimerResolution
@@ -369,7 +369,7 @@ public interface ITweakLookup
 
 public interface IUserContext
 {
-    string InteractiveUserSid { get; }
+    string? InteractiveUserSid { get; }
     bool ProcessIsInteractiveUser { get; }
 }
 
@@ -386,12 +386,6 @@ public sealed record RestorePointQuery(bool Readable, RestorePointInfo? Latest);
 
 public sealed record SearchScopeRule(string Pattern, bool Included, uint FollowFlags);
 
-public enum BcdValueKind
-{
-    Boolean,
-    Integer,
-}
-
 public enum RegistryHiveRoot
 {
     LocalMachine,
@@ -404,15 +398,4 @@ public enum RestorePointOutcome
     Disabled,
     Failed,
     Unavailable,
-}
-
-public enum WriteDenialCode
-{
-    NotATestVirtualMachine,
-    TestMarkerMissing,
-    HardwareTestFileMissing,
-    HardwareTestFileUnsafe,
-    HardwareTestFileInvalid,
-    HardwareTestNotListed,
-    HardwareTestSingleTweak,
 }

@@ -88,7 +88,7 @@ internal sealed class UnavailableDevices :
     public bool IsIndexed(string folder) => false;
     public SearchScopeRule? UserRule(string folder) => null;
     public void Exclude(string folder) => throw new NotSupportedException();
-    public void Restore(string folder, SearchScopeRule original) => throw new NotSupportedException();
+    public void Restore(string folder, SearchScopeRule? original) => throw new NotSupportedException();
     public IReadOnlyList<PciDeviceEntry> Devices(DeviceKind kind) => Array.Empty<PciDeviceEntry>();
     /// <summary>
     /// Null keeps the USB system-disk question open rather than answering no.

@@ -44,6 +44,8 @@ public sealed record ConditionSet
     public bool? ThirdPartyAntivirus { get; init; }
     public bool? ModernStandby { get; init; }
     public bool? Insider { get; init; }
+    public bool? HybridGpu { get; init; }
+    public bool? RecallInstalled { get; init; }
 
     // --- GPU preflight surface --------------------------------------------------
     public bool? GpuHwSchSupported { get; init; }

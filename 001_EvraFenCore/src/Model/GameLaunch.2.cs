@@ -8,4 +8,4 @@ namespace EvraFen.Core.Model;
 /// <see cref="VerifierKind.GameLaunch"/> for <c>verify_prod_int</c> (deferred to D.2 per
 /// <c>08-engine.md §4.3</c>).
 /// </summary>
-public sealed record GameLaunch(GameLaunchKind Kind, string Target);
+public sealed partial record GameLaunch;

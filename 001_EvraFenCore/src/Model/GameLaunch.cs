@@ -3,4 +3,4 @@ namespace EvraFen.Core.Model;
 /// <summary>
 /// Records how an installed game is started: the kind of launch and its target.
 /// </summary>
-public sealed record GameLaunch(GameLaunchKind Kind, string Target);
+public sealed partial record GameLaunch(GameLaunchKind Kind, string Target);

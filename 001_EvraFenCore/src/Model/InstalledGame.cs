@@ -11,7 +11,7 @@ namespace EvraFen.Core.Model;
 /// <param name="Launch">How this game is started — see <see cref="GameLaunch"/>.</param>
 /// <param name="ImagePath">The game's picture, or <c>null</c> when there is none.</param>
 /// <param name="IconPath">The game's icon, or <c>null</c> when there is none.</param>
-public sealed record InstalledGame(
+public sealed partial record InstalledGame(
     string Id,
     GameLauncher Launcher,
     string Name,

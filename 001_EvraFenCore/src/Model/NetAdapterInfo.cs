@@ -2,20 +2,6 @@ using System.Collections.Generic;
 
 namespace EvraFen.Core.Model;
 
-/// <summary>Kind of network adapter detected via the network class registry.</summary>
-public enum NetAdapterKind { Ethernet, Wifi, Other }
-
-/// <summary>Snapshot of one advanced NDIS keyword: the chip default and the currently applied value.</summary>
-/// <param name="Keyword">The NDIS advanced keyword name (e.g. <c>*InterruptModeration</c>).</param>
-/// <param name="CurrentValue">The currently applied value as the enum display string (e.g. <c>Enabled</c>), lower-cased for stable comparisons.</param>
-/// <param name="DefaultValue">The chip manufacturer default display string for the keyword (best-effort; falls back to <paramref name="CurrentValue"/> when the registry does not expose it).</param>
-/// <param name="ValidValues">The valid registry value display strings for this keyword, lower-cased (for enum/flag keywords this is the full set of symbolic names; for range/edit keywords it may be a single min/max range entry).</param>
-public sealed record NetKeywordInfo(
-    string Keyword,
-    string CurrentValue,
-    string DefaultValue,
-    IReadOnlyList<string> ValidValues);
-
 /// <summary>Snapshot of one network adapter's identity and its advanced NDIS keywords.</summary>
 public sealed record NetAdapterInfo
 {

@@ -9,4 +9,4 @@ namespace EvraFen.Core.Model;
 public sealed record PowerSchemeAction(
     PowerSchemeOperation Operation,
     Guid Scheme,
-    string Name) : ActionDefinition;
+    string? Name) : ActionDefinition;

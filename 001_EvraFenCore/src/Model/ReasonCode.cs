@@ -54,4 +54,6 @@ public enum ReasonCode
     SystemDiskController,
     AgentExecutableMissing,
     AgentExecutableUnsafe,
+    RequiresUnmet,
+    PlatformUnsupported,
 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using EvraFen.Core.Common;
 
 namespace EvraFen.Core.Model;
 

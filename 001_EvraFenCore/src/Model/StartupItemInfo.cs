@@ -1,5 +1,3 @@
-using EvraFen.Core.Common;
-
 namespace EvraFen.Core.Model;
 
 /// <summary>

@@ -11,48 +11,72 @@ using EvraFen.Shared.Guardrails;
 namespace EvraFen.Core.Primitives;
 
 /// <summary>
-/// A primitive knows how to read, apply and restore one kind of target.
-/// The coordinator knows about journals and policies; the primitive knows
-/// about its target.
+/// The concrete primitives. Observation (<see cref="Read"/>), convergence
+/// (applying, until the observation shows the state actually changed) and
+/// reversion (<see cref="Restore"/>) are one and the same object so the three
+/// cannot drift apart.
 /// </summary>
 internal interface IActionPrimitive
 {
+    /// <summary>
+    /// The action this primitive was built from, returned as is.
+    /// </summary>
     ActionDefinition Definition { get; }
-    string Target { get; }
-    /// <summary>
-    /// A non-null reason means the primitive cannot act on its target as configured.
-    /// </summary>
-    Reason? Unavailable { get; }
-    GuardRequest GuardRequest { get; }
-    /// <summary>
-    /// Whether applying needs the user's confirmation before it runs.
-    /// </summary>
-    public bool RequiresConfirmation => false;
 
-    PrimitiveState Read();
-    bool CanApply(PrimitiveState current);
-    bool IsTargetGone(PrimitiveState current);
+    /// <summary>Stable identity of the controlled state, e.g. "power:activescheme".</summary>
+    string Target { get; }
+
+    /// <summary>The definition's parameters are invalid; the action can never run.</summary>
+    Reason? Unavailable { get; }
+
+    /// <summary>Representative guardrail request for the action's writes.</summary>
+    GuardRequest GuardRequest { get; }
+
+    /// <summary>Wholesale destructive actions also need an interactive "Yes" (engine-level).</summary>
+    bool RequiresConfirmation => false;
+
     /// <summary>
-    /// Whether the target already is in the desired state.
+    /// Must reflect the live system on every call; Apply and Restore both end with a fresh Read so
+    /// that verification sees real state.
+    /// </summary>
+    PrimitiveState Read();
+
+    /// <summary>False when the state is absent and must not be created.</summary>
+    bool CanApply(PrimitiveState current);
+
+    /// <summary>State is absent: apply unnecessary, revert nothing to restore.</summary>
+    bool IsTargetGone(PrimitiveState current);
+
+    /// <summary>
+    /// True when the observation already equals the desired value, so the engine can skip Apply.
     /// </summary>
     bool IsSatisfied(PrimitiveState current);
-    /// <summary>
-    /// This decides whether two states count as equal, so each implementation chooses which fields
-    /// take part.
-    /// </summary>
+
+    /// <summary>Same state, compared the way verification must compare it.</summary>
     bool Matches(PrimitiveState a, PrimitiveState b);
-    /// <returns>New state.</returns>
-    PrimitiveState Apply(PrimitiveState current);
+
     /// <summary>
-    /// Both the snapshot and the state after apply are passed, so an implementation can tell its
-    /// own writes apart from changes made later by others.
+    /// Drive the state to the desired value. May throw on a failed write.
     /// </summary>
+    PrimitiveState Apply(PrimitiveState current);
+
+    /// <summary>Return to <paramref name="snapshot"/> while the state still equals <paramref name="applied"/>.</summary>
     PrimitiveState Restore(PrimitiveState snapshot, PrimitiveState applied);
-    string Describe(PrimitiveState state);
-    string DescribeDesired();
+
     /// <summary>
-    /// A page that guides restoring <c>snapshot</c> by hand; <c>null</c> when
-    /// there is none.
+    /// Human-readable form of a state, used in plans and reports.
+    /// </summary>
+    string Describe(PrimitiveState state);
+
+    /// <summary>
+    /// Human-readable form of the target value, shown next to Describe output.
+    /// </summary>
+    string DescribeDesired();
+
+    /// <summary>
+    /// Optional user-facing destination for a change that cannot be reversed
+    /// fully unattended. The frontend may render it as an explicit button or
+    /// ignore it in lower disclosure modes.
     /// </summary>
     string? GuidedRevertUri(PrimitiveState snapshot) => null;
 }

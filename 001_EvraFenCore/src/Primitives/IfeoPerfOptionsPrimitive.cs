@@ -144,7 +144,7 @@ internal sealed class IfeoPerfOptionsPrimitive : IActionPrimitive
         }
 
         // The value must be a DWORD whose text equals the priority; a string "3" does not count.
-        return ((IfeoState)current).Entries.All(e => e.Value.Data is { Kind: RegistryValueKind.DWord } d
+        return ((IfeoState)current).Entries.All(e => e.Value.Data is { Kind: RegistryKind.DWord } d
             && d.Text == wanted.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 

@@ -25,6 +25,7 @@ internal sealed class MemoryCompressionPrimitive : IActionPrimitive
     /// A null setting means the agent reported no compression state, which counts as the target
     /// being gone.
     /// </summary>
+    public bool CanApply(PrimitiveState current) { return ((MemoryAgentState)current).MemoryCompression.HasValue; }
     public bool IsTargetGone(PrimitiveState current) { return !((MemoryAgentState)current).MemoryCompression.HasValue; }
     /// <summary>
     /// An absent setting never satisfies, because null compares unequal to either boolean.

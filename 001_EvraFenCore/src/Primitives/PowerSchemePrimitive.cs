@@ -39,7 +39,7 @@ internal sealed class PowerSchemePrimitive(
         // Both operations count as satisfied when the source scheme itself is active.
         if (active == action.Scheme)
             return true;
-        return action.Operation == PowerSchemeOperation.Create &&
+        return action.Operation == PowerSchemeOperation.DuplicateAndActivate &&
                string.Equals(power.GetSchemeName(active), action.Name, System.StringComparison.Ordinal);
     }
 
@@ -80,7 +80,7 @@ internal sealed class PowerSchemePrimitive(
         // The run may have died after the scheme was created but before Apply returned it, so no
         // created guid was recorded. A newly active scheme of the expected name is then this
         // step's orphan and follows the same delete rule as created schemes.
-        if (created is null && action.Operation == PowerSchemeOperation.Create &&
+        if (created is null && action.Operation == PowerSchemeOperation.DuplicateAndActivate &&
             active != before && string.Equals(power.GetSchemeName(active), action.Name, System.StringComparison.Ordinal))
             created = active;
 

@@ -43,7 +43,13 @@ internal sealed partial class PowerSettingPrimitive(
     }
 
     /// <summary>
-    /// Gone exactly when apply is refused; CanApply is defined elsewhere in this partial class.
+    /// A missing plan or a value that cannot be read is not created by apply.
+    /// </summary>
+    public bool CanApply(PrimitiveState current) =>
+        current is PowerSettingState { SchemeExists: true, Value: not null };
+
+    /// <summary>
+    /// Gone exactly when apply is refused.
     /// </summary>
     public bool IsTargetGone(PrimitiveState current) => !CanApply(current);
 

@@ -78,16 +78,16 @@ internal sealed class PrimitiveFactory(SystemServices services)
                     [.. state.Entries.Select(e => e.InterfaceGuid)]),
             StartupItemsAction a when snapshot is StartupState state =>
                 new StartupItemsPrimitive(a, services.Registry, services.User,
-                    [.. state.Entries.Select(e => (e.Location, e.Name))], ReconcileOnly: true),
+                    [.. state.Entries.Select(e => (e.Location, e.Name))], fromSnapshot: true),
             SearchExclusionsAction a when snapshot is SearchState state =>
                 new SearchExclusionsPrimitive(a, services.Search,
                     [.. state.Entries.Select(e => e.Folder)]),
             IfeoPerfOptionsAction a when snapshot is IfeoState state =>
                 new IfeoPerfOptionsPrimitive(a, services.Registry, services.User,
-                    [.. state.Entries.Select(e => e.Executable)], priority: null, ReconcileOnly: true),
+                    [.. state.Entries.Select(e => e.Executable)], priority: null, fromSnapshot: true),
             QosDscpAction a when snapshot is QosState state =>
                 new QosDscpPrimitive(a, services.Qos, [.. state.Entries.Select(e => e.Executable)],
-                    ReconcileOnly: true),
+                    fromSnapshot: true),
             DeviceInterruptAction a when snapshot is DeviceInterruptState state =>
                 new DeviceInterruptPrimitive(a, services.Devices, services.Registry, services.User,
                     [.. state.Entries.Select(e => (e.InstanceId, e.Description))]),

@@ -292,7 +292,7 @@ internal sealed class DeviceInterruptPrimitive : IActionPrimitive
     public bool IsTargetGone(PrimitiveState current) => false;
 
     public bool IsSatisfied(PrimitiveState current) => ((DeviceInterruptState)current).Entries
-        .All(e => e.Msi.Data is { Kind: RegKind.DWord, Text: "1" });
+        .All(e => e.Msi.Data is { Kind: RegistryKind.DWord, Text: "1" });
 
     public bool Matches(PrimitiveState a, PrimitiveState b)
         => ((DeviceInterruptState)a).Entries.Select(e => (e.InstanceId.ToUpperInvariant(), e.Msi.ValueExists, e.Msi.Data))

@@ -143,7 +143,7 @@ internal sealed class QosDscpPrimitive : IActionPrimitive
     {
         // Full state replacement: remove each snapshot policy that exists now, then
         // recreate the ones the snapshot had.
-        var existing = Read().Entries;
+        var existing = ((QosState)Read()).Entries;
         // Deletion uses the live read, creation uses the snapshot, so a policy added after the
         // snapshot is removed and one that existed before comes back with its old path and DSCP.
         foreach (var entry in ((QosState)snapshot).Entries)

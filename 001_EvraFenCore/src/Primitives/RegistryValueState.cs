@@ -27,6 +27,7 @@ namespace EvraFen.Core.Primitives;
 [JsonDerivedType(typeof(AppxState), "appx")]
 [JsonDerivedType(typeof(AgentTaskState), "agenttask")]
 [JsonDerivedType(typeof(QosState), "qos")]
+[JsonDerivedType(typeof(GpuPreferenceState), "gpupref")]
 public abstract record PrimitiveState;
 
 /// <summary>

@@ -7,5 +7,5 @@ namespace EvraFen.Core.Primitives;
 /// </summary>
 public sealed record SearchEntry(
     string Folder,
-    SearchScopeRule Rule,
+    SearchScopeRule? Rule,
     bool Indexed);

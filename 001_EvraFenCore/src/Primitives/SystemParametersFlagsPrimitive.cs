@@ -29,7 +29,7 @@ internal sealed class SystemParametersFlagsPrimitive : IActionPrimitive
         // The interactive user's SID is part of the target.
         var spi = SystemParametersPrimitive.SpiName(action.Setting);
         Target = $"spi:{user.InteractiveUserSid ?? "?"}/{spi}";
-        GuardRequest = new GuardRequest(GuardTargetKind.SystemParameters, Name: spi);
+        GuardRequest = new GuardRequest(GuardTargetKind.SystemParameters, name: spi);
     }
 
     public ActionDefinition Definition => _action;

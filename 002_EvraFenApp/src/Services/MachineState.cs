@@ -15,7 +15,7 @@ namespace EvraFen.App.Services;
 /// <summary>What the Optimize screen loads from the engine.</summary>
 /// <param name="RevertPlan">Empty when there is nothing to undo, or when the
 /// journal could not be read — <see cref="RevertProblem"/> says which.</param>
-public sealed record MachineState(
+public sealed partial record MachineState(
     SystemProfile Profile,
     AuditReport Audit,
     RevertPlan RevertPlan,

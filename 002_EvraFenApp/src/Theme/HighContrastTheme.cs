@@ -17,7 +17,7 @@ namespace EvraFen.App.Theme;
 /// colours. Selected at runtime over the same keys the default palette
 /// supplies, so every style follows without restating anything.
 /// </summary>
-public static class HighContrastTheme
+public static partial class HighContrastTheme
 {
     /// <summary>
     /// Zero depth, zero blur and zero opacity make the shadow draw nothing while still being an

@@ -26,7 +26,7 @@ namespace EvraFen.App.ViewModels;
 /// Начальный экран: общая оценка, KPI, категории и следующие шаги. До замера KPI не показывается
 /// нулём — вместо него стоит строка «не измерено».
 /// </summary>
-public sealed class DashboardViewModel : ObservableObject, IPage
+public sealed partial class DashboardViewModel : ObservableObject, IPage
 {
     public const string PageKey = "dashboard";
 

@@ -15,7 +15,7 @@ namespace EvraFen.App.ViewModels;
 /// <summary>
 /// Editable text list with per-item remove and append.
 /// </summary>
-public sealed class EditableListViewModel : ObservableObject
+public sealed partial class EditableListViewModel : ObservableObject
 {
     private readonly Action _changed;
     private readonly IUserInteraction? _ui;

@@ -13,7 +13,7 @@ namespace EvraFen.App.ViewModels;
 /// Engine refusals are expected outcomes, not crashes.
 /// Known ones map to a readable message; anything else yields null.
 /// </summary>
-internal static class EngineErrors
+internal static partial class EngineErrors
 {
     /// <summary>
     /// The feature name is looked up under the text key "Edition.Feature." followed by the string

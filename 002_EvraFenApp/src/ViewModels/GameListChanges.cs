@@ -16,7 +16,7 @@ using EvraFen.Texts;
 namespace EvraFen.App.ViewModels;
 
 [SupportedOSPlatform("windows")]
-internal static class GameListChanges
+internal static partial class GameListChanges
 {
     /// <summary>
     /// SetEquals uses the case-insensitive comparer of the set built from a, so {"A.exe"} equals

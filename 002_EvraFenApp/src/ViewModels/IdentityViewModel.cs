@@ -15,7 +15,7 @@ namespace EvraFen.App.ViewModels;
 /// <summary>
 /// Unlocks the key archive the user picks, optionally with a passphrase.
 /// </summary>
-public sealed class IdentityViewModel : ObservableObject
+public sealed partial class IdentityViewModel : ObservableObject
 {
     private readonly KeygenAccess _access;
     private readonly IUserInteraction _ui;

@@ -23,7 +23,7 @@ public sealed record JournalLine(string Time, string Phase, Tone PhaseTone, stri
 /// Live view of the journal: follows <see cref="JournalTail"/> and keeps the last
 /// <see cref="Capacity"/> lines.
 /// </summary>
-public sealed class JournalPanelViewModel : ObservableObject
+public sealed partial class JournalPanelViewModel : ObservableObject
 {
     private const int Capacity = 200;
     /// <summary>

@@ -13,36 +13,6 @@ using EvraFen.Core.Model;
 namespace EvraFen.App.ViewModels;
 
 /// <summary>
-/// One step of the launch sequence.
-/// </summary>
-public sealed class LaunchStepViewModel : ObservableObject
-{
-    private bool _isDone;
-
-    public LaunchStepViewModel(string label, string value)
-    {
-        Label = label;
-        Value = value;
-    }
-
-    public string Label { get; }
-    public string Value { get; }
-    public bool IsDone { get => _isDone; set => Set(ref _isDone, value); }
-}
-
-/// <summary>
-/// Everything the launch sequence shows, gathered at the moment the game starts.
-/// </summary>
-public sealed record LaunchSequenceData(
-    string GameName, string? ProcessName,
-    string? ImagePath, string? IconPath,
-    int ActiveTweaks,
-    int PausedTasks,
-    ulong? FreeMemoryBytes,
-    string GamePriorityLabel,
-    bool AgentActive);
-
-/// <summary>
 /// The launch sequence: which tweaks are active, which background tasks
 /// stepped aside, artwork, and how long the game session has been running.
 ///

@@ -70,7 +70,7 @@ public sealed class SlideDot : ObservableObject
 /// L'etat et les commandes de la fenetre de connexion : presentation, activation
 /// hors ligne ou en ligne, restauration et renouvellement.
 /// </summary>
-public sealed class LoginViewModel : ObservableObject
+public sealed partial class LoginViewModel : ObservableObject
 {
     /// <summary>
     /// Offline check of a key; it handles every key when no online delegate exists or when the key

@@ -10,7 +10,7 @@ namespace EvraFen.App.ViewModels;
 /// Navigation du shell. <c>SelectedNav</c> porte la page courante ; chaque page est un
 /// ViewModel de la liste <c>Navigation</c>, que la sidebar détaille en groupes.
 /// </summary>
-public sealed class MainViewModel : ObservableObject
+public sealed partial class MainViewModel : ObservableObject
 {
     private readonly AppEngine _engine;
     private NavItem _selected;

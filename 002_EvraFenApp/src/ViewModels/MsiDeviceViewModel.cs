@@ -8,12 +8,12 @@ using StatusText = EvraFen.Texts.StatusText;
 namespace EvraFen.App.ViewModels
 {
     /// Uma linha da aba MSI.
-    public sealed class MsiDeviceViewModel
+    public sealed partial class MsiDeviceViewModel
     {
         /// <summary>
         /// All values come from the caller; the row has no logic of its own.
         /// </summary>
-        public MsiDeviceViewModel(string title, string devices, EvraFen.Texts.StatusText status, RelayCommand activate, RelayCommand deactivate)
+        public MsiDeviceViewModel(string title, string devices, EvraFen.Texts.StatusText status, RelayCommand? activate, RelayCommand? deactivate)
         {
             Title = title;
             Devices = devices;
@@ -25,7 +25,7 @@ namespace EvraFen.App.ViewModels
         public string Title { get; }
         public string Devices { get; }
         public StatusText Status { get; }
-        public RelayCommand Activate { get; }
-        public RelayCommand Deactivate { get; }
+        public RelayCommand? Activate { get; }
+        public RelayCommand? Deactivate { get; }
     }
 }

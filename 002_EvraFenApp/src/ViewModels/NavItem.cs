@@ -7,7 +7,7 @@ using EvraFen.Core.Licensing;
 namespace EvraFen.App.ViewModels;
 
 /// <summary>Top-level nav entry.</summary>
-public sealed record NavItem(string Key, string Label, string Icon, IPage Page)
+public sealed partial record NavItem(string Key, string Label, string Icon, IPage Page)
 {
     /// <summary>
     /// Null means the entry needs no paid-edition feature.

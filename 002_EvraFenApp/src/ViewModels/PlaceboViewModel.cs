@@ -52,7 +52,7 @@ public sealed class MythCardViewModel
     public IReadOnlyList<MythSourceLink> Sources { get; }
 }
 
-public sealed class PlaceboViewModel : ObservableObject, IPage
+public sealed partial class PlaceboViewModel : ObservableObject, IPage
 {
     public const string PageKey = "placebos";
 

@@ -23,7 +23,7 @@ namespace EvraFen.App.ViewModels;
 /// </param>
 public sealed record QosRuleViewModel(string Name, string App, string Dscp, bool IsGalroza, AsyncCommand? Remove);
 
-public sealed class QosToolViewModel : ObservableObject
+public sealed partial class QosToolViewModel : ObservableObject
 {
     private readonly AppEngine _engine;
     private readonly IUserInteraction _ui;

@@ -9,7 +9,7 @@ namespace EvraFen.App.ViewModels;
 /// <summary>
 /// Puce de filtre d'une liste.
 /// </summary>
-public sealed class TabFilter : ObservableObject
+public sealed partial class TabFilter : ObservableObject
 {
     private readonly Action<TabFilter> _selected;
     private bool _isSelected;

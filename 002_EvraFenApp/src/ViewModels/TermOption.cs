@@ -13,7 +13,7 @@ using EvraFen.Core.Licensing;
 namespace EvraFen.App.ViewModels;
 
 /// <summary>A term offered when issuing: either a catalogue value or a custom length.</summary>
-public sealed class TermOption : ObservableObject
+public sealed partial class TermOption : ObservableObject
 {
     private bool _isSelected;
 

@@ -19,7 +19,7 @@ namespace EvraFen.App.ViewModels;
 /// Um tempo de resposta acima de um milissegundo só paga energia quando a CPU está
 /// ociosa; um jogo que não cabe a cada parada perde frame por causa disto.
 /// </summary>
-public sealed class TimerToolViewModel : ObservableObject
+public sealed partial class TimerToolViewModel : ObservableObject
 {
     private readonly AppEngine _engine;
     private readonly IUserInteraction _ui;

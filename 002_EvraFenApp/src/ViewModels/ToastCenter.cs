@@ -31,7 +31,7 @@ public sealed class ToastViewModel : Mvvm.ObservableObject
 /// <summary>
 /// Pile des notifications affichées, bornée.
 /// </summary>
-public sealed class ToastCenter
+public sealed partial class ToastCenter
 {
     public static readonly TimeSpan Lifetime = TimeSpan.FromSeconds(5);
 

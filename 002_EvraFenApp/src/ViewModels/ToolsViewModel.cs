@@ -19,7 +19,7 @@ namespace EvraFen.App.ViewModels;
 /// The hardware-tuning page: one card per display for its modes, plus the
 /// memory, timer, QoS, MSI, disk-health and restore-point cards.
 /// </summary>
-public sealed class ToolsViewModel : ObservableObject, IPage
+public sealed partial class ToolsViewModel : ObservableObject, IPage
 {
     public const string PageKey = "tools";
     private readonly AppEngine _engine;
