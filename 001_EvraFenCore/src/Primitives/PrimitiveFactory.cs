@@ -45,6 +45,8 @@ internal sealed class PrimitiveFactory(SystemServices services)
                 IfeoPerfOptionsPrimitive.ParseExecutables(parameters.GetValueOrDefault(a.ExecutablesParameter)),
                 IfeoPerfOptionsPrimitive.ParsePriority(parameters.GetValueOrDefault(a.PriorityParameter))),
             MemoryCompressionAction a => new MemoryCompressionPrimitive(a, services.MemoryAgent),
+            GpuPreferenceAction a => new GpuPreferencePrimitive(a, services.Registry, services.User,
+                GpuPreferencePrimitive.ParseExecutables(parameters.GetValueOrDefault(a.ExecutablesParameter))),
             BcdElementAction a => new BcdPrimitive(a, services.Bcd, services.BitLocker),
             AppxPackageAction a => new AppxPackagePrimitive(a, services.Packages),
             AgentLogonTaskAction a => new AgentTaskPrimitive(a, services.AgentTask, services.User),
@@ -85,6 +87,9 @@ internal sealed class PrimitiveFactory(SystemServices services)
             IfeoPerfOptionsAction a when snapshot is IfeoState state =>
                 new IfeoPerfOptionsPrimitive(a, services.Registry, services.User,
                     [.. state.Entries.Select(e => e.Executable)], priority: null, fromSnapshot: true),
+            GpuPreferenceAction a when snapshot is GpuPreferenceState state =>
+                new GpuPreferencePrimitive(a, services.Registry, services.User,
+                    [.. state.Entries.Select(e => e.Executable)], fromSnapshot: true),
             QosDscpAction a when snapshot is QosState state =>
                 new QosDscpPrimitive(a, services.Qos, [.. state.Entries.Select(e => e.Executable)],
                     fromSnapshot: true),

@@ -34,7 +34,7 @@ public abstract record PrimitiveState;
 /// FirstMissingKey is null when the key path exists.
 /// </summary>
 public sealed record RegistryValueState(
-    bool KeyExists, bool ValueExists, RegistryData Data, string? FirstMissingKey)
+    bool KeyExists, bool ValueExists, RegistryData? Data, string? FirstMissingKey)
     : PrimitiveState;
 
 public sealed record RegistryTokenState(

@@ -28,7 +28,7 @@ namespace EvraFen.App.Services;
 /// <summary>
 /// Builds the real <see cref="AppEngine"/> from the app's platform adapters.
 /// </summary>
-public static class AppComposition
+public static partial class AppComposition
 {
     /// <summary>
     /// The running version, from the build's own version metadata — written
@@ -67,7 +67,7 @@ public static class AppComposition
     /// With a null interaction the context gets no confirmation adapter. Every call builds fresh
     /// adapters and a fresh detector, so the cached profile belongs to one engine only.
     /// </summary>
-    public static AppEngine Create(IUserInteraction? interaction)
+    public static AppEngine Create(IUserInteraction? interaction = null)
     {
         var paths = GalrozaPaths.Default;
         // Read once here; the same value goes into the context and into every profile build for

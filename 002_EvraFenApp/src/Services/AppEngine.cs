@@ -32,7 +32,7 @@ public sealed record BenchServices(BenchRunner Runner, BenchStore Store);
 /// MODULOX: the settings store and whether the agent is running, read as a
 /// function each time it is asked.
 /// </summary>
-public sealed record SessionServices(
+public sealed partial record SessionServices(
     GameSessionStore Store, Func<bool> AgentRunning);
 
 /// <summary>

@@ -9,4 +9,4 @@ namespace EvraFen.App.Services;
 /// hide — bundled together so <see cref="AppEngine"/> carries them as one
 /// property rather than two.
 /// </summary>
-public sealed record GameServices(Func<IReadOnlyList<InstalledGame>> Detect, GameStore Store);
+public sealed partial record GameServices(Func<IReadOnlyList<InstalledGame>> Detect, GameStore Store);

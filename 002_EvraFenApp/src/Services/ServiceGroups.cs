@@ -7,7 +7,7 @@ namespace EvraFen.App.Services;
 /// <summary>
 /// Grupy usług <see cref="AppEngine"/>.
 /// </summary>
-public sealed record SessionServices(GameSessionStore Store, Func<bool> IsAgentRunning);
+public sealed partial record SessionServices;
 
 /// <summary>Wykrywanie gier + magazyn gier.</summary>
-public sealed record GameServices(Func<IReadOnlyList<InstalledGame>> Detect, GameStore Store);
+public sealed partial record GameServices;

@@ -78,10 +78,9 @@ public sealed record ReportViewModel(string Title, IReadOnlyList<ReportLine> Lin
 }
 
 /// <summary>Une ligne du compte-rendu : outcome + actions detaillees.</summary>
-public sealed record ReportLine(string TweakId, string Name, StatusText Outcome, IReadOnlyList<ActionLine> Actions,
-    string? Activation, string? Error);
+public sealed partial record ReportLine;
 
-public sealed record ActionLine(string Target, string Before, string After, string? Note = null, Tone Tone = Tone.Neutral);
+public sealed partial record ActionLine;
 
 /// <summary>Libelles et tons des rapports - mappages presentation purs.</summary>
 internal static class Tones

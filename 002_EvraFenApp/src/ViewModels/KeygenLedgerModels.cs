@@ -111,54 +111,6 @@ public sealed class HistoryKeyViewModel
     public RelayCommand CopyCommand { get; }
 }
 
-/// <summary>Minha rede — um revendedor: as cotas, a cobertura e o último
-/// relatório.</summary>
-public sealed class ResellerRowViewModel
-{
-    public ResellerRowViewModel(LedgerReseller reseller, DateOnly coveredUntil,
-        LedgerReport? lastReport, DateOnly today, Action<LedgerReseller> renew,
-        Action<LedgerReseller> reset)
-    {
-        Name = reseller.Name;
-        KeyId = reseller.KeyId;
-        Quotas = UiText.Format("Keygen.ResellerQuotas",
-            reseller.WeekQuota, reseller.HalfMonthQuota, reseller.MonthQuota);
-        // Coverage is inclusive: a reseller whose coverage ends today still counts as active. Both
-        // branches format the same date and differ only in the message key.
-        IsActive = coveredUntil >= today;
-        Covered = IsActive
-            ? UiText.Format("Keygen.CoveredUntil",
-                coveredUntil.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture))
-            : UiText.Format("Keygen.CoveredEnded",
-                coveredUntil.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture));
-        // A reseller with no report gets the fixed no-report text instead of a month and amounts.
-        LastReport = lastReport is null
-            ? UiText.Get("Keygen.NoReport")
-            : UiText.Format("Keygen.LastReport",
-                KeygenViewModel.MonthLabel(lastReport.Year, lastReport.Month),
-                lastReport.Sales, KeygenViewModel.Money(lastReport.PublisherCents));
-
-        RenewCommand = new RelayCommand(() => renew(reseller));
-        ResetCommand = new RelayCommand(() => reset(reseller));
-    }
-
-    public string Name { get; }
-
-    public string KeyId { get; }
-
-    public string Quotas { get; }
-
-    public bool IsActive { get; }
-
-    public string Covered { get; }
-
-    public string LastReport { get; }
-
-    public RelayCommand RenewCommand { get; }
-
-    public RelayCommand ResetCommand { get; }
-}
-
 /// <summary>Relatórios da rede — o que cada revendedor mandou e o que o
 /// publicador ainda não cobrou.</summary>
 public sealed class ReportRowViewModel

@@ -11,7 +11,7 @@ namespace EvraFen.App.ViewModels;
 /// Les axes du radar, sans valeur inventee.
 /// La valeur reste <c>null</c> quand la mesure n'a pas ete faite (Unknown plutot
 /// que zero silencieux) : l'etiquette affiche «—».
-public sealed record RadarAxis(string Label, int? Value)
+public sealed partial record RadarAxis(string Label, int? Value)
 {
     /// <summary>
     /// Formatted with the current culture; a null value shows the dash instead of 0.
@@ -20,14 +20,14 @@ public sealed record RadarAxis(string Label, int? Value)
 }
 
 /// Badge : texte et ton.
-public sealed record Badge(string Text, Tone Tone = Tone.Neutral);
+public sealed partial record Badge(string Text, Tone Tone = Tone.Neutral);
 
 /// Statut d'une ligne : toujours un texte associe a l'etat (dont Neutral/eteint) — un etat se
 /// nomme, jamais seulement une couleur.
-public sealed record StatusText(string Text, Tone Tone);
+public sealed partial record StatusText(string Text, Tone Tone);
 
 /// Paire «dans Windows → apres FENLELIN» d'une modification appliquee.
-public sealed record ActionLine(string Target, string Before, string After, string? Note = null, Tone Tone = Tone.Neutral)
+public sealed partial record ActionLine(string Target, string Before, string After, string? Note = null, Tone Tone = Tone.Neutral)
 {
     /// <summary>
     /// The initializer reads the positional parameter, so the stored Target is Mask's result;
@@ -41,10 +41,10 @@ public sealed record ActionLine(string Target, string Before, string After, stri
 }
 
 /// Une ligne du rapport (outcome, actions typees, activation, error).
-public sealed record ReportLine(
+public sealed partial record ReportLine(
     string TweakId,
     string Name,
     StatusText Outcome,
     IReadOnlyList<ActionLine> Actions,
-    string Activation,
+    string? Activation,
     string? Error);

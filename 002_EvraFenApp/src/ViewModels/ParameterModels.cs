@@ -14,7 +14,7 @@ using EvraFen.Core.Model;
 
 namespace EvraFen.App.ViewModels;
 
-public abstract class ParameterViewModel : ObservableObject
+public abstract partial class ParameterViewModel : ObservableObject
 {
     private readonly Action _changed;
 
@@ -56,9 +56,9 @@ public abstract class ParameterViewModel : ObservableObject
     public abstract void Load(string? value);
 }
 
-public sealed record ChoiceOption(string Value, string Label);
+public sealed partial record ChoiceOption(string Value, string Label);
 
-public sealed class ChoiceParameterViewModel : ParameterViewModel
+public sealed partial class ChoiceParameterViewModel : ParameterViewModel
 {
     private ChoiceOption? _selected;
 
@@ -90,7 +90,7 @@ public sealed class ChoiceParameterViewModel : ParameterViewModel
         this.Selected = this.Options.FirstOrDefault(o => string.Equals(o.Value, value, StringComparison.Ordinal)) ?? this.Selected;
 }
 
-public sealed class ListOption : ObservableObject
+public sealed partial class ListOption : ObservableObject
 {
     private readonly Action _changed;
     private bool _isChecked;
@@ -116,7 +116,7 @@ public sealed class ListOption : ObservableObject
     }
 }
 
-public sealed class ListParameterViewModel : ParameterViewModel
+public sealed partial class ListParameterViewModel : ParameterViewModel
 {
     public ListParameterViewModel(TweakDefinition tweak, TweakParameter parameter, MachineState state, Action changed)
         : base(tweak.Id, parameter, changed)
@@ -177,7 +177,7 @@ public sealed class ListParameterViewModel : ParameterViewModel
     }
 }
 
-public sealed class TextListParameterViewModel : ParameterViewModel
+public sealed partial class TextListParameterViewModel : ParameterViewModel
 {
     public TextListParameterViewModel(string tweakId, TweakParameter parameter, Action changed, IUserInteraction? ui = null, bool fullPaths = false)
         : base(tweakId, parameter, changed)

@@ -1,4 +1,4 @@
 namespace EvraFen.App.ViewModels;
 
 /// <summary>Texte d'etat/resultat, avec son ton.</summary>
-public sealed record StatusText(string Text, Tone Tone);
+public sealed partial record StatusText;

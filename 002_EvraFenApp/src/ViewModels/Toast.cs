@@ -3,4 +3,4 @@ namespace EvraFen.App.ViewModels;
 /// <summary>
 /// Notification transitoire : elle confirme en un coin et s'efface.
 /// </summary>
-public sealed partial record Toast(string Title, string Message, Tone Tone, string Glyph = "✓");
+public sealed partial record Toast;

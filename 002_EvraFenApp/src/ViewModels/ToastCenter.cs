@@ -7,25 +7,8 @@ using System.Collections.ObjectModel;
 
 namespace EvraFen.App.ViewModels;
 
-public sealed class ToastViewModel : Mvvm.ObservableObject
+public sealed partial class ToastViewModel : Mvvm.ObservableObject
 {
-    private readonly Toast _toast;
-
-    public ToastViewModel(Toast toast, Action<ToastViewModel> close)
-    {
-        _toast = toast;
-        CloseCommand = new(() => close(this));
-    }
-
-    public string Title => _toast.Title;
-
-    public string Message => _toast.Message;
-
-    public Tone Tone => _toast.Tone;
-
-    public string Glyph => _toast.Glyph;
-
-    public Mvvm.RelayCommand CloseCommand { get; }
 }
 
 /// <summary>

@@ -4,7 +4,7 @@ using EvraFen.App.Services;
 namespace EvraFen.App.ViewModels;
 
 /// <summary>Un toast affiché, que sa commande ferme.</summary>
-public sealed class ToastViewModel : ObservableObject
+public sealed partial class ToastViewModel : ObservableObject
 {
     private readonly Toast _toast;
 
@@ -19,7 +19,7 @@ public sealed class ToastViewModel : ObservableObject
     public string Title => _toast.Title;
     public string Message => _toast.Message;
     public Tone Tone => _toast.Tone;
-    public string Glyph => _toast.Glyph;
+    public string Glyph => _toast.Icon;
 
     public RelayCommand CloseCommand { get; }
 }

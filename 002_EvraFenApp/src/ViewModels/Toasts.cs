@@ -7,7 +7,7 @@ namespace EvraFen.App.ViewModels;
 
 /// <summary>A transient notification - shown in the toast stack, gone after a few seconds.</summary>
 /// <param name="Icon">The toast's leading glyph.</param>
-public sealed record Toast(string Title, string Message, Tone Tone, string Icon = "")
+public sealed partial record Toast(string Title, string Message, Tone Tone, string Icon = "")
 {
     /// <summary>
     /// An empty icon hides the glyph slot.

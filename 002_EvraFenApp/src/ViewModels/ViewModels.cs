@@ -34,7 +34,7 @@ namespace EvraFen.App.ViewModels;
 /// <summary>
 /// A tweak that is applied on this machine, with the actions that reverting it would take.
 /// </summary>
-public sealed class AppliedTweakViewModel : ObservableObject
+public sealed partial class AppliedTweakViewModel : ObservableObject
 {
     private readonly RevertItem _item;
     /// <summary>
@@ -125,7 +125,7 @@ public sealed class AppliedTweakViewModel : ObservableObject
     }
 }
 
-public sealed class RestoreViewModel : ObservableObject, IPage
+public sealed partial class RestoreViewModel : ObservableObject, IPage
 {
     public const string PageKey = "restore";
 
@@ -452,7 +452,7 @@ public sealed class RestoreViewModel : ObservableObject, IPage
 /// A plain row with a selection flag; unlike the applied-tweak row, it has no callback, so toggling
 /// it notifies nothing else.
 /// </summary>
-public sealed class PausableTweakViewModel : ObservableObject
+public sealed partial class PausableTweakViewModel : ObservableObject
 {
     private readonly TweakDefinition _definition;
     private bool _isSelected;
@@ -475,7 +475,7 @@ public sealed class PausableTweakViewModel : ObservableObject
     }
 }
 
-public sealed class ModuloxGameViewModel : ObservableObject
+public sealed partial class ModuloxGameViewModel : ObservableObject
 {
     /// <summary>
     /// The priority flag lives in this shared object, keyed by executable, not in the row.

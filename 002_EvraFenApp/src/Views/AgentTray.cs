@@ -19,7 +19,7 @@ namespace EvraFen.App.Views;
 /// <summary>
 /// Tray residency for the daemon: status line, last event, and balloons when a game session starts or ends.
 /// </summary>
-internal sealed class AgentTray : IDisposable
+internal sealed partial class AgentTray : IDisposable
 {
     /// <summary>NotifyIcon.Text limit; longer fails with ArgumentOutOfRange.</summary>
     private const int TooltipLimit = 127;

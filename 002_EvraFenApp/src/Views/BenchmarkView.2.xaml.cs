@@ -8,9 +8,4 @@ namespace EvraFen.App.Views;
 
 public partial class BenchmarkView : UserControl
 {
-    public BenchmarkView()
-    {
-        // Builds the layout declared in XAML; named elements are unset until this call.
-        InitializeComponent();
-    }
 }

@@ -23,7 +23,7 @@ namespace EvraFen.App.Views;
 /// Hover lifts the card, fades its border sheen and shows a halo with corner brackets that lock on.
 /// High contrast turns the hover off.
 /// </summary>
-public static class CardHover
+public static partial class CardHover
 {
     /// <summary>
     /// Shared by the lift, the brush fades and the halo fade; the bracket settle uses its own

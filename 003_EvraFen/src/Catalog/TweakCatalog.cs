@@ -219,7 +219,7 @@ public sealed class TweakCatalog : ITweakLookup
                 ? new PowerSchemeAction(
                     PowerSchemeOperation.Activate, Guid.Parse(Str(a, "scheme")), null)
                 : new PowerSchemeAction(
-                    PowerSchemeOperation.Duplicate, Guid.Parse(Str(a, "source")), Str(a, "name")),
+                    PowerSchemeOperation.DuplicateAndActivate, Guid.Parse(Str(a, "source")), Str(a, "name")),
             "PowerSetting" => new PowerSettingAction(
                 Str(a, "scheme") == "Active" ? null : Guid.Parse(Str(a, "scheme")),
                 Guid.Parse(Str(a, "subgroup")),
