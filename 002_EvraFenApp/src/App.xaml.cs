@@ -75,9 +75,9 @@ namespace EvraFen.App
 
         private void Renew(MainWindow window, MainViewModel main)
         {
-            var login = new LoginViewModel(key => AppComposition.License.Activate(key), null, Facts(), showRestore: true);
+            var login = new LoginViewModel(key => AppComposition.License.Activate(key), null, Facts(), renew: true);
             LoginWindow? dialog = null;
-            dialog = new LoginWindow(login, close: () => dialog!.Close())
+            dialog = new LoginWindow(login, opened: () => dialog!.Close())
             { Owner = window, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
             var activated = false;
             login.Activated += () => activated = true;
@@ -97,7 +97,7 @@ namespace EvraFen.App
             var model = new LoginViewModel(key => AppComposition.License.Activate(key),
                 check.State == LicenseState.RestoreOnly ? check.Info : null, Facts());
             LoginWindow? login = null;
-            login = new LoginWindow(model, close: () => OpenFrom(login!, restoreOnly: false));
+            login = new LoginWindow(model, opened: () => OpenFrom(login!, restoreOnly: false));
             model.RestoreRequested += () => OpenFrom(login!, restoreOnly: true);
             model.ResellerRequested += () =>
             {

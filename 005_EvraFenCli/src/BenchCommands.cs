@@ -51,7 +51,7 @@ internal static class BenchCommands
             DefaultValueFactory = _ => 100,
         };
         var yes = new Option<bool>("--yes") { Description = "Ne pas demander de confirmation (requis hors terminal interactif)." };
-        var net = Measure(host, "net", "Ping ICMP de la passerelle et des cibles affichées avant l'envoi (seul trafic réseau d'GALROZA).", BenchKind.Net, [targets, count, yes], _ =>
+        var net = Measure(host, "net", "Ping ICMP de la passerelle et des cibles affichées avant l'envoi (seul trafic réseau d'GALROZA).", BenchKind.Network, [targets, count, yes], _ =>
         {
             // Targets are resolved and confirmed inside the request factory, so the prompt and any
             // refusal happen before Run loads runs or starts measuring.
@@ -61,7 +61,7 @@ internal static class BenchCommands
             ConfirmTargets(host, resolved, _.GetValue(yes));
             // The ping count is clamped to 1–1000, so zero, negative or huge values still give a
             // bounded run.
-            return new BenchRequest(BenchKind.Net, BenchPhase.Baseline) { Targets = resolved, Count = Math.Clamp(_.GetValue(count), 1, 1000) };
+            return new BenchRequest(BenchKind.Network, BenchPhase.Baseline) { Targets = resolved, Count = Math.Clamp(_.GetValue(count), 1, 1000) };
         });
         bench.Subcommands.Add(net);
 
@@ -481,7 +481,7 @@ internal static class BenchCommands
     private static TimeSpan? Duration(BenchRequest request) => request.Kind switch
     {
         BenchKind.Dpc or BenchKind.Frames => request.Duration,
-        BenchKind.Net => (NetworkBench.DefaultInterval + TimeSpan.FromMilliseconds(5)) * request.Count * request.Targets.Count,
+        BenchKind.Network => (NetworkBench.DefaultInterval + TimeSpan.FromMilliseconds(5)) * request.Count * request.Targets.Count,
         BenchKind.Idle => Bench.Idle.IdleBench.CpuSample,
         _ => null,
     };

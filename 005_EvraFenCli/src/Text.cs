@@ -17,7 +17,7 @@ using EvraFen.Texts;
 
 /// <summary>Français des commandes, des aides et des rapports. Les libellés des règles d'audit
 /// vivent dans la bibliothèque <c>EvraFen.Texts</c>, partagée avec l'application.</summary>
-internal static class Text
+internal static partial class Text
 {
     /// <summary>
     /// These constants are compile-time values and Text is internal, so every use inside this
@@ -384,21 +384,21 @@ internal static class Text
     public static string Activation(Core.Model.Activation activation) => DomainText.Activation(activation);
     public static string Outcome(TweakOutcome outcome) => DomainText.Outcome(outcome);
     /// <summary>
-    /// Only the DifferentValue prediction gets the extra pointer to the --on-drift option, because
+    /// Only the Drift prediction gets the extra pointer to the --on-drift option, because
     /// that option decides what happens in that case. Every other prediction is returned exactly as
     /// DomainText words it.
     /// </summary>
     public static string Prediction(RevertPrediction prediction) =>
-        prediction == RevertPrediction.DifferentValue
+        prediction == RevertPrediction.Drift
             ? DomainText.Prediction(prediction) + " (politique --on-drift)"
             : DomainText.Prediction(prediction);
     public static string Drift(DriftKind kind) => DomainText.Drift(kind);
     /// <summary>
-    /// A Forced denial adds a suggestion to use --dry-run. Every other denial code keeps the
+    /// A NotATestVirtualMachine denial adds a suggestion to use --dry-run. Every other denial code keeps the
     /// DomainText wording as it is.
     /// </summary>
     public static string WriteDenied(WriteDecision decision) =>
-        decision.Denial == WriteDenialCode.Forced
+        decision.Denial == WriteDenialCode.NotATestVirtualMachine
             ? DomainText.WriteDenied(decision) + " Utilise --dry-run."
             : DomainText.WriteDenied(decision);
 

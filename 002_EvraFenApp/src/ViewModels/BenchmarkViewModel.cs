@@ -401,7 +401,7 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
         UiText.Format("Bench.PingMessage", 100),
         [.. targets.Select(t => $"{BenchText.Target(t.Name)} · {t.Address}")],
         UiText.Get("Bench.PingConfirm"),
-        DestructiveWording: false));
+        Destructive: false));
 
     private static string Running(BenchRequest request) => request.Kind switch
     {

@@ -218,7 +218,7 @@ public sealed class CleanerViewModel : ObservableObject, IPage
         bool componentStore = ids.Contains(CleanOperationId.WindowsComponentStore)
             && _ui.ConfirmTimed(new ConfirmRequest(UiText.Get("Cleaner.DismTitle"),
                     UiText.Get("Cleaner.DismMessage"), [], UiText.Get("Cleaner.DismButton"),
-                    Emphasized: false),
+                    Destructive: false),
                 DismConfirmation);
 
         // The page resets only after every prompt. Cancelling the first confirmation returns early

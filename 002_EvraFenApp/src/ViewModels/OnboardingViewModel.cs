@@ -11,7 +11,7 @@ namespace EvraFen.App.ViewModels;
 
 /// <summary>The two onboarding messages. They share the dialog and differ in their texts and
 /// their pace.</summary>
-public enum OnboardingKind { Welcome, FirstLaunch }
+public enum OnboardingKind { Modulox, FirstLaunch }
 
 /// <summary>
 /// The onboarding dialog: a message typed out in a bubble, a button that acts on it and one that

@@ -58,7 +58,7 @@ public partial class OnboardingView : UserControl
         {
             // Without motion, the text is the model's non-looping length at zero elapsed time and
             // the actions show without a fade.
-            Shown.Text = model.Text[..model.TypedLength(TimeSpan.Zero, loop: false)];
+            Shown.Text = model.Text[..model.TypedLength(TimeSpan.Zero, animations: false)];
             ShowActions(animate: false);
             return;
         }
@@ -73,7 +73,7 @@ public partial class OnboardingView : UserControl
         _typing = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(8) };
         _typing.Tick += (_, _) =>
         {
-            var typed = model.TypedLength(clock.Elapsed, loop: true);
+            var typed = model.TypedLength(clock.Elapsed, animations: true);
             // The Text is assigned only when the length changed, so idle ticks cause no relayout.
             if (typed != Shown.Text.Length)
                 Shown.Text = model.Text[..typed];
