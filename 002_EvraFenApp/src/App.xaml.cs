@@ -151,7 +151,7 @@ namespace EvraFen.App
             _agentClaim = AppComposition.ClaimAgent();
             if (_agentClaim is null) { Shutdown(); return; }   // başka bir ajan zaten çalışıyor
             _agentEngine = AppComposition.Create();
-            _agent = _agentEngine.CreateAgent(AgentSettings(_agentEngine.LoadSession().settings));
+            _agent = _agentEngine.CreateAgent(AgentSettings(_agentEngine.LoadSession().Settings));
             _tray = new AgentTray(_agent, () => OpenAsync(), QuitAgent,
                 () => AppComposition.License.Current() is not null);
             _agent.Changed += OnAgentChanged;                   // ajan kendi iş parçacığından bildirir → Dispatcher'a
@@ -189,7 +189,7 @@ namespace EvraFen.App
             if (!_reloadPending || _agent is not { } old || old.Status == AgentStatus.Active || _agentEngine is null) return;
             _reloadPending = false;
             old.Changed -= OnAgentChanged;
-            var next = _agentEngine.CreateAgent(AgentSettings(_agentEngine.LoadSession().settings));
+            var next = _agentEngine.CreateAgent(AgentSettings(_agentEngine.LoadSession().Settings));
             _agent = next;
             next.Changed += OnAgentChanged;
             _tray?.Attach(next);

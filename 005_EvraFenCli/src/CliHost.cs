@@ -10,6 +10,7 @@ using EvraFen.Core.Engine;
 using EvraFen.Core.Model;
 using EvraFen.Core.Windows;
 using EvraFen.Hardware;
+using EvraFen.WindowsHost;
 
 namespace EvraFen.Cli;
 
@@ -76,12 +77,15 @@ public sealed class CliHost
         CancellationToken cancellation = default)
     {
         var paths = GalrozaPaths.Default;
-        var os = OsInfoReader.Read();
+        // Off Windows, each Windows-bound object below is taken from the stand-in for the machine
+        // (stubs/WindowsHost), which keeps its state in the folder EVRAFEN_WINDOWS_STANDIN names.
+        var standIn = OperatingSystem.IsWindows() ? null : new WindowsStandIn(Path.Combine(paths.Root, "WindowsStandIn"));
+        var os = standIn?.Os ?? OsInfoReader.Read();
 
-        var user = new WindowsUserContext();
-        var elevation = new WindowsElevation();
+        var user = standIn?.User ?? new WindowsUserContext();
+        var elevation = standIn?.Elevation ?? new WindowsElevation();
 
-        var services = new SystemServices(
+        var services = standIn?.Services ?? new SystemServices(
             new WindowsRegistry(),
             new WindowsPowerManagement(),
             new WindowsServiceManager(),
@@ -123,12 +127,12 @@ public sealed class CliHost
 
         var detector = new HardwareDetector(user, elevation);
         // Detection runs once here; the profile and the hardware dump both reuse this one result.
-        var hardware = detector.Detect();
+        var hardware = standIn?.DetectHardware() ?? detector.Detect();
         var profile = ProfileBuilder.Build(os, hardware);
 
         // The conditions factory is a lambda, so the power scheme and active tweak ids are read at
         // each bench run, not once at startup.
-        var bench = new BenchRunner(new WindowsBenchProbes(), () => BenchConditions.Collect(AppVersion, profile,
+        var bench = new BenchRunner(standIn?.Probes ?? new WindowsBenchProbes(), () => (standIn?.Conditions ?? BenchConditions.Collect)(AppVersion, profile,
             BenchConditions.ActiveScheme(services.Power), engine.ReadJournal().Item2.ActiveTweakIds), SystemClock.Instance);
 
         return new CliHost

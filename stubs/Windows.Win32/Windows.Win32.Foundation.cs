@@ -365,6 +365,13 @@ namespace Windows.Win32.Foundation
         internal int HighPart;
     }
 
+    /// <summary>A device property: its property set and the id within it.</summary>
+    internal struct DEVPROPKEY
+    {
+        internal Guid fmtid;
+        internal uint pid;
+    }
+
     /// <summary>A counted UTF-16 string; Length and MaximumLength are in bytes.</summary>
     internal struct UNICODE_STRING
     {

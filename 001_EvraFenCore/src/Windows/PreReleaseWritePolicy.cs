@@ -40,7 +40,7 @@ public sealed class PreReleaseWritePolicy : IWritePolicy
         // With no reader, hardware-test scopes are always denied outside a VM, because the file
         // reports as absent.
         _readHardwareTestFile = readHardwareTestFile
-            ?? (() => new HardwareTestFile(Exists: false, AclOk: false, Json: null, AclProblem: null));
+            ?? (() => new HardwareTestFile(Exists: false, Secure: false, Json: null, Problem: null));
     }
 
     /// <summary>The marker file path this build expects. Fixed at the system drive root.</summary>
@@ -84,7 +84,7 @@ public sealed class PreReleaseWritePolicy : IWritePolicy
 
     /// <summary>
     /// Production reader for the JSON authorization file. Returns an absent file when it does not
-    /// exist, <c>Exists = true</c> with <see cref="HardwareTestFile.AclProblem"/> set when the ACL
+    /// exist, <c>Exists = true</c> with <see cref="HardwareTestFile.Problem"/> set when the ACL
     /// fails <see cref="SecureDataDirectory.CheckSecurity"/> or the file cannot be read, and
     /// <c>Json</c> otherwise.
     /// </summary>
@@ -92,7 +92,7 @@ public sealed class PreReleaseWritePolicy : IWritePolicy
     {
         var info = new FileInfo(path);
         if (!info.Exists)
-            return new HardwareTestFile(Exists: false, AclOk: false, Json: null, AclProblem: null);
+            return new HardwareTestFile(Exists: false, Secure: false, Json: null, Problem: null);
 
         try
         {
@@ -100,13 +100,13 @@ public sealed class PreReleaseWritePolicy : IWritePolicy
             // JSON returned.
             var problem = SecureDataDirectory.CheckSecurity(info.GetAccessControl(), path);
             if (problem is not null)
-                return new HardwareTestFile(Exists: true, AclOk: false, Json: null, AclProblem: problem);
+                return new HardwareTestFile(Exists: true, Secure: false, Json: null, Problem: problem);
 
-            return new HardwareTestFile(Exists: true, AclOk: true, Json: File.ReadAllText(path), AclProblem: null);
+            return new HardwareTestFile(Exists: true, Secure: true, Json: File.ReadAllText(path), Problem: null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return new HardwareTestFile(Exists: true, AclOk: false, Json: null, AclProblem: ex.Message);
+            return new HardwareTestFile(Exists: true, Secure: false, Json: null, Problem: ex.Message);
         }
     }
 

@@ -93,7 +93,7 @@ public sealed class WindowsPowerManagement : IPowerManagement
         uint value;
         // The side picks the AC or DC reader; both results are cast to WIN32_ERROR so the same
         // tests serve either.
-        var error = side == PowerSide.Ac
+        var error = side == PowerSide.AC
             ? (WIN32_ERROR)PInvoke.PowerReadACValueIndex((HKEY)default, &scheme, &subgroup, &setting, &value)
             : (WIN32_ERROR)PInvoke.PowerReadDCValueIndex((HKEY)default, &scheme, &subgroup, &setting, &value);
         // Some settings are absent on some hardware; callers capture only what is there.
@@ -101,16 +101,16 @@ public sealed class WindowsPowerManagement : IPowerManagement
             return null;
         // Reached only for codes other than the two absent ones; on success value holds the index
         // that was read.
-        Check(error, side == PowerSide.Ac ? nameof(PInvoke.PowerReadACValueIndex) : nameof(PInvoke.PowerReadDCValueIndex));
+        Check(error, side == PowerSide.AC ? nameof(PInvoke.PowerReadACValueIndex) : nameof(PInvoke.PowerReadDCValueIndex));
         return value;
     }
 
     public unsafe void WriteValue(Guid scheme, Guid subgroup, Guid setting, PowerSide side, uint value)
     {
-        Check(side == PowerSide.Ac
+        Check(side == PowerSide.AC
             ? (WIN32_ERROR)PInvoke.PowerWriteACValueIndex((HKEY)default, &scheme, &subgroup, &setting, value)
             : (WIN32_ERROR)PInvoke.PowerWriteDCValueIndex((HKEY)default, &scheme, &subgroup, &setting, value),
-            side == PowerSide.Ac ? nameof(PInvoke.PowerWriteACValueIndex) : nameof(PInvoke.PowerWriteDCValueIndex));
+            side == PowerSide.AC ? nameof(PInvoke.PowerWriteACValueIndex) : nameof(PInvoke.PowerWriteDCValueIndex));
     }
 
     private static unsafe string? ReadFriendlyName(Guid scheme)

@@ -1,5 +1,5 @@
 /*
- * Reads, writes and deletes registry values and empty keys under HKLM or HKCU through the 64-bit
+ * Reads, writes and deletes registry values and empty keys under HKLM or HKU through the 64-bit
  * view. Every operation opens its hive with BaseKey and its subkey with Open or CreateSubKey, and
  * disposes them before returning. Values cross the boundary as RegistryData: GetValue maps each
  * RegistryValueKind to a RegistryData case and SetValue maps back, with DWord and QWord passing
@@ -14,7 +14,7 @@ namespace EvraFen.Core.Windows;
 
 /// <summary>64-bit hives, regardless of how the helper itself was compiled: the named Registry64 view makes a
 /// 32-bit build on x64 still resolve to the 64-bit hives.</summary>
-public sealed class WindowsRegistry : IRegistry
+public sealed partial class WindowsRegistry : IRegistry
 {
     public bool KeyExists(RegistryLocation key)
     {
@@ -118,12 +118,4 @@ public sealed class WindowsRegistry : IRegistry
         using var hive = BaseKey(key.Root);
         return hive.OpenSubKey(key.Path, writable);
     }
-
-    /// <summary>
-    /// Any root other than LocalMachine maps to CurrentUser.
-    /// </summary>
-    private static RegistryKey BaseKey(RegistryHiveRoot root) =>
-        RegistryKey.OpenBaseKey(
-            root == RegistryHiveRoot.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser,
-            RegistryView.Registry64);
 }

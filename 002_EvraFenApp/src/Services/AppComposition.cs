@@ -44,7 +44,7 @@ public static partial class AppComposition
     public static LicenseStore License => LicenseStore.Default;
 
     /// <summary>The HTTP client that talks to the activation service.</summary>
-    public static HttpActivationClient CreateActivationClient() => new(null);
+    public static HttpActivationClient CreateActivationClient() => new();
 
     /// <summary>
     /// The one activation driver both the Welcome card and Settings use, so

@@ -8,6 +8,7 @@
  * check elevation instead. Of the objects it creates itself, only the Task Manager collector
  * outlives a call.
  */
+using System.IO;
 using EvraFen.Bench;
 using EvraFen.Bench.Model;
 using EvraFen.Bench.Network;
@@ -461,7 +462,7 @@ public sealed class AppEngine
     /// Applies a confirmed plan, after checking that the edition allows
     /// every tweak in it.
     /// </summary>
-    public BatchReport Apply(BatchPlan plan, IProgress<TweakReport>? progress)
+    public BatchReport Apply(BatchPlan plan, IProgress<TweakReport>? progress = null)
     {
         // Only the tweaks in ToApply are checked. FirstLocked yields the first feature the current
         // edition lacks, or null when every tweak is allowed.
@@ -480,7 +481,7 @@ public sealed class AppEngine
     /// </summary>
     public RevertReport Revert(
         RevertSelection selection, DriftPolicy policy,
-        Func<DriftQuestion, bool> ask, IProgress<TweakReport>? progress)
+        Func<DriftQuestion, bool>? ask = null, IProgress<TweakReport>? progress = null)
         => new RevertService(Context).Execute(selection, policy, ask, progress);
     /// <summary>Reconciles an interrupted operation.</summary>
     public RecoveryReport Recover() => new RecoveryService(Context).Recover();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using EvraFen.Core.Model;
 
@@ -67,6 +68,6 @@ public sealed class GameStore
     /// alike. The id folds from the lower-cased path.</summary>
     public static InstalledGame ToGame(CustomGame game) => new(
         Id: $"custom:{game.Path.ToLowerInvariant()}", Launcher: GameLauncher.Custom, Name: game.Name,
-        InstallDir: Path.GetDirectoryName(game.Path), PlayExecutables: [Path.GetFileName(game.Path)],
+        InstallPath: Path.GetDirectoryName(game.Path) ?? string.Empty, Executables: [Path.GetFileName(game.Path)],
         Launch: new GameLaunch(GameLaunchKind.Exe, game.Path), null, game.Path);
 }

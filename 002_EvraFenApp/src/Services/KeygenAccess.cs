@@ -21,6 +21,11 @@ public sealed class KeygenAccess : IDisposable
 
     public KeygenLedger Ledger { get; }
 
+    /// <summary>The publisher's notes, kept beside the ledger.</summary>
+    public KeygenNotebook Notebook => _notebook ??= KeygenNotebook.Beside(Ledger);
+
+    private KeygenNotebook? _notebook;
+
     public KeygenSession? Session { get; private set; }
 
     public KeygenRole? Role => Session?.Role;

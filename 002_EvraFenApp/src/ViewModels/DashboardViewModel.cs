@@ -15,7 +15,6 @@ using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
 using EvraFen.Bench.Analysis;
 using EvraFen.Bench.Model;
-using EvraFen.Catalog.Model;
 using EvraFen.Core.Engine;
 using EvraFen.Core.Model;
 using EvraFen.Texts;

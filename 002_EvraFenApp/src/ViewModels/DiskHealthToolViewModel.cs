@@ -9,12 +9,38 @@ using EvraFen.App.Localization;
 using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
 using EvraFen.Core.Model;
-using StatusText = EvraFen.Texts.StatusText;
 
 namespace EvraFen.App.ViewModels;
 
 public sealed class DiskRowViewModel
 {
+    /// <summary>
+    /// Every text is built once from the reading; a counter the disk does not expose shows a dash.
+    /// A disk is hot from 60 °C.
+    /// </summary>
+    public DiskRowViewModel(DiskHealth disk)
+    {
+        Name = disk.Name;
+        Detail = string.Join(" · ", new[] { UiText.Get($"Tools.Disks.Media.{disk.Media}"), disk.Bus,
+            disk.SizeBytes == 0 ? null : DiskHealthToolViewModel.Capacity(disk.SizeBytes) }.Where(p => !string.IsNullOrEmpty(p)));
+        Status = new StatusText(UiText.Get($"Tools.Disks.Health.{disk.Health}"), disk.Health switch
+        {
+            DiskHealthStatus.Healthy => Tone.Success,
+            DiskHealthStatus.Warning => Tone.Warning,
+            DiskHealthStatus.Unhealthy => Tone.Error,
+            _ => Tone.Faint,
+        });
+        Temperature = disk.TemperatureC is { } t ? UiText.Format("Tools.Disks.Celsius", t) : "—";
+        Hot = disk.TemperatureC >= 60;
+        Wear = disk.WearPercent is { } w ? UiText.Format("Tools.Disks.Wear", w) : "—";
+        PowerOn = disk.PowerOnHours is { } h ? UiText.Format("Tools.Disks.Hours", h) : "—";
+        Errors = disk.ReadErrors is null && disk.WriteErrors is null
+            ? "—"
+            : ((disk.ReadErrors ?? 0) + (disk.WriteErrors ?? 0)).ToString(CultureInfo.CurrentCulture);
+        HasCounters = disk.TemperatureC is not null || disk.WearPercent is not null || disk.PowerOnHours is not null
+            || disk.ReadErrors is not null || disk.WriteErrors is not null;
+    }
+
     public string Name { get; }
     public string Detail { get; }
     public StatusText Status { get; }

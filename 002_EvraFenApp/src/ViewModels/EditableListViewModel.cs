@@ -5,6 +5,7 @@
  * fully qualified .exe path. After every change, Text, Values and IsEmpty are raised and then the
  * owner's callback runs, so the owner sees the settled list.
  */
+using System.IO;
 using System.Collections.ObjectModel;
 using EvraFen.App.Localization;
 using EvraFen.App.Mvvm;

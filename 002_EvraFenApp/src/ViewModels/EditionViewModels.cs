@@ -4,7 +4,6 @@
  */
 using System.Windows.Input;
 using EvraFen.App.Localization;
-using EvraFen.Bench.Baseline;
 using EvraFen.Texts;
 
 namespace EvraFen.App.ViewModels;

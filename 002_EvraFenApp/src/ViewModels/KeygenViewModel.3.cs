@@ -988,7 +988,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
             var ok = verified is not null && verified.Serial == key.Info.Serial;
             // The line carries the key's index, which matches its position in Results.
             lines.Add(new TerminalLine(ok ? TerminalTone.Ok : TerminalTone.Error, "verify",
-                UiText.Get("Keygen.Trace.Verify"), ok ? "OK" : UiText.Get("Keygen.Trace.Failed"), Index: index));
+                UiText.Get("Keygen.Trace.Verify"), ok ? "OK" : UiText.Get("Keygen.Trace.Failed"), KeyIndex: index));
         }
         return new TerminalRun(command, lines, keys.Count,
             UiText.Format(keys.Count == 1 ? "Keygen.Trace.DoneOne" : "Keygen.Trace.Done", keys.Count));

@@ -6,7 +6,6 @@
  * building a new row.
  */
 using System.Windows;
-using EvraFen.App.Dialogs;
 using EvraFen.App.Localization;
 using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
@@ -71,6 +70,23 @@ public sealed class NoteRowViewModel
         ResolveCommand = new(() => owner.ToggleResolved(this));
         EditCommand = new(() => owner.BeginEdit(this));
         DeleteCommand = new(() => owner.Delete(this));
+    }
+
+    /// <summary>
+    /// The row as the notes page shows it: labels and tones follow from the note itself, and an
+    /// error still open past the notebook's limit at <paramref name="now"/> reads as stale.
+    /// </summary>
+    public NoteRowViewModel(KeygenNote note, string? reseller, DateTimeOffset now, KeygenNotesViewModel owner)
+        : this(owner, note, note.Id, note.Kind, UiText.Get($"Keygen.NoteKind.{note.Kind}"),
+            note.Kind == NoteKind.Error ? Tone.Error : Tone.Info, note.Text,
+            note.UpdatedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.CurrentCulture),
+            reseller, note.Pinned, note.Kind == NoteKind.Error, note.ResolvedAt is not null,
+            KeygenNotebook.StaleErrors([note], now).Count > 0,
+            UiText.Get(note.ResolvedAt is not null ? "Keygen.Notes.Resolved" : "Keygen.Notes.Open"),
+            note.ResolvedAt is not null ? Tone.Success : note.IsOpenError ? Tone.Warning : Tone.Faint,
+            UiText.Get(note.Pinned ? "Keygen.Notes.Unpin" : "Keygen.Notes.Pin"),
+            UiText.Get(note.ResolvedAt is not null ? "Keygen.Notes.Reopen" : "Keygen.Notes.Resolve"))
+    {
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using EvraFen.App.Localization;
 using EvraFen.App.Mvvm;
-using EvraFen.App.Navigation;
 using EvraFen.App.Services;
 
 namespace EvraFen.App.ViewModels;

@@ -100,7 +100,7 @@ public sealed partial class LoginViewModel : ObservableObject
     {
         _activate = activate;
         _activateOnline = activateOnline;
-        _facts = facts ?? new();
+        _facts = facts ?? new(0, 0, null);
         Expired = expired;
         // Renew wins over expiry: with renew true the mode is Renew even if an expired licence is
         // given, and otherwise a null expired means first launch.

@@ -3,7 +3,6 @@
  * caller supplies, none of which change afterwards.
  */
 using EvraFen.App.Mvvm;
-using StatusText = EvraFen.Texts.StatusText;
 
 namespace EvraFen.App.ViewModels
 {
@@ -13,7 +12,7 @@ namespace EvraFen.App.ViewModels
         /// <summary>
         /// All values come from the caller; the row has no logic of its own.
         /// </summary>
-        public MsiDeviceViewModel(string title, string devices, EvraFen.Texts.StatusText status, RelayCommand? activate, RelayCommand? deactivate)
+        public MsiDeviceViewModel(string title, string devices, StatusText status, RelayCommand? activate, RelayCommand? deactivate)
         {
             Title = title;
             Devices = devices;

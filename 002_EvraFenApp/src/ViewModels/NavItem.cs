@@ -1,7 +1,6 @@
 /*
  * Immutable navigation entry whose gating values are set only through object initializers.
  */
-using EvraFen.Core.State;
 using EvraFen.Core.Licensing;
 
 namespace EvraFen.App.ViewModels;

@@ -35,6 +35,12 @@ public enum NextStepKind
     Modulox,
     /// <summary>Nothing was measured yet: the effect of the same settings varies from one PC to another.</summary>
     Measure,
+    /// <summary>Programs running now that weigh on the game.</summary>
+    Programs,
+    /// <summary>A measurement that tells the cause apart.</summary>
+    Bench,
+    /// <summary>Advice to follow by hand.</summary>
+    Advice,
 }
 
 /// <summary>A step the console can already take on its own: what it finds out and the words for showing it.</summary>

@@ -1,7 +1,9 @@
+using System.IO;
 using EvraFen.App.Localization;
 using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
 using EvraFen.Core.Engine;
+using EvraFen.Core.Licensing;
 using EvraFen.Core.Model;
 using EvraFen.Texts;
 using System.Collections.ObjectModel;
@@ -82,6 +84,9 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
 
     /// <summary>Branché par la coquille : bascule vers le catalogue brut.</summary>
     public Action<string>? Navigate { get; set; }
+
+    /// <summary>The shell's edition gate; cards it does not open are locked.</summary>
+    public EditionGate? Gate { get; set; }
 
     public RelayCommand UltraCommand { get; }
     public RelayCommand OpenLibraryCommand { get; }
@@ -345,7 +350,12 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
             .ThenBy(t => t.Definition.Order)
             .ThenBy(t => t.Definition.Id, StringComparer.Ordinal))
         {
-            Cards.Add(new TweakCardViewModel(tweak, state, _ui, OnSelectionChanged));
+            var card = new TweakCardViewModel(tweak, state, _ui, OnSelectionChanged);
+            // A card the edition does not open is locked; asking for it offers the upgrade.
+            var locked = Gate is { } gate ? EditionPolicy.FirstLocked(gate.Edition, [tweak.Definition]) : null;
+            card.IsLocked = locked is not null;
+            card.LockedRequested = () => Gate?.Offer(locked);
+            Cards.Add(card);
         }
 
         // Ultra extras are Detox modules of Major or Breaking severity, or Debloat modules at

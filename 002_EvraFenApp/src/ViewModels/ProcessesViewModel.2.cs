@@ -7,6 +7,7 @@
  * a refresh. Applying startup choices reverts earlier startup cuts, plans and applies a new cut,
  * and always calls the reload delegate. IsBusy is shared by both actions and locks their commands.
  */
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using EvraFen.App.Localization;
@@ -448,7 +449,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
             UiText.Format(chosen.Count == 1 ? "Processes.PrepareMessageOne" : "Processes.PrepareMessage", chosen.Count, Size(reclaimed)),
             [.. chosen.Select(r => UiText.Format("Processes.PrepareLine", r.DisplayName, r.MemoryText, r.CpuText))],
             UiText.Get("Processes.PrepareConfirm"),
-            Dangerous: true));
+            Destructive: true));
         if (!confirmed)
         {
             return;
@@ -554,7 +555,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
             UiText.Format(group.Instances.Count > 1 ? "Processes.EndMessageMany" : "Processes.EndMessage", row.DisplayName, group.Instances.Count),
             [UiText.Format("Processes.EndDetail", row.MemoryText, row.CpuText)],
             UiText.Get("Processes.End"),
-            Dangerous: true));
+            Destructive: true));
         if (!confirmed)
         {
             return;
@@ -663,7 +664,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
             UiText.Get("Processes.Startup.ConfirmMessage"),
             [.. StartupRows.Where(r => r.IsChanged).Select(r => UiText.Format(r.StartsWithWindows ? "Processes.Startup.WillStart" : "Processes.Startup.WillNotStart", r.Name))],
             UiText.Get("Tools.Apply"),
-            Dangerous: false));
+            Destructive: false));
         if (!confirmed)
         {
             return;
@@ -688,7 +689,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
                         ["items"] = StartupManager.Parameter(wanted)
                     }
                 };
-                var plan = await Task.Run(() => _engine.Plan([tweak], loaded.Profile, parameters, deep: false));
+                var plan = await Task.Run(() => _engine.Plan([tweak], loaded.Profile, parameters));
                 // An empty ToApply means the plan refused the tweak; the first tweak's reason is
                 // shown.
                 if (!plan.ToApply.Any())

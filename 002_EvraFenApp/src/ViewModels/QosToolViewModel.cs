@@ -5,6 +5,7 @@
  * existing net.qos.dscp tweak and plans and applies it again with the full new list. Every
  * confirmed attempt ends by awaiting the reload delegate.
  */
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using EvraFen.App.Localization;

@@ -10,8 +10,6 @@ using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
 using EvraFen.Core.Abstractions;
 using EvraFen.Texts;
-using Toast = EvraFen.App.Services.ToastRequest;
-using Tone = EvraFen.App.Mvvm.BannerTone;
 
 namespace EvraFen.App.ViewModels;
 

@@ -82,7 +82,7 @@ public sealed class SessionViewModel : ObservableObject, IPage
         RemoveAgentCommand = new AsyncCommand(RemoveAgentAsync, () => !IsBusy && AgentInstalled);
         SaveCommand = new AsyncCommand(SaveAsync, () => !IsBusy);
 
-        Games = new EditableListViewModel(OnGamesEdited, ui, multiline: true);
+        Games = new EditableListViewModel(OnGamesEdited, ui, executables: true);
 
         foreach (var (key, key2) in new[] { ("", "Filter.All"), ("Agent", "Session.TabAgent"), ("Games", "Session.TabGames"), ("Memory", "Session.TabMemory"), ("Tasks", "Session.TabTasks") })
         {
@@ -439,8 +439,7 @@ public sealed class SessionViewModel : ObservableObject, IPage
             var plan = await Task.Run(() => _engine.Plan(
                 new[] { definition },
                 state.Profile,
-                new Dictionary<string, IReadOnlyDictionary<string, string>>(),
-                simulate: false));
+                new Dictionary<string, IReadOnlyDictionary<string, string>>()));
 
             // With nothing to apply, this returns silently and skips the reload.
             if (!plan.ToApply.Any() || !_ui.Confirm(new(
@@ -454,7 +453,7 @@ public sealed class SessionViewModel : ObservableObject, IPage
 
             var report = await Task.Run(() => _engine.Apply(plan));
             Report = ReportViewModel.FromBatch(report, catalog);
-            _ui.Notify(Celebration.Applied(report, simulate: false));
+            _ui.Notify(Celebration.Applied(report));
         }
         catch (Exception ex) when (EngineErrors.Describe(ex) is { } message)
         {

@@ -4,10 +4,8 @@
  */
 using System;
 using EvraFen.App.Localization;
-using EvraFen.Activation;
 using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
-using EvraFen.App.Windows;
 using EvraFen.Core.Licensing;
 
 namespace EvraFen.App.ViewModels;

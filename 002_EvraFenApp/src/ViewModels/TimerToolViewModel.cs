@@ -10,8 +10,6 @@ using EvraFen.App.Localization;
 using EvraFen.App.Mvvm;
 using EvraFen.App.Services;
 using EvraFen.Core.Abstractions;
-using Toast = EvraFen.App.Services.ToastRequest;
-using Tone = EvraFen.App.Mvvm.BannerTone;
 
 namespace EvraFen.App.ViewModels;
 

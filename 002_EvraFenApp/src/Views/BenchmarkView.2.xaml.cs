@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using EvraFen.App.ViewModels;
-using EvraFen.Hardware.Probes;
 
 namespace EvraFen.App.Views;
 

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     Canvas.SetTop(ring, at.Y - 11);
     Ripples.Children.Add(ring);
 
-    Motion.Ring(ring, growth: 3.4, over: TimeSpan.FromMilliseconds(480));
+    Motion.Ring(ring, toScale: 3.4, duration: TimeSpan.FromMilliseconds(480));
 
     // The ring's visual is removed once it finishes, so clicks cost nothing at rest.
     var gone = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(520) };

@@ -7,7 +7,7 @@ namespace Windows.Win32
 	/// display enumeration, plus overloads that pin managed arguments.
 	/// </summary>
 	[global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.335+0eeee97a70.RR")]
-	internal static class PInvoke
+	internal static partial class PInvoke
 	{
 		#region DXCORE.dll
 		/// <summary>
