@@ -40,8 +40,12 @@ namespace Windows.Win32
         internal static object? ConvertToManaged(object? value) => value;
     }
 
-    /// <summary>WCHAR[32], as embedded in DEVMODEW, DISPLAY_DEVICEW and FS_BPIO_*.</summary>
+    /// <summary>
+    /// WCHAR[32], as embedded in DEVMODEW, DISPLAY_DEVICEW and FS_BPIO_*. Unicode, so that
+    /// Marshal.SizeOf counts two bytes per character as the native struct does.
+    /// </summary>
     [InlineArray(32)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct __char_32
     {
         private char _0;
@@ -62,6 +66,7 @@ namespace Windows.Win32
 
     /// <summary>WCHAR[128], as embedded in DISPLAY_DEVICEW and FS_BPIO_RESULTS.</summary>
     [InlineArray(128)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct __char_128
     {
         private char _0;

@@ -15,3 +15,6 @@ public sealed record CpuInfo
 
     public required CpuClass Class { get; init; }
 }
+
+/// <summary>One data or unified cache: its level, size and how many logical processors share it.</summary>
+public sealed record CacheInfo(int Level, long SizeBytes, int SharedBy);

@@ -1,5 +1,8 @@
 using System.Buffers.Binary;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
+using EvraFen.Bench.Model;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.System.Diagnostics.Etw;
@@ -22,6 +25,94 @@ public sealed class EtwKernelSession
     /// </summary>
     [ThreadStatic]
     private static DpcAccumulator? _current;
+
+    /// <summary>
+    /// Traces DPC, ISR and image events for <paramref name="duration"/> and returns what the
+    /// accumulator gathered. A session of the same name left by an interrupted run is stopped first.
+    /// </summary>
+    /// <exception cref="UnauthorizedAccessException">Not run as administrator.</exception>
+    public static async Task<(IReadOnlyList<Metric> Metrics, DpcDetail Detail)> RunAsync(TimeSpan duration, CancellationToken cancellation)
+    {
+        // The session clock is QPC, whose frequency is the stopwatch's on Windows.
+        var accumulator = new DpcAccumulator(Stopwatch.Frequency);
+        Stop();
+        Start();
+        var consumer = new Thread(() => Consume(accumulator)) { IsBackground = true, Name = SessionName };
+        try
+        {
+            consumer.Start();
+            await Task.Delay(duration, cancellation).ConfigureAwait(false);
+        }
+        finally
+        {
+            // Stopping the session ends ProcessTrace on the consumer thread.
+            Stop();
+            consumer.Join();
+        }
+        return accumulator.Build();
+    }
+
+    private static unsafe void Start()
+    {
+        var properties = Properties(out var buffer);
+        try
+        {
+            var status = (uint)PInvoke.StartTrace(out _, SessionName, properties);
+            if (status == ErrorAccessDenied)
+                throw new UnauthorizedAccessException("The kernel DPC/ISR session requires administrator rights.");
+            if (status != 0)
+                throw new Win32Exception((int)status);
+        }
+        finally
+        {
+            NativeMemory.Free(buffer);
+        }
+    }
+
+    private static unsafe void Stop()
+    {
+        var properties = Properties(out var buffer);
+        try
+        {
+            // A session that is not running answers with an error, which is the wanted state.
+            PInvoke.ControlTrace(default, SessionName, properties, EVENT_TRACE_CONTROL.EVENT_TRACE_CONTROL_STOP);
+        }
+        finally
+        {
+            NativeMemory.Free(buffer);
+        }
+    }
+
+    /// <summary>Reads the real-time session on this thread, so the callback finds its accumulator.</summary>
+    private static unsafe void Consume(DpcAccumulator accumulator)
+    {
+        _current = accumulator;
+        try
+        {
+            fixed (char* name = SessionName)
+            {
+                var logfile = new EVENT_TRACE_LOGFILEW { LoggerName = name };
+                logfile.Anonymous1.ProcessTraceMode = PInvoke.PROCESS_TRACE_MODE_REAL_TIME | PInvoke.PROCESS_TRACE_MODE_EVENT_RECORD;
+                logfile.Anonymous2.EventRecordCallback = &OnEvent;
+                var trace = PInvoke.OpenTrace(&logfile);
+                // OpenTrace reports failure with all bits set; the run then ends with no events.
+                if (trace.Value == ulong.MaxValue)
+                    return;
+                try
+                {
+                    PInvoke.ProcessTrace(&trace, 1, null, null);
+                }
+                finally
+                {
+                    PInvoke.CloseTrace(trace);
+                }
+            }
+        }
+        finally
+        {
+            _current = null;
+        }
+    }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvStdcall)])]
     private static unsafe void OnEvent(EVENT_RECORD* record)

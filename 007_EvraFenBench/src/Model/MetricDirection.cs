@@ -1,8 +1,5 @@
 namespace EvraFen.Bench.Model;
 
-/// <summary>Which direction of change counts as an improvement (design §12.3).</summary>
-public enum MetricDirection { LowerIsBetter, HigherIsBetter }
-
 /// <summary>
 /// A specific condition a measurement was recorded under. The user sees the corresponding English
 /// sentence, never the code (design §11.3.1, §17.3).

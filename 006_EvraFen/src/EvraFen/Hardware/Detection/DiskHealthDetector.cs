@@ -42,14 +42,14 @@ internal static class DiskHealthDetector
                 // as 0, giving Unknown and a null bus label.
                 disks.Add(new DiskHealth(
                     Name: (disk["FriendlyName"] as string)?.Trim() is { Length: > 0 } n ? n : "?",
-                    Kind: Convert.ToInt32(disk["MediaType"] ?? 0, CultureInfo.InvariantCulture) switch
+                    Media: Convert.ToInt32(disk["MediaType"] ?? 0, CultureInfo.InvariantCulture) switch
                     {
                         3 => DiskMediaKind.Hdd,
                         4 => DiskMediaKind.Ssd,
                         _ => DiskMediaKind.Unknown,
                     },
                     Bus: Bus(Convert.ToInt32(disk["BusType"] ?? 0, CultureInfo.InvariantCulture)),
-                    CapacityBytes: Convert.ToUInt64(disk["Size"] ?? 0UL, CultureInfo.InvariantCulture),
+                    SizeBytes: Convert.ToUInt64(disk["Size"] ?? 0UL, CultureInfo.InvariantCulture),
                     Health: Convert.ToInt32(disk["HealthStatus"] ?? 5, CultureInfo.InvariantCulture) switch
                     {
                         0 => DiskHealthStatus.Healthy,
@@ -57,7 +57,7 @@ internal static class DiskHealthDetector
                         2 => DiskHealthStatus.Unhealthy,
                         _ => DiskHealthStatus.Unknown,
                     },
-                    TemperatureCelsius: Number(counter, "Temperature"),
+                    TemperatureC: Number(counter, "Temperature"),
                     Number(counter, "TemperatureMax"),
                     WearPercent: Number(counter, "Wear"),
                     PowerOnHours: Number(counter, "PowerOnHours"),

@@ -3,7 +3,7 @@ namespace EvraFen.Hardware.Detection;
 /// Where the game's install folders come from: the Steam path, the ProgramData folder, and
 /// providers for the GOG and Ubisoft install entries.
 /// </summary>
-internal sealed record GameSources(
+internal sealed partial record GameSources(
     string? SteamPath,
     string? ProgramData,
     // (registry key name, DisplayName, InstallLocation, UninstallString)

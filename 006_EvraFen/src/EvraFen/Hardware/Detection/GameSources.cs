@@ -4,11 +4,7 @@ namespace EvraFen.Hardware.Detection;
 /// Where installed games live outside any vendor process: the Steam path, ProgramData,
 /// and the GOG and Ubisoft entry lists, shared by every detector that needs them.
 /// </summary>
-internal sealed record GameSources(
-    string? SteamPath,
-    string? ProgramData,
-    Func<IReadOnlyList<(string Gog, string TitleJson, string Appid, string? Clsid)>> Gog,
-    Func<IReadOnlyList<(string Uplay, string Appid)>> Ubisoft)
+internal sealed partial record GameSources
 {
     /// <summary>Xbox game folders; none by default.</summary>
     public Func<IReadOnlyList<string>> XboxFolders { get; init; } = () => Array.Empty<string>();
