@@ -1,6 +1,7 @@
 using System.Globalization;
-using System.Net;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Unicode;
 using EvraFen.Bench.Analysis;
 
 namespace EvraFen.Texts.Reports;
@@ -103,5 +104,8 @@ public static class HtmlReport
             ? $"<a href=\"{E(uri.AbsoluteUri)}\">{E(source)}</a>"
             : E(source);
 
-    private static string E(string text) => WebUtility.HtmlEncode(text);
+    /// <summary>Markup characters are escaped; accented letters stay as they are.</summary>
+    private static readonly HtmlEncoder Encoder = HtmlEncoder.Create(UnicodeRanges.All);
+
+    private static string E(string text) => Encoder.Encode(text);
 }

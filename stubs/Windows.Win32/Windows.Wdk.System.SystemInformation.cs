@@ -3,6 +3,7 @@
  * Windows.Wdk PInvoke class: NtQuerySystemInformation of ntdll and its documented information
  * classes, as in winternl.h. Callers cast other class numbers from int where they need them.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Windows.Wdk.System.SystemInformation;
 using Windows.Win32.Foundation;

@@ -5,6 +5,7 @@
  * their registry properties, and a property-change restart through the class installer), the device
  * setup class GUIDs, and their structs and values as in cfgmgr32.h, setupapi.h and devguid.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Devices.DeviceAndDriverInstallation;

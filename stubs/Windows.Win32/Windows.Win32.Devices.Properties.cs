@@ -3,6 +3,7 @@
  * the device property keys the code reads (devpkey.h, and pciprop.h for the PCI interrupt support
  * bits). DEVPROPKEY itself belongs to Windows.Win32.Foundation.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using Windows.Win32.Foundation;
 

@@ -4,6 +4,7 @@
  * native widths and values of the Win32 headers (BOOL is a 4-byte int, BOOLEAN a byte, HRESULT and
  * NTSTATUS signed 32-bit, WIN32_ERROR the unsigned system error code).
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 
@@ -123,9 +124,11 @@ namespace Windows.Win32.Foundation
         ERROR_ACCESS_DENIED = 5,
         ERROR_INVALID_PARAMETER = 87,
         ERROR_INSUFFICIENT_BUFFER = 122,
+        ERROR_ALREADY_EXISTS = 183,
         ERROR_MORE_DATA = 234,
         ERROR_SERVICE_DOES_NOT_EXIST = 1060,
         ERROR_NOT_ALL_ASSIGNED = 1300,
+        ERROR_WMI_INSTANCE_NOT_FOUND = 4201,
     }
 
     /// <summary>A kernel object handle.</summary>
@@ -363,6 +366,19 @@ namespace Windows.Win32.Foundation
     {
         internal uint LowPart;
         internal int HighPart;
+    }
+
+    /// <summary>A date and time split into its calendar fields (16 bytes).</summary>
+    internal struct SYSTEMTIME
+    {
+        internal ushort wYear;
+        internal ushort wMonth;
+        internal ushort wDayOfWeek;
+        internal ushort wDay;
+        internal ushort wHour;
+        internal ushort wMinute;
+        internal ushort wSecond;
+        internal ushort wMilliseconds;
     }
 
     /// <summary>A device property: its property set and the id within it.</summary>

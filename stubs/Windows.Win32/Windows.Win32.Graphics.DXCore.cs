@@ -3,6 +3,7 @@
  * notification and preference enums and the notification callback that the hardware part's DXCore
  * COM declarations use, with the values of dxcore_interface.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 
 namespace Windows.Win32.Graphics.DXCore

@@ -4,6 +4,7 @@
  * ChangeDisplaySettingsEx, as in wingdi.h and winuser.h. EnumDisplayDevices and
  * EnumDisplaySettingsEx are declared in the hardware part's PInvoke file.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

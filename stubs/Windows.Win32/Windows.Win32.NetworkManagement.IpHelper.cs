@@ -3,6 +3,7 @@
  * SetInterfaceDnsSettings (Windows 10 build 19041 and later) and DNS_INTERFACE_SETTINGS, as in
  * netioapi.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

@@ -3,6 +3,7 @@
  * join status that NetGetJoinInformation reports (its P/Invoke declaration stands in the hardware
  * part's PInvoke file), as in lmjoin.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 namespace Windows.Win32.NetworkManagement.NetManagement
 {
     internal enum NETSETUP_JOIN_STATUS

@@ -3,6 +3,7 @@
  * the certificate store handle that the certificate and trust structs of the bench project's
  * partial interop files carry, as in wincrypt.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 
 namespace Windows.Win32.Security.Cryptography

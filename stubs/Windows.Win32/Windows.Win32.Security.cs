@@ -3,6 +3,7 @@
  * adjustment on an access token, the token access rights and privilege attributes, and
  * SECURITY_ATTRIBUTES, as in securitybaseapi.h and winnt.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

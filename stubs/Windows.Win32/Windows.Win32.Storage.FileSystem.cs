@@ -3,6 +3,7 @@
  * here to open volumes and files for control queries) and its share, disposition, flag and access
  * values, as in fileapi.h and winnt.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using Windows.Win32.Foundation;

@@ -4,6 +4,7 @@
  * IEnumSTATSTG (slots in the order of objidl.h) that complete the partial declarations kept in the
  * core project, whose friendly overloads call these.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.CompilerServices;
 using Windows.Win32.Foundation;

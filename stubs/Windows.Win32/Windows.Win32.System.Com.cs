@@ -5,6 +5,7 @@
  * objidl.h, oaidl.h and wtypes.h. The unmanaged interface structs are laid out as a vtable pointer;
  * IUnknown's three methods call through it.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

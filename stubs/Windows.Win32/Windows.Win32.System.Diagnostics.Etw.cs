@@ -1,12 +1,17 @@
 /*
  * Stands in for the CsWin32-generated interop of Windows.Win32.System.Diagnostics.Etw: the session
  * properties of a kernel trace (EVENT_TRACE_PROPERTIES with its WNODE_HEADER), the enable flags, log
- * file modes and event header flags, and the two header types the bench project's partial ETW file
- * embeds, with the layouts and values of evntrace.h, evntcons.h and wmistr.h.
+ * file modes and event header flags, the two header types the bench project's partial ETW file
+ * embeds, and the controller and real-time consumer calls of advapi32 (StartTrace, ControlTrace,
+ * OpenTrace, ProcessTrace, CloseTrace) with EVENT_TRACE_LOGFILEW, with the layouts and values of
+ * evntrace.h, evntcons.h and wmistr.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
+using Windows.Win32.System.Diagnostics.Etw;
+using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 
 namespace Windows.Win32
 {
@@ -15,6 +20,52 @@ namespace Windows.Win32
         internal const uint EVENT_TRACE_REAL_TIME_MODE = 0x00000100;
         internal const uint EVENT_TRACE_SYSTEM_LOGGER_MODE = 0x02000000;
         internal const uint EVENT_HEADER_FLAG_64_BIT_HEADER = 0x0040;
+        internal const uint PROCESS_TRACE_MODE_REAL_TIME = 0x00000100;
+        internal const uint PROCESS_TRACE_MODE_RAW_TIMESTAMP = 0x00001000;
+        internal const uint PROCESS_TRACE_MODE_EVENT_RECORD = 0x10000000;
+
+        [DllImport("ADVAPI32.dll", EntryPoint = "StartTraceW", ExactSpelling = true), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        private static extern unsafe WIN32_ERROR StartTrace(CONTROLTRACE_HANDLE* TraceHandle, PCWSTR InstanceName, EVENT_TRACE_PROPERTIES* Properties);
+
+        /// <summary>
+        /// Properties must sit at the start of a block of Wnode.BufferSize bytes that also has room
+        /// for the session name at LoggerNameOffset. 183 (ERROR_ALREADY_EXISTS) means a session of
+        /// that name is running.
+        /// </summary>
+        internal static unsafe WIN32_ERROR StartTrace(out CONTROLTRACE_HANDLE TraceHandle, string InstanceName, EVENT_TRACE_PROPERTIES* Properties)
+        {
+            fixed (CONTROLTRACE_HANDLE* handle = &TraceHandle)
+            fixed (char* name = InstanceName)
+            {
+                return StartTrace(handle, (PCWSTR)name, Properties);
+            }
+        }
+
+        [DllImport("ADVAPI32.dll", EntryPoint = "ControlTraceW", ExactSpelling = true), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        private static extern unsafe WIN32_ERROR ControlTrace(CONTROLTRACE_HANDLE TraceHandle, PCWSTR InstanceName, EVENT_TRACE_PROPERTIES* Properties, EVENT_TRACE_CONTROL ControlCode);
+
+        /// <summary>
+        /// A session is named by its handle or, with a default handle, by InstanceName; stopping
+        /// fills Properties with the session's final counters.
+        /// </summary>
+        internal static unsafe WIN32_ERROR ControlTrace(CONTROLTRACE_HANDLE TraceHandle, string? InstanceName, EVENT_TRACE_PROPERTIES* Properties, EVENT_TRACE_CONTROL ControlCode)
+        {
+            fixed (char* name = InstanceName)
+            {
+                return ControlTrace(TraceHandle, (PCWSTR)name, Properties, ControlCode);
+            }
+        }
+
+        /// <summary>INVALID_PROCESSTRACE_HANDLE (all bits set) on failure, with the reason in the last error.</summary>
+        [DllImport("ADVAPI32.dll", EntryPoint = "OpenTraceW", ExactSpelling = true, SetLastError = true), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        internal static extern unsafe PROCESSTRACE_HANDLE OpenTrace(EVENT_TRACE_LOGFILEW* Logfile);
+
+        /// <summary>Delivers events to the callbacks on the calling thread until the trace is closed or stopped.</summary>
+        [DllImport("ADVAPI32.dll", ExactSpelling = true), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        internal static extern unsafe WIN32_ERROR ProcessTrace(PROCESSTRACE_HANDLE* HandleArray, uint HandleCount, [Optional] FILETIME* StartTime, [Optional] FILETIME* EndTime);
+
+        [DllImport("ADVAPI32.dll", ExactSpelling = true), DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        internal static extern WIN32_ERROR CloseTrace(PROCESSTRACE_HANDLE TraceHandle);
     }
 }
 
@@ -216,6 +267,108 @@ namespace Windows.Win32.System.Diagnostics.Etw
             internal byte Type;
             internal byte Level;
             internal ushort Version;
+        }
+    }
+
+    /// <summary>A trace session, as StartTrace returns it.</summary>
+    internal readonly partial struct CONTROLTRACE_HANDLE
+    {
+        internal readonly ulong Value;
+
+        internal CONTROLTRACE_HANDLE(ulong value) => Value = value;
+    }
+
+    /// <summary>A consumer's trace, as OpenTrace returns it.</summary>
+    internal readonly partial struct PROCESSTRACE_HANDLE
+    {
+        internal readonly ulong Value;
+
+        internal PROCESSTRACE_HANDLE(ulong value) => Value = value;
+
+        internal static PROCESSTRACE_HANDLE INVALID_PROCESSTRACE_HANDLE => new(ulong.MaxValue);
+
+        internal bool IsInvalid => Value == ulong.MaxValue;
+    }
+
+    /// <summary>The session's description in a log file or real-time stream (280 bytes in a 64-bit process).</summary>
+    internal struct TRACE_LOGFILE_HEADER
+    {
+        internal uint BufferSize;
+        internal uint Version;
+        internal uint ProviderVersion;
+        internal uint NumberOfProcessors;
+        internal long EndTime;
+        internal uint TimerResolution;
+        internal uint MaximumFileSize;
+        internal uint LogFileMode;
+        internal uint BuffersWritten;
+        internal _Anonymous_e__Union Anonymous;
+        internal PWSTR LoggerName;
+        internal PWSTR LogFileName;
+        internal Windows.Win32.System.Time.TIME_ZONE_INFORMATION TimeZone;
+        internal long BootTime;
+        internal long PerfFreq;
+        internal long StartTime;
+        internal uint ReservedFlags;
+        internal uint BuffersLost;
+
+        [StructLayout(LayoutKind.Explicit)]
+        internal struct _Anonymous_e__Union
+        {
+            [FieldOffset(0)]
+            internal Guid LogInstanceGuid;
+            [FieldOffset(0)]
+            internal _Anonymous_e__Struct Anonymous;
+
+            internal struct _Anonymous_e__Struct
+            {
+                internal uint StartBuffers;
+                internal uint PointerSize;
+                internal uint EventsLost;
+                internal uint CpuSpeedInMHz;
+            }
+        }
+    }
+
+    /// <summary>
+    /// What OpenTrace consumes: a log file or, with PROCESS_TRACE_MODE_REAL_TIME, a session by
+    /// LoggerName; with PROCESS_TRACE_MODE_EVENT_RECORD each event goes to EventRecordCallback
+    /// (448 bytes in a 64-bit process).
+    /// </summary>
+    internal unsafe struct EVENT_TRACE_LOGFILEW
+    {
+        internal PWSTR LogFileName;
+        internal PWSTR LoggerName;
+        internal long CurrentTime;
+        internal uint BuffersRead;
+        internal _Anonymous1_e__Union Anonymous1;
+        internal EVENT_TRACE CurrentEvent;
+        internal TRACE_LOGFILE_HEADER LogfileHeader;
+        /// <summary>Called after each buffer; returning 0 ends ProcessTrace.</summary>
+        internal delegate* unmanaged[Stdcall]<EVENT_TRACE_LOGFILEW*, uint> BufferCallback;
+        internal uint BufferSize;
+        internal uint Filled;
+        internal uint EventsLost;
+        internal _Anonymous2_e__Union Anonymous2;
+        internal uint IsKernelTrace;
+        internal void* Context;
+
+        [StructLayout(LayoutKind.Explicit)]
+        internal struct _Anonymous1_e__Union
+        {
+            [FieldOffset(0)]
+            internal uint LogFileMode;
+            [FieldOffset(0)]
+            internal uint ProcessTraceMode;
+        }
+
+        [StructLayout(LayoutKind.Explicit)]
+        internal struct _Anonymous2_e__Union
+        {
+            [FieldOffset(0)]
+            internal delegate* unmanaged[Stdcall]<EVENT_TRACE*, void> EventCallback;
+            [FieldOffset(0)]
+            internal delegate* unmanaged[Stdcall]<EVENT_RECORD*, void> EventRecordCallback;
         }
     }
 }

@@ -3,6 +3,7 @@
  * calls (EvtQuery, EvtNext, EvtRender, EvtClose), the EVT_HANDLE they pass and the
  * EvtCloseSafeHandle that owns a query, as in winevt.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

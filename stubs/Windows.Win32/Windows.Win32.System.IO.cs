@@ -2,6 +2,7 @@
  * Stands in for the CsWin32-generated interop of Windows.Win32.System.IO: DeviceIoControl, which
  * sends the storage and file system control codes of Windows.Win32.System.Ioctl, as in ioapiset.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using System.Threading;
 using Windows.Win32.Foundation;

@@ -4,6 +4,7 @@
  * the BypassIO query structures of FSCTL_MANAGE_BYPASS_IO, with the layouts and values of
  * winioctl.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

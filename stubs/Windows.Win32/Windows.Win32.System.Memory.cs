@@ -2,6 +2,7 @@
  * Stands in for the CsWin32-generated interop of Windows.Win32.System.Memory: LocalFree, which
  * releases the blocks that the power scheme calls allocate for the GUIDs they return.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 

@@ -2,6 +2,7 @@
  * Stands in for the CsWin32-generated interop of Windows.Win32.System.Ole: ARRAYDESC, the C-array
  * description a TYPEDESC points to, as in oaidl.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.CompilerServices;
 using Windows.Win32.System.Com;
 

@@ -5,6 +5,7 @@
  * CallNtPowerInformation (whose P/Invoke declarations stand in the hardware part's PInvoke file).
  * Layouts and values follow winnt.h, powersetting.h and powrprof.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

@@ -2,6 +2,7 @@
  * Stands in for the CsWin32-generated interop of Windows.Win32.System.Registry: the HKEY handle
  * that the power scheme calls take as their root key (a default HKEY selects the default root).
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 
 namespace Windows.Win32.System.Registry

@@ -2,6 +2,7 @@
  * Stands in for the CsWin32-generated interop of Windows.Win32.System.RemoteDesktop: the console
  * session id and the session user and domain names through wtsapi32, as in wtsapi32.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 using Windows.Win32.System.RemoteDesktop;

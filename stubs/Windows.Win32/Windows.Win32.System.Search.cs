@@ -5,6 +5,7 @@
  * full vtable order as in searchapi.h, plus the catalog status enums. Interfaces that appear only as
  * parameter types are declared without members, since nothing calls through them here.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

@@ -4,6 +4,7 @@
  * enumerate running services), their structs, enums and access rights as in winsvc.h, and the
  * CloseServiceHandleSafeHandle that owns the SC_HANDLEs they return.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

@@ -3,6 +3,7 @@
  * MEMORYSTATUSEX layout of GlobalMemoryStatusEx (whose P/Invoke declaration stands in the hardware
  * part's PInvoke file) and GetTickCount64, as in sysinfoapi.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 
 namespace Windows.Win32

@@ -3,6 +3,7 @@
  * terminating and naming processes, the process token, and the system CPU times, as in
  * processthreadsapi.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using Windows.Win32.Foundation;

@@ -3,6 +3,7 @@
  * and the VARIANT layout (a tag, three reserved words and an 8-byte or two-pointer union, or the
  * whole as a DECIMAL), as in wtypes.h and oaidl.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;

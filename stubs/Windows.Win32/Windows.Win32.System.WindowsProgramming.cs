@@ -4,6 +4,7 @@
  * for SystemProcessInformation. Fields the header keeps reserved stay reserved here; callers that
  * need them read them at their fixed offsets.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.CompilerServices;
 using Windows.Win32.Foundation;
 

@@ -3,6 +3,7 @@
  * FilterKeys and ToggleKeys structs read and written through SystemParametersInfo, as in
  * winuser.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 namespace Windows.Win32.UI.Accessibility
 {
     [global::System.Flags]

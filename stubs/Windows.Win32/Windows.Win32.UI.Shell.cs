@@ -2,6 +2,7 @@
  * Stands in for the CsWin32-generated interop of Windows.Win32.UI.Shell: SHEmptyRecycleBin and its
  * flags, as in shellapi.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 

@@ -3,6 +3,7 @@
  * SystemParametersInfo with the actions and update flags the code uses, and ANIMATIONINFO, as in
  * winuser.h.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 using Windows.Win32.UI.WindowsAndMessaging;

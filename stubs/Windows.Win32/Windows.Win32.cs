@@ -4,6 +4,7 @@
  * character arrays that Win32 structs embed. The CsWin32 source generator is not served here, so
  * these are written by hand with exactly the members the code uses.
  */
+#pragma warning disable CS0649 // fields are written by native code
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;

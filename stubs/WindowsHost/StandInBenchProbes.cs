@@ -7,6 +7,7 @@ using System.Net;
 using EvraFen.Bench;
 using EvraFen.Bench.Boot;
 using EvraFen.Bench.Dpc;
+using EvraFen.Bench.Frames;
 using EvraFen.Bench.Idle;
 using EvraFen.Bench.Model;
 using EvraFen.Bench.Network;
@@ -38,9 +39,14 @@ public sealed class StandInBenchProbes(StandInFolder folder, StandInServiceManag
         return Task.FromResult(new BenchResult(metrics, detail));
     }
 
+    /// <summary>The frames stored for the process (by name, without case) stand for PresentMon's capture.</summary>
     public Task<BenchResult> FramesAsync(string processName, TimeSpan duration, CancellationToken cancellation)
     {
-        throw new NotImplementedException();
+        cancellation.ThrowIfCancellationRequested();
+        var frames = folder.ReadMap<List<PresentMon.Frame>>("frames.json").GetValueOrDefault(processName)
+            ?? throw new InvalidOperationException($"No frame of {processName} is stored (frames.json of the Windows stand-in).");
+        var (metrics, detail) = PresentMon.Summarize(frames);
+        return Task.FromResult(new BenchResult(metrics, detail));
     }
 
     public IReadOnlyList<PingTarget> NetworkTargets(IEnumerable<string> publicAddresses)
@@ -70,8 +76,53 @@ public sealed class StandInBenchProbes(StandInFolder folder, StandInServiceManag
         return new BenchResult(metrics, detail);
     }
 
+    /// <summary>
+    /// This machine: CPU busy over IdleBench.CpuSample (/proc/stat), commit charge and available
+    /// memory (/proc/meminfo), its processes, and the running services of the stand-in.
+    /// </summary>
     public async Task<BenchResult> IdleAsync(int? startupItems, CancellationToken cancellation)
     {
-        throw new NotImplementedException();
+        var (busy0, total0) = CpuTimes();
+        await Task.Delay(IdleBench.CpuSample, cancellation).ConfigureAwait(false);
+        var (busy1, total1) = CpuTimes();
+        var cpu = total1 > total0 ? Math.Clamp(100.0 * (busy1 - busy0) / (total1 - total0), 0, 100) : 0;
+
+        var memory = StandInMemoryLists.MemInfo();
+        if (!memory.TryGetValue("Committed_AS", out var committed) || !memory.TryGetValue("MemAvailable", out var available))
+            throw new InvalidOperationException("This machine's memory cannot be read (/proc/meminfo).");
+
+        var (metrics, detail) = IdleBench.Build(cpu, committed, available, Processes(), services.Running(), startupItems);
+        return new BenchResult(metrics, detail);
+    }
+
+    /// <summary>Busy and total jiffies of all CPUs; idle and I/O wait count as not busy.</summary>
+    private static (long Busy, long Total) CpuTimes()
+    {
+        var line = File.ReadLines("/proc/stat").FirstOrDefault(l => l.StartsWith("cpu ", StringComparison.Ordinal))
+            ?? throw new InvalidOperationException("This machine's CPU times cannot be read (/proc/stat).");
+        var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
+        var total = fields.Sum();
+        return (total - fields[3] - (fields.Length > 4 ? fields[4] : 0), total);
+    }
+
+    private static List<ProcessSummary> Processes()
+    {
+        var processes = new List<ProcessSummary>();
+        foreach (var process in Process.GetProcesses())
+        {
+            using (process)
+            {
+                try
+                {
+                    processes.Add(new ProcessSummary(process.ProcessName, (uint)process.Threads.Count, (uint)process.HandleCount, process.PrivateMemorySize64));
+                }
+                catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
+                {
+                    // The process ended while it was read.
+                }
+            }
+        }
+
+        return processes;
     }
 }

@@ -5,7 +5,7 @@ public enum DiskHealthStatus { Unknown, Healthy, Warning, Unhealthy }
 
 /// <param name="Name">Friendly disk name, e.g. "PM9A1 NVMe".</param>
 /// <param name="Media">Concrete media kind when the device exposes one; otherwise <see cref="DiskMediaKind.Unknown"/>.</param>
-/// <param name="Bus">Bus technology, e.g. "PCIe Gen4 x4" or "SATA".</param>
+/// <param name="Bus">Bus technology, e.g. "PCIe Gen4 x4" or "SATA"; null when the bus type has no label.</param>
 /// <param name="SizeBytes">Raw capacity in bytes (0 when unknown).</param>
 /// <param name="Health">Rollup health.</param>
 /// <param name="TemperatureC">Current temperature in °C; null when not exposed.</param>
@@ -17,7 +17,7 @@ public enum DiskHealthStatus { Unknown, Healthy, Warning, Unhealthy }
 public sealed record DiskHealth(
     string Name,
     DiskMediaKind Media,
-    string Bus,
+    string? Bus,
     ulong SizeBytes,
     DiskHealthStatus Health,
     int? TemperatureC,

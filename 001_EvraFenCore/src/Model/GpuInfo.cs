@@ -25,6 +25,8 @@ public sealed record GpuInfo
     public string? PnpInstanceId { get; init; }
     public string? DriverVersion { get; init; }
     public DateTimeOffset? DriverDate { get; init; }
+    /// <summary>The driver's WDDM version as major×1000 + minor×100 (2700 for WDDM 2.7); null when not read.</summary>
+    public int? WddmVersion { get; init; }
 
     /// <summary>
     /// All four link values stay null when unset, so zero is never an implied default.

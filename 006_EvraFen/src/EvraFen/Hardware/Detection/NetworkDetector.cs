@@ -51,13 +51,13 @@ internal static class NetworkDetector
 
             var physical = (instance.Characteristics & NcfPhysical) != 0;
             // The when guard binds to the whole or-pattern, so all three Ethernet types need the
-            // physical bit; a non-physical Wi-Fi or Ethernet adapter falls through to Virtual.
+            // physical bit; a non-physical Wi-Fi or Ethernet adapter falls through to Other.
             var kind = nic.NetworkInterfaceType switch
             {
-                NetworkInterfaceType.Wireless80211 when physical => NetAdapterKind.Wireless,
+                NetworkInterfaceType.Wireless80211 when physical => NetAdapterKind.Wifi,
                 NetworkInterfaceType.Ethernet or NetworkInterfaceType.FastEthernetT or
-                NetworkInterfaceType.GigabitEthernet when physical => NetAdapterKind.Wired,
-                _ => NetAdapterKind.Virtual,
+                NetworkInterfaceType.GigabitEthernet when physical => NetAdapterKind.Ethernet,
+                _ => NetAdapterKind.Other,
             };
 
             bool hasGateway;

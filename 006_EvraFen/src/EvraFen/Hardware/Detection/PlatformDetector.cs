@@ -59,7 +59,7 @@ internal static class PlatformDetector
         // counts as portable.
         if (chassis.Any(PortableChassis.Contains))
         {
-            return FormFactor.Portable;
+            return FormFactor.Laptop;
         }
 
         if (chassis.Any(DesktopChassis.Contains))
@@ -69,7 +69,7 @@ internal static class PlatformDetector
 
         // With no usable chassis code: no battery reading gives null, a battery gives Portable,
         // none gives Desktop.
-        return hasBattery is null ? null : hasBattery.Value ? FormFactor.Portable : FormFactor.Desktop;
+        return hasBattery is null ? null : hasBattery.Value ? FormFactor.Laptop : FormFactor.Desktop;
     }
 
     /// <summary>
