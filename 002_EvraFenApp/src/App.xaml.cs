@@ -60,6 +60,7 @@ namespace EvraFen.App
             ui.MachineStateProvider = () => main.State;
             ui.MemoryProvider = () => engine.ReadMemory();
             main.LicenseProvider = () => AppComposition.License.Current();
+            engine.Edition = () => main.Gate.Edition;
             main.RenewKeyRequested += () => Renew(window, main);
             window.DataContext = main;
             return (window, main);
@@ -92,10 +93,10 @@ namespace EvraFen.App
         {
             if (_keygen.TryOpenPublisher()) EnsurePublisherLicense();
             var check = AppComposition.License.Check();
-            if (check.State == LicenseState.Running) { await ShowMainAsync(); return; }
+            if (check.State == LicenseState.Valid) { await ShowMainAsync(); return; }
             if (_login is { IsLoaded: true }) { _login.Activate(); return; }
             var model = new LoginViewModel(key => AppComposition.License.Activate(key),
-                check.State == LicenseState.RestoreOnly ? check.Info : null, Facts());
+                check.State == LicenseState.Expired ? check.Info : null, Facts());
             LoginWindow? login = null;
             login = new LoginWindow(model, opened: () => OpenFrom(login!, restoreOnly: false));
             model.RestoreRequested += () => OpenFrom(login!, restoreOnly: true);
@@ -113,7 +114,7 @@ namespace EvraFen.App
         /// <summary>KÖK yayıncı oturumunda lisans yoksa kendine bir anahtar üretip etkinleştirir.</summary>
         private void EnsurePublisherLicense()
         {
-            if (AppComposition.License.Current() is not null || _keygen.Session is not { Role: KeygenRole.Root })
+            if (AppComposition.License.Current() is not null || _keygen.Session is not { Role: KeygenRole.Publisher })
                 return;
             try
             {
@@ -186,7 +187,7 @@ namespace EvraFen.App
 
         private void ReloadAgentIfIdle()
         {
-            if (!_reloadPending || _agent is not { } old || old.Status == AgentStatus.Active || _agentEngine is null) return;
+            if (!_reloadPending || _agent is not { } old || old.Status == AgentStatus.InSession || _agentEngine is null) return;
             _reloadPending = false;
             old.Changed -= OnAgentChanged;
             var next = _agentEngine.CreateAgent(AgentSettings(_agentEngine.LoadSession().Settings));
@@ -200,7 +201,7 @@ namespace EvraFen.App
         {
             var agent = _agent;
             _settingsWatcher?.Dispose(); _settingsWatcher = null;
-            _ = Task.Run(() => agent?.Stop()).ContinueWith(_ => Dispatcher.BeginInvoke(Shutdown), TaskScheduler.Default);
+            _ = Task.Run(() => agent?.Stop()).ContinueWith(_ => Dispatcher.BeginInvoke(() => Shutdown()), TaskScheduler.Default);
         }
     }
 }

@@ -1,16 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using EvraFen.Core.Backup;
 using EvraFen.Core.Model;
-using EvraFen.Core.Recovery;
 
 namespace EvraFen.Core.Engine;
-
-/// <summary>Outcome of one tweak in a batch.</summary>
-/// <param name="Id">Registry id of the tweak.</param>
-/// <param name="Outcome">What the engine did with it.</param>
-/// <param name="Detail">Human-readable detail: verification result, skip reason, or error message.</param>
-public sealed record TweakReport(string Id, TweakOutcome Outcome, string? Detail = null);
 
 /// <summary>
 /// The structured result of an apply run.

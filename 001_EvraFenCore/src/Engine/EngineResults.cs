@@ -73,10 +73,10 @@ public enum DisplayChangeOutcome
 /// </summary>
 public enum DriftKind
 {
-    /// <summary>The live value no longer equals the value this agent wrote.</summary>
-    Overwritten,
-    /// <summary>The live value equals the agent's write but no longer matches its recorded plan.</summary>
-    Modified,
+    /// <summary>The live value is back to the original: the change was undone outside the tool.</summary>
+    Outdated,
+    /// <summary>The live value equals neither the value written nor the original.</summary>
+    Altered,
     /// <summary>The target disappeared since the plan was recorded.</summary>
     TargetGone,
     /// <summary>The live value could not be read, so it cannot be compared honestly.</summary>

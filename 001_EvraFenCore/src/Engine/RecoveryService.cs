@@ -123,7 +123,7 @@ public sealed class RecoveryService(EngineContext context)
             Detail = "recovery",
         });
         return new TweakReport(instance.TweakId,
-            allRestored ? TweakOutcome.RolledBack : TweakOutcome.Failed,
+            allRestored ? TweakOutcome.RolledBack : TweakOutcome.RollbackFailed,
             definition.Activation, actionReports, null);
     }
 

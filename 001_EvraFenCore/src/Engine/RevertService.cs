@@ -17,7 +17,7 @@ namespace EvraFen.Core.Engine;
 /// Reverts. The journal - not the current catalog - is the source of the previously
 /// observed state: a revert must never need the bundled version that introduced the tweak.
 /// </summary>
-public sealed class RevertService
+public sealed partial class RevertService
 {
     /// <summary>
     /// RevertInstance maps any result detail that starts with this prefix to ActionOutcome.Guided,
@@ -258,25 +258,19 @@ public sealed class RevertService
                 primitive.Describe(result.After), outcome, result.Detail));
         }
 
-        // RevertEnd only when every action succeeded; otherwise RevertBlocked records that the
+        // Reverted only when every action succeeded; otherwise RevertFailed records that the
         // instance is still partly applied.
         journal.Append(new JournalEntry
         {
             Batch = batch,
             Ref = instance.Batch,
             Tweak = instance.TweakId,
-            Phase = allOk ? JournalPhase.RevertEnd : JournalPhase.RevertBlocked,
+            Phase = allOk ? JournalPhase.Reverted : JournalPhase.RevertFailed,
         });
 
         return new TweakReport(instance.TweakId, allOk ? TweakOutcome.Reverted : TweakOutcome.RevertFailed,
             item.Definition.Activation, actions);
     }
-
-    /// <summary>
-    /// Before describes the live state before the revert, After is the read-back state, Detail is a
-    /// result code on success, and Error is set only on failure.
-    /// </summary>
-    private sealed record ActionRevertResult(string Before, PrimitiveState? After, string? Detail, string? Error);
 
     private static ActionRevertResult RevertAction(string tweakId, IActionPrimitive primitive,
         ActionRecord record, DriftPolicy policy, Func<DriftQuestion, bool>? askRestore)
@@ -302,10 +296,10 @@ public sealed class RevertService
                 return new ActionRevertResult(before, actual, GuidedPrefix + guided, null);
 
             // Drift means no applied state was recorded, or the live state differs from it. Only
-            // RestoreIfChanged, or Ask with a yes from the callback, restores a drifted value;
+            // Restore, or Ask with a yes from the callback, restores a drifted value;
             // every other policy keeps it.
             var diverged = record.Applied is null || !primitive.Matches(actual, record.Applied);
-            if (diverged && policy != DriftPolicy.RestoreIfChanged && policy != DriftPolicy.Ask)
+            if (diverged && policy != DriftPolicy.Restore && policy != DriftPolicy.Ask)
                 return new ActionRevertResult(before, actual, "drift-kept", null);
 
             if (diverged && policy == DriftPolicy.Ask
@@ -345,11 +339,4 @@ public sealed class RevertService
             return _context.Catalog.Find(instance.TweakId)?.Category == category;
         return false;
     }
-
-    /// <summary>The perf plans a tweak had the tool make (created power schemes).</summary>
-    private static IEnumerable<Guid> CreatedPlans(TweakInstance instance) =>
-        instance.Actions.Where(a => a.OwnsChange).Select(a => a.Applied)
-            .OfType<PowerSchemeState>()
-            .Select(s => s.Created)
-            .OfType<Guid>();
 }

@@ -79,7 +79,7 @@ public sealed class TaskManager
         var kind = Classify(targets, context);
         var refusal = Refusal(targets, kind, false);
         if (refusal != EndRefusal.None) return ProcessEndReport.Refused(group.Name, refusal);
-        engine.EnsureCanWrite(new SafetyTier<string>(EndId));
+        engine.EnsureCanWrite([EndId]);
 
         int ended = 0, gone = group.Instances.Count - targets.Count, denied = 0, failed = 0;
         foreach (var target in targets)

@@ -74,7 +74,7 @@ public sealed class AppEngine
         this.bench = bench;
         Context = context;
         // Free until the licence service says otherwise.
-        Edition = () => LicenseEdition.Free;
+        Edition = () => LicenseEdition.Test;
         JournalFile = journalFile;
     }
 
@@ -159,7 +159,7 @@ public sealed class AppEngine
     {
         // This is gated on the Cleaning feature, which is a different feature from the Cleaner
         // that gates Clean.
-        Require(EditionFeature.Cleaning);
+        Require(EditionFeature.ProcessPrepare);
         return Tasks.End(Context, group, context);
     }
 
@@ -196,7 +196,7 @@ public sealed class AppEngine
     {
         // The edition is checked before availability, so a locked edition gets
         // EditionLockedException even when the cleaner tools are missing.
-        Require(EditionFeature.Cairn);
+        Require(EditionFeature.Tools);
         var context = Context;
         // The flush borrows the cleaner's tool set, so without CleanerServices there is no DNS
         // flush.
@@ -219,7 +219,7 @@ public sealed class AppEngine
     {
         // Only setting a period is gated; releasing one (set false) works on any edition, so a
         // period that is held can always be given back.
-        if (set) Require(EditionFeature.Cairn);
+        if (set) Require(EditionFeature.Tools);
         return AdvancedTools.RequestTimer(Context, period, set);
     }
 
@@ -258,7 +258,7 @@ public sealed class AppEngine
     public DisplayChange ChangeDisplay(string deviceName, DisplayModeOption mode)
     {
         // Gated before the tool is built, so a locked edition never reaches the display change.
-        Require(EditionFeature.Cairn);
+        Require(EditionFeature.Tools);
         return new DisplayTool(Context).Change(deviceName, mode);
     }
 
@@ -480,7 +480,7 @@ public sealed class AppEngine
     /// strand a machine its owner cannot restore.
     /// </summary>
     public RevertReport Revert(
-        RevertSelection selection, DriftPolicy policy,
+        RevertSelection selection, DriftPolicy policy = DriftPolicy.Keep,
         Func<DriftQuestion, bool>? ask = null, IProgress<TweakReport>? progress = null)
         => new RevertService(Context).Execute(selection, policy, ask, progress);
     /// <summary>Reconciles an interrupted operation.</summary>

@@ -69,5 +69,5 @@ public sealed class GameStore
     public static InstalledGame ToGame(CustomGame game) => new(
         Id: $"custom:{game.Path.ToLowerInvariant()}", Launcher: GameLauncher.Custom, Name: game.Name,
         InstallPath: Path.GetDirectoryName(game.Path) ?? string.Empty, Executables: [Path.GetFileName(game.Path)],
-        Launch: new GameLaunch(GameLaunchKind.Exe, game.Path), null, game.Path);
+        Launch: new GameLaunch(GameLaunchKind.Executable, game.Path), null, game.Path);
 }

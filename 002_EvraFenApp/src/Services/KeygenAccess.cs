@@ -52,7 +52,7 @@ public sealed class KeygenAccess : IDisposable
         // reopened.
         if (Session is { Role: KeygenRole.Publisher })
             return true;
-        if (PublisherKey.Open(_publisherPath, null, out var signing, PublicKey) != PublisherKeyStatus.Loaded)
+        if (PublisherKey.Open(_publisherPath, null, out var signing, PublicKey) != PublisherKeyStatus.Opened)
             return false;
         Set(KeygenSession.ForPublisher(signing, Ledger));
         return true;

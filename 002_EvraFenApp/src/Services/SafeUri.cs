@@ -23,7 +23,7 @@ public static partial class SafeUri
         {
             // Store links must match a pattern exactly and are returned unchanged, never passed to
             // GetFullPath.
-            case GameLaunchKind.StoreUri when SteamLink().IsMatch(target) || EpicLink().IsMatch(target) || UbisoftLink().IsMatch(target):
+            case GameLaunchKind.Uri when SteamLink().IsMatch(target) || EpicLink().IsMatch(target) || UbisoftLink().IsMatch(target):
                 argument = target;
                 return true;
             // Shortcuts must sit under a Start menu or desktop folder. Executables may be anywhere

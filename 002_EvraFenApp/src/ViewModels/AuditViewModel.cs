@@ -61,7 +61,7 @@ public sealed class AuditViewModel : ObservableObject, IPage
         // shows as a Warning.
         Notices = audit.Notices
             .Select(n => new StatusText(DomainText.Notice(n),
-                n.Code is AuditNoticeCode.ElasticDanger or AuditNoticeCode.TransactionedDanger ? Tone.Danger : Tone.Warning))
+                n.Code is AuditNoticeCode.JournalCorrupted or AuditNoticeCode.JournalUnsafe ? Tone.Danger : Tone.Warning))
             .ToList();
 
         // Each finding goes to exactly one list, in audit order: Warning tone to Attention, any

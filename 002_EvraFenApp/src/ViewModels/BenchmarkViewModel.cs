@@ -63,9 +63,9 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
     public BenchKind SelectedKind => _kind;
     public string KindHelp => UiText.Get($"Bench.Help.{_kind}");
 
-    public bool ShowDuration => _kind is BenchKind.CpuSustained or BenchKind.StartupImpact;
-    public bool ShowProcess => _kind == BenchKind.StartupImpact;
-    public bool ShowTargets => _kind == BenchKind.NetworkLatency;
+    public bool ShowDuration => _kind is BenchKind.Dpc or BenchKind.Frames;
+    public bool ShowProcess => _kind == BenchKind.Frames;
+    public bool ShowTargets => _kind == BenchKind.Network;
 
     public bool IsBaseline
     {
@@ -185,7 +185,7 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
         // the "no gain" note; otherwise there is no note.
         var note = group.Comparisons.Count == 0
             ? UiText.Get("Bench.NeedBothPhases")
-            : group.Comparisons.Any(c => c.Verdict == Verdict.Improvement)
+            : group.Comparisons.Any(c => c.Verdict == Verdict.Improved)
                 ? null
                 : UiText.Get("Bench.NoGain");
         var runs = UiText.Format("Bench.Runs", group.Baseline.Count, group.After.Count);
@@ -196,9 +196,9 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
 
     internal static Tone VerdictTone(Verdict verdict) => verdict switch
     {
-        Verdict.Improvement => Tone.Success,
-        Verdict.Regression => Tone.Error,
-        Verdict.Inconclusive => Tone.Info,
+        Verdict.Improved => Tone.Success,
+        Verdict.Regressed => Tone.Error,
+        Verdict.Indicative => Tone.Info,
         _ => Tone.Faint,
     };
 
@@ -280,7 +280,7 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
         if (request is null)
             return;
 
-        if (request.Kind == BenchKind.NetworkLatency && !ConfirmPing(request.Targets))
+        if (request.Kind == BenchKind.Network && !ConfirmPing(request.Targets))
             return;
 
         // Snapshot of the journal at start; it is empty when no state has been read yet.
@@ -405,11 +405,11 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
 
     private static string Running(BenchRequest request) => request.Kind switch
     {
-        BenchKind.CpuSustained or BenchKind.StartupImpact =>
+        BenchKind.Dpc or BenchKind.Frames =>
             UiText.Format("Bench.Running", (int)request.Duration.TotalSeconds),
-        BenchKind.NetworkLatency => UiText.Format("Bench.Running",
+        BenchKind.Network => UiText.Format("Bench.Running",
             (int)Math.Ceiling((NetworkBench.DefaultInterval.TotalSeconds + 0.005) * request.Count * request.Targets.Count)),
-        BenchKind.IdleReadings => UiText.Format("Bench.Running", (int)IdleBench.CpuSample.TotalSeconds),
+        BenchKind.Idle => UiText.Format("Bench.Running", (int)IdleBench.CpuSample.TotalSeconds),
         _ => UiText.Get("Bench.RunningShort"),
     };
 

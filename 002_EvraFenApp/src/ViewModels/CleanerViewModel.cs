@@ -206,7 +206,7 @@ public sealed class CleanerViewModel : ObservableObject, IPage
                 UiText.Format("Cleaner.ConfirmTitle", DomainText.CleanerMode(mode)),
                 UiText.Get("Cleaner.ConfirmMessage"),
                 [.. ids.Where(id => id != CleanOperationId.RecycleBin
-                    && id != CleanOperationId.WindowsComponentStore).Select(DomainText.CleanOperation)],
+                    && id != CleanOperationId.ComponentStore).Select(DomainText.CleanOperation)],
                 UiText.Get("Cleaner.ConfirmButton"))))
             return;
 
@@ -216,7 +216,7 @@ public sealed class CleanerViewModel : ObservableObject, IPage
                 UiText.Get("Cleaner.RecycleMessage"), [], UiText.Get("Cleaner.RecycleButton")));
         // A timed prompt, answered within DismConfirmation. It is asked after the recycle bin,
         // never before.
-        bool componentStore = ids.Contains(CleanOperationId.WindowsComponentStore)
+        bool componentStore = ids.Contains(CleanOperationId.ComponentStore)
             && _ui.ConfirmTimed(new ConfirmRequest(UiText.Get("Cleaner.DismTitle"),
                     UiText.Get("Cleaner.DismMessage"), [], UiText.Get("Cleaner.DismButton"),
                     Destructive: false),
@@ -252,7 +252,7 @@ public sealed class CleanerViewModel : ObservableObject, IPage
             // The arguments are done count, total count, files in use and the log path. A missing
             // log becomes an empty string.
             ResultDetail = UiText.Format("Cleaner.ResultDetail",
-                report.Results.Count(r => r.Status == CleanStatus.Done), report.Results.Count, inUse,
+                report.Results.Count(r => r.Status == CleanStatus.Ok), report.Results.Count, inUse,
                 report.LogFile ?? string.Empty);
             ShowShaderWarning = report.ShadersCleared;
             _ui.Notify(new Toast(UiText.Format("Cleaner.ToastTitle", ResultSize),
@@ -285,7 +285,7 @@ public sealed class CleanerViewModel : ObservableObject, IPage
         CleanerChoice.Full => CleanerMode.Full,
         CleanerChoice.Gaming => CleanerMode.Gaming,
         CleanerChoice.Deep => CleanerMode.Deep,
-        _ => CleanerMode.Normal,
+        _ => CleanerMode.Quick,
     };
 
     /// <summary>Bytes for display: MB under a gigabyte, GB above.</summary>
@@ -382,14 +382,14 @@ public sealed class CleanRowViewModel : ObservableObject
         // Any status other than done, in use or failed shows faint.
         Status = new StatusText(DomainText.CleanStatus(status), status switch
         {
-            CleanStatus.Done => Tone.Success,
-            CleanStatus.InUse => Tone.Warning,
+            CleanStatus.Ok => Tone.Success,
+            CleanStatus.Busy => Tone.Warning,
             CleanStatus.Failed => Tone.Error,
             _ => Tone.Faint,
         });
         // A size appears only for a finished operation that freed something. In use, failed or
         // zero bytes leave it blank.
-        Size = status == CleanStatus.Done && bytes > 0 ? CleanerViewModel.FormatSize(bytes) : string.Empty;
+        Size = status == CleanStatus.Ok && bytes > 0 ? CleanerViewModel.FormatSize(bytes) : string.Empty;
     }
 }
 

@@ -198,7 +198,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IPage
         // Измеряемые KPI: DPC и задержка до шлюза.
         var sourceKpis = new (string Label, BenchKind Kind, string Key, Func<BenchRun, string?> Tooltip)[]
         {
-            (UiText.Get("Kpi.Dpc"), BenchKind.Latency, "dpc.max_us", DpcTooltip),
+            (UiText.Get("Kpi.Dpc"), BenchKind.Dpc, "dpc.max_us", DpcTooltip),
             (UiText.Get("Kpi.Ping"), BenchKind.Network, "net.gateway.median_ms", _ => UiText.Get("Kpi.PingTooltip")),
         };
 
@@ -252,7 +252,7 @@ public sealed partial class DashboardViewModel : ObservableObject, IPage
         if (measured is null)
         {
             // With no such run, a dash is shown with µs for latency and ms for any other kind.
-            return new Kpi(label, "—", kind == BenchKind.Latency ? "µs" : "ms",
+            return new Kpi(label, "—", kind == BenchKind.Dpc ? "µs" : "ms",
                 new StatusText(UiText.Get("Kpi.NotMeasuredBench"), Tone.Faint));
         }
 

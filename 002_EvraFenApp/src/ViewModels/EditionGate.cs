@@ -11,7 +11,7 @@ namespace EvraFen.App.ViewModels;
 public sealed class EditionGate
 {
     /// <summary>The edition in force; the shell sets it from the licence.</summary>
-    public LicenseEdition Edition { get; set; } = LicenseEdition.Achat;
+    public LicenseEdition Edition { get; set; } = LicenseEdition.Full;
 
     /// <summary>A test key is running.</summary>
     public bool IsTest => Edition == LicenseEdition.Test;

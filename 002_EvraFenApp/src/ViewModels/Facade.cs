@@ -29,17 +29,17 @@ public sealed record ReportViewModel(string Title, IReadOnlyList<ReportLine> Lin
             a.Error switch
             {
                 "not-confirmed" => Texts.DomainText.NotConfirmed,
-                not null when a.Outcome == ActionOutcome.Degradee =>
+                not null when a.Outcome == ActionOutcome.Guided =>
                     Localization.UiText.Format("Report.GuidedRevert", a.Error["guided:".Length..]),
                 _ => a.Error,
             },
-            a.Outcome is ActionOutcome.Success or ActionOutcome.Changed or ActionOutcome.NotRevertible
+            a.Outcome is ActionOutcome.Applied or ActionOutcome.Reverted or ActionOutcome.AlreadyDesired
                 ? Tone.Faint : Tone.Neutral)).ToList();
 
         // The activation hint only appears when an activation applies and the tweak succeeded or
         // was reverted.
-        var activation = tweak.Activation is not ReportActivation.NotApplicable
-            && tweak.Outcome is TweakOutcome.Success or TweakOutcome.Reverted
+        var activation = tweak.Activation is not Core.Model.Activation.Immediate
+            && tweak.Outcome is TweakOutcome.Committed or TweakOutcome.Reverted
                 ? Localization.UiText.Format("Report.Activation", Texts.DomainText.Activation(tweak.Activation))
                 : null;
 
@@ -56,9 +56,9 @@ public sealed record ReportViewModel(string Title, IReadOnlyList<ReportLine> Lin
     /// </summary>
     public static Tone OutcomeTone(TweakOutcome outcome) => outcome switch
     {
-        TweakOutcome.Success or TweakOutcome.Reverted => Tone.Success,
-        TweakOutcome.AlreadyOptimized => Tone.Faint,
-        TweakOutcome.NotApplicable => Tone.Warning,
+        TweakOutcome.Committed or TweakOutcome.Reverted => Tone.Success,
+        TweakOutcome.AlreadyOptimal => Tone.Faint,
+        TweakOutcome.RolledBack => Tone.Warning,
         _ => Tone.Error,
     };
 
@@ -70,8 +70,8 @@ public sealed record ReportViewModel(string Title, IReadOnlyList<ReportLine> Lin
         // 4 done and 1 not done.
         var lines = recovery.Recovered.Concat(tweaks)
             .Select(t => Line(t, catalog)).ToList();
-        var done = tweaks.Count(t => t.Outcome is TweakOutcome.Success or TweakOutcome.Reverted
-            or TweakOutcome.AlreadyOptimized);
+        var done = tweaks.Count(t => t.Outcome is TweakOutcome.Committed or TweakOutcome.Reverted
+            or TweakOutcome.AlreadyOptimal);
         return new ReportViewModel(title, lines,
             Localization.UiText.Format("Report.Summary", done, tweaks.Count - done));
     }
@@ -89,23 +89,23 @@ internal static class Tones
     {
         FindingLevel.Ok => Tone.Success,
         FindingLevel.Warning => Tone.Warning,
-        FindingLevel.NotApplicable => Tone.Faint,
+        FindingLevel.NotMeasured => Tone.Faint,
         _ => Tone.Info,
     };
 
     public static Tone Of(PertinenceKind kind) => kind switch
     {
-        PertinenceKind.Configured => Tone.Accent,
-        PertinenceKind.PresentConfigured or PertinenceKind.AbsentDesired => Tone.Success,
-        PertinenceKind.PresentNotConfigured => Tone.Error,
-        PertinenceKind.PresentDesired or PertinenceKind.AbsentNotConfigured => Tone.Info,
+        PertinenceKind.Pertinent => Tone.Accent,
+        PertinenceKind.AlreadyApplied or PertinenceKind.AlreadyOptimal => Tone.Success,
+        PertinenceKind.Blocked => Tone.Error,
+        PertinenceKind.NeedsParameter or PertinenceKind.Guided => Tone.Info,
         _ => Tone.Faint,
     };
 
     public static Tone Of(RevertPrediction prediction) => prediction switch
     {
-        RevertPrediction.Exact => Tone.Success,
-        RevertPrediction.Unverified => Tone.Warning,
+        RevertPrediction.WillRestore => Tone.Success,
+        RevertPrediction.Unreadable => Tone.Warning,
         _ => Tone.Faint,
     };
 }

@@ -32,7 +32,7 @@ public sealed class ForgedKeyViewModel : ObservableObject
     /// Every issuer other than Root is shown as a reseller with its sequence, or 0 when there is
     /// none.
     /// </summary>
-    public string Issuer => Key.Info.Issuer != LicenseIssuer.Root ? UiText.Format("Keygen.IssuerReseller", Key.Info.Sequence ?? 0) : "ROOT";
+    public string Issuer => Key.Info.Issuer != LicenseIssuer.Publisher ? UiText.Format("Keygen.IssuerReseller", Key.Info.Sequence ?? 0) : "ROOT";
     /// <summary>
     /// The price is empty when the key has none.
     /// </summary>

@@ -81,7 +81,7 @@ public sealed partial class IdentityViewModel : ObservableObject
         // Never keep the passphrase once used; it is no longer needed and must not linger.
         Passphrase = string.Empty;
 
-        if (status is UnlockStatus.Ready or UnlockStatus.AlreadyUnlocked)
+        if (status is UnlockStatus.Publisher or UnlockStatus.Reseller)
         {
             Error = null;
             Unlocked?.Invoke();

@@ -169,9 +169,9 @@ public sealed class IntelectViewModel : ObservableObject, IPage
             .Where(d => (d.ProblemCode is > 0) ||
                         (d.Class switch
                         {
-                            DriverClassKind.GpuBasic or DriverClassKind.GpuDriver => d.IsPci,
-                            DriverClassKind.Nic => AuditChecks.IsPhysicalNic(d, physicalNics),
-                            DriverClassKind.Sound => AuditChecks.IsSoundChip(d),
+                            DriverClassKind.Display => d.IsPci,
+                            DriverClassKind.Network => AuditChecks.IsPhysicalNic(d, physicalNics),
+                            DriverClassKind.SoundVideo => AuditChecks.IsSoundChip(d),
                             _ => false,
                         }))
             .OrderBy(d => d.Class);
@@ -214,15 +214,15 @@ public sealed class IntelectViewModel : ObservableObject, IPage
     {
         var state = planned.Kind switch
         {
-            PertinenceKind.AlreadyApplied or PertinenceKind.Applied =>
+            PertinenceKind.AlreadyApplied or PertinenceKind.AlreadyOptimal =>
                 new StatusText(DomainText.Kind(planned.Kind), Tone.Success),
-            PertinenceKind.Available or PertinenceKind.Unknown =>
+            PertinenceKind.Pertinent or PertinenceKind.NeedsParameter =>
                 new StatusText(UiText.Get("Intelect.Tweak.Available"), Tone.Info),
             _ => new StatusText(UiText.Get("Intelect.Tweak.NotConcerned"), Tone.Neutral),
         };
 
-        var actionable = planned.Kind is PertinenceKind.Available or PertinenceKind.Applied
-                       or PertinenceKind.AlreadyApplied or PertinenceKind.Unknown;
+        var actionable = planned.Kind is PertinenceKind.Pertinent or PertinenceKind.AlreadyOptimal
+                       or PertinenceKind.AlreadyApplied or PertinenceKind.NeedsParameter;
         return new IntelectTweakRow(
             planned.Definition.Name,
             planned.Definition.What,

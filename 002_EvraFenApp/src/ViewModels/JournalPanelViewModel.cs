@@ -76,10 +76,10 @@ public sealed partial class JournalPanelViewModel : ObservableObject
 
         var tone = entry.Phase switch
         {
-            JournalPhase.ApplyAccepted or JournalPhase.Verified or JournalPhase.Restored => Tone.Success,
-            JournalPhase.ApplyRejected or JournalPhase.VerifyRejected or JournalPhase.ApplyCrashed
-                or JournalPhase.RestoreRejected => Tone.Error,
-            JournalPhase.PreflightDeclined or JournalPhase.CheckDeclined or JournalPhase.AgentChange => Tone.Faint,
+            JournalPhase.Committed or JournalPhase.Verified or JournalPhase.Reverted => Tone.Success,
+            JournalPhase.Failed or JournalPhase.RollbackFailed or JournalPhase.RolledBack
+                or JournalPhase.RevertFailed => Tone.Error,
+            JournalPhase.Noop or JournalPhase.Snapshot => Tone.Faint,
             _ => Tone.Neutral,
         };
 

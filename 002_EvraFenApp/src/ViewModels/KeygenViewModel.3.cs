@@ -221,7 +221,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
     /// </summary>
     private KeygenSession? Session => _access.Session;
 
-    public bool IsRoot => _access.Role == KeygenRole.Root;
+    public bool IsRoot => _access.Role == KeygenRole.Publisher;
     public bool IsReseller => _access.Role == KeygenRole.Reseller;
     /// <summary>
     /// Empty when no role is open, which also leaves Prompt as just its suffix.
@@ -233,7 +233,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
     /// </summary>
     public string IdentityLine => Session switch
     {
-        { Role: KeygenRole.Root } => UiText.Get("Keygen.IdentityRoot"),
+        { Role: KeygenRole.Publisher } => UiText.Get("Keygen.IdentityRoot"),
         { Role: KeygenRole.Reseller } s => UiText.Format("Keygen.IdentitySudo", s.ResellerName ?? string.Empty, s.ResellerKeyId ?? string.Empty),
         _ => string.Empty
     };
@@ -654,7 +654,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
         Alerts.Clear();
         Notes.Load();
         if (Session is not { } session) return;
-        if (session.Role == KeygenRole.Root) LoadSupervision(session);
+        if (session.Role == KeygenRole.Publisher) LoadSupervision(session);
         else LoadBoard(session);
     }
 
@@ -965,7 +965,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
                 test ? UiText.Get("Keygen.Term.Test") : TermLabel(key.Info.DurationDays), key.Info.Serial[..8]));
             // Root keys show their entropy; other keys show the sequence their serial is derived
             // from.
-            if (key.Info.Issuer == LicenseIssuer.Root)
+            if (key.Info.Issuer == LicenseIssuer.Publisher)
                 lines.Add(new TerminalLine(TerminalTone.Step, "entropy",
                     UiText.Get("Keygen.Trace.Entropy"), trace.Entropy, true));
             else
@@ -1091,9 +1091,9 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
         // Only a reseller session imports codes.
         if (Session is not { Role: KeygenRole.Reseller } session) return;
         var outcome = session.ImportCode(CodeInput);
-        CodeTone = outcome == CodeImport.Accepted ? Tone.Success : Tone.Error;
+        CodeTone = outcome == CodeImport.Added ? Tone.Success : Tone.Error;
         CodeMessage = UiText.Get($"Keygen.Code.{outcome}");
-        if (outcome == CodeImport.Accepted)
+        if (outcome == CodeImport.Added)
         {
             // The field is cleared directly because the CodeInput setter would also erase the
             // message just set.
@@ -1130,7 +1130,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
     private void SignCode(LedgerReseller reseller, bool renewal)
     {
         // Only the root signs, and not while a run is playing.
-        if (Session is not { Role: KeygenRole.Root } session || IsForging) return;
+        if (Session is not { Role: KeygenRole.Publisher } session || IsForging) return;
         var today = session.Today;
         // The renewal is described as covering the month after today's: from any day of a month,
         // next is the first day of the following month.
@@ -1191,7 +1191,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
     /// </summary>
     private void ToggleCommission(LedgerReport report)
     {
-        if (Session is not { Role: KeygenRole.Root } session) return;
+        if (Session is not { Role: KeygenRole.Publisher } session) return;
         session.Ledger.SetCommissionReceived(report.KeyId, report.Year, report.Month, !report.CommissionReceived);
         LoadBook();
     }
@@ -1201,7 +1201,7 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
     {
         // Reads a report file chosen by the root, has the session check it, and reports the
         // outcome in ReportMessage and a terminal run.
-        if (Session is not { Role: KeygenRole.Root } session) return;
+        if (Session is not { Role: KeygenRole.Publisher } session) return;
         var path = _ui.AskOpenPath(UiText.Get("Keygen.ReportFilter"));
         if (path is null) return;
         ReportCheck check;

@@ -29,12 +29,12 @@ public static class LagCauses
         {
             [LagProblem.Stutter] = Array.Empty<FindingCode>(),
             [LagProblem.Ping] = Array.Empty<FindingCode>(),
-            [LagProblem.Online] = new[] { FindingCode.InterferingSoftware, FindingCode.FewTweaks },
+            [LagProblem.Online] = new[] { FindingCode.OverlaysRunning, FindingCode.AntiCheatDetected },
             [LagProblem.SlowPc] = new[]
             {
-                FindingCode.ServicesRunning, FindingCode.TelemetryRunning, FindingCode.VisualEffects,
-                FindingCode.GameOptimizationsOff, FindingCode.HardwareSchedulingOff, FindingCode.PathToSsd,
-                FindingCode.PowerSaver, FindingCode.VbsOn, FindingCode.BackgroundApps,
+                FindingCode.StartupItems,
+                FindingCode.HagsAvailableNotEnabled, FindingCode.SystemDiskHdd, FindingCode.GameLibraryOnHdd,
+                FindingCode.PowerPlanBalancedOnDesktop, FindingCode.VbsHvciRunning,
             },
         };
 
@@ -48,13 +48,13 @@ public static class LagCauses
     /// Used to pick only the latency runs that actually measured the gateway.
     /// </summary>
     private static readonly string GatewayMedianKey =
-        EvraFen.Bench.NetworkBench.LegacyGatewayMedianKey;
+        "net." + MetricKeys.GatewayTarget + ".median_ms";
 
     /// <summary>
     /// Reads the packet loss to the gateway from the chosen run.
     /// </summary>
     public static readonly string GatewayLossKey =
-        EvraFen.Bench.NetworkBench.LegacyGatewayLossKey;
+        "net." + MetricKeys.GatewayTarget + ".loss_pct";
 
     /// <summary>
     /// As causas achadas para esta queixa, já na ordem em que o painel as mostra:
@@ -73,9 +73,9 @@ public static class LagCauses
                 // Only VisualEffects is sent to the startup step; a finding at Problem level
                 // becomes a Warning and any other level becomes Info, and the title key is built
                 // from the code, for example "Lag.Cause.PowerSaver".
-                var kind = code == FindingCode.VisualEffects ? NextStepKind.Startup : NextStepKind.Advice;
+                var kind = code == FindingCode.StartupItems ? NextStepKind.Startup : NextStepKind.Advice;
                 causes.Add(new NextStepPlan(kind,
-                    finding.Level == FindingLevel.Problem ? Tone.Warning : Tone.Info,
+                    finding.Level == FindingLevel.Warning ? Tone.Warning : Tone.Info,
                     UiText.Get("Lag.Cause." + code), DomainText.Finding(finding),
                     finding.RelatedTweak, finding.GuidedUri));
             }
@@ -126,7 +126,7 @@ public static class LagCauses
         }
 
         // Os tweaks recomendados que entram no perfil automático.
-        var tweaks = audit.Catalog.Tweaks.Count(t => t.Definition.AutoProfile && t.Kind == PertinenceKind.Recommended);
+        var tweaks = audit.Catalog.Tweaks.Count(t => t.Definition.AutoProfile && t.Kind == PertinenceKind.Pertinent);
         // Counts only tweaks that are both part of the automatic profile and recommended.
         if (tweaks > 0)
         {
@@ -171,7 +171,7 @@ public static class LagCauses
         // Dessa corrida — a do gateway é a rede de verdade; sem ela, nenhuma
         // causa de rede se sustenta.
         var run = state.BenchRuns
-            .Where(r => r.Kind == BenchKind.Latency && r.Metrics.Any(m => m.Key == GatewayMedianKey))
+            .Where(r => r.Kind == BenchKind.Network && r.Metrics.Any(m => m.Key == GatewayMedianKey))
             .MaxBy(r => r.StartedAt);
         // Without a gateway run, only the not-measured cause is added and the loss check is
         // skipped.

@@ -436,7 +436,7 @@ public sealed partial class LoginViewModel : ObservableObject
         // A null check takes the default branch and shows the generic invalid message.
         switch (check?.State)
         {
-            case LicenseState.Licensed:
+            case LicenseState.Valid:
                 // A Licensed state without licence info counts as invalid rather than as a
                 // success.
                 if (check.Info is not null)

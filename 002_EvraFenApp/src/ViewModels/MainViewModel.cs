@@ -36,8 +36,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public string? RoleBadge => _keygen?.Role switch
     {
-        KeygenRole.Root => "ROOT",
-        KeygenRole.Sudo => "SUDO",
+        KeygenRole.Publisher => "ROOT",
+        KeygenRole.Reseller => "SUDO",
         _ => null,
     };
 
@@ -243,7 +243,7 @@ public sealed partial class MainViewModel : ObservableObject
         LicenseHoursLeft = info is { Edition: LicenseEdition.Test, ExpiresAt: { } at }
             ? Math.Max(0, (int)Math.Ceiling((at - Now()).TotalHours))
             : null;
-        LicenseDaysLeft = info is null || info.IsLifetime || info.Edition != LicenseEdition.Achat
+        LicenseDaysLeft = info is null || info.IsLifetime || info.Edition != LicenseEdition.Full
             ? null
             : info.ExpiresOn.DayNumber - Today().DayNumber;
 
@@ -265,8 +265,8 @@ public sealed partial class MainViewModel : ObservableObject
     private void UpdateEdition(LicenseInfo? info)
     {
         var edition = _keygen?.Session is not null
-            ? LicenseEdition.Achat
-            : info?.Edition ?? LicenseEdition.Achat;
+            ? LicenseEdition.Full
+            : info?.Edition ?? LicenseEdition.Full;
         if (edition == Gate.Edition)
             return;
         Gate.Edition = edition;

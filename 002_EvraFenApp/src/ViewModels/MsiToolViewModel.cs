@@ -58,16 +58,16 @@ public sealed class MsiToolViewModel : ObservableObject
             var detected = id == "input.msi.gpu"
                 ? string.Join(" · ", snapshot?.Gpus.Select(g => g.Name) ?? [])
                 : string.Join(" · ", snapshot?.NetAdapters
-                    .Where(n => n.Kind is Core.Model.NetAdapterKind.Wired or Core.Model.NetAdapterKind.Wireless
+                    .Where(n => n.Kind is Core.Model.NetAdapterKind.Ethernet or Core.Model.NetAdapterKind.Wifi
                         && !n.Description.Contains("Virtual", StringComparison.OrdinalIgnoreCase))
                     .Select(n => n.Description) ?? []);
             // Kinds other than the three listed show the planner's reason in a faint tone instead
             // of a state.
             StatusText status = planned.Kind switch
             {
-                PertinenceKind.Inactive => new StatusText(UiText.Get("Tools.Msi.Inactive"), Tone.Warning),
-                PertinenceKind.ActiveSystem => new StatusText(UiText.Get("Tools.Msi.Active"), Tone.Success),
-                PertinenceKind.ActiveManaged => new StatusText(UiText.Get("Tools.Msi.ActiveByGalroza"), Tone.Success),
+                PertinenceKind.Pertinent => new StatusText(UiText.Get("Tools.Msi.Inactive"), Tone.Warning),
+                PertinenceKind.AlreadyOptimal => new StatusText(UiText.Get("Tools.Msi.Active"), Tone.Success),
+                PertinenceKind.AlreadyApplied => new StatusText(UiText.Get("Tools.Msi.ActiveByGalroza"), Tone.Success),
                 _ => new StatusText(DomainText.Reason(planned.Reason), Tone.Faint),
             };
             // Activate exists only when inactive and undo only when this tool enabled it. A
@@ -76,10 +76,10 @@ public sealed class MsiToolViewModel : ObservableObject
                 UiText.Get(nameKey),
                 detected,
                 status,
-                planned.Kind == PertinenceKind.Inactive
+                planned.Kind == PertinenceKind.Pertinent
                     ? new RelayCommand(() => ActivateAsync(planned.Definition))
                     : null,
-                planned.Kind == PertinenceKind.ActiveManaged
+                planned.Kind == PertinenceKind.AlreadyApplied
                     ? new RelayCommand(() => DeactivateAsync(planned.Definition))
                     : null));
         }

@@ -84,14 +84,14 @@ public static class NextSteps
 
         // What went wrong weighs more than anything else: an error masked by an acceptance
         // event would not warn about it.
-        if (audit.Notices.FirstOrDefault(n => n.Code is AuditNoticeCode.ApplyCancelled
-            or AuditNoticeCode.ApplyInterrupted or AuditNoticeCode.ApplyLaunchFailed or AuditNoticeCode.IncompleteLog) is { } notice)
+        if (audit.Notices.FirstOrDefault(n => n.Code is AuditNoticeCode.IncompleteTransactions
+            or AuditNoticeCode.JournalTornTail or AuditNoticeCode.JournalCorrupted or AuditNoticeCode.JournalUnsafe) is { } notice)
             result.Add(new NextStepPlan(NextStepKind.Journal, Tone.Error,
                 UiText.Get("NextStep.Journal"), DomainText.Notice(notice)));
 
         // The pending-reboot finding is handled only here; the hardware loop below excludes it, so
         // it never appears twice.
-        if (audit.Findings.Any(static f => f.Code == FindingCode.PendingReboot))
+        if (audit.Findings.Any(static f => f.Code == FindingCode.RebootPending))
             result.Add(new NextStepPlan(NextStepKind.Reboot, Tone.Warning,
                 UiText.Get("NextStep.Reboot"), UiText.Get("NextStep.RebootDetail")));
 
@@ -104,7 +104,7 @@ public static class NextSteps
 
         // A tweak counts only if it is flagged for the automatic profile and judged applicable: 5
         // flagged tweaks of which 2 are applicable give pending 2 and the plural text.
-        var pending = audit.Catalog.Tweaks.Count(static t => t.Definition.AutoProfile && t.Kind == PertinenceKind.Applicable);
+        var pending = audit.Catalog.Tweaks.Count(static t => t.Definition.AutoProfile && t.Kind == PertinenceKind.Pertinent);
         if (pending > 0)
             result.Add(new NextStepPlan(NextStepKind.Optimize, Tone.Accent,
                 UiText.Format(pending == 1 ? "NextStep.Optimize" : "NextStep.OptimizeMany", pending),
@@ -112,8 +112,8 @@ public static class NextSteps
 
         // One Warning plan per issue, with no detail. It carries the finding's related tweak and
         // guided URI so the bound step has something to act on.
-        foreach (var finding in audit.Findings.Where(static f => f.Level == FindingLevel.Issue
-            && f.Code != FindingCode.PendingReboot))
+        foreach (var finding in audit.Findings.Where(static f => f.Level == FindingLevel.Warning
+            && f.Code != FindingCode.RebootPending))
         {
             result.Add(new NextStepPlan(NextStepKind.Hardware, Tone.Warning,
                 DomainText.Finding(finding), string.Empty,

@@ -195,7 +195,7 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
 
     /// <summary>Le module ne concerne pas ce matériel.</summary>
     private static bool IsIncompatible(PlannedTweak tweak)
-        => tweak.Kind == PertinenceKind.PolicyBlocked;
+        => tweak.Kind == PertinenceKind.Blocked;
 
     /// <summary>Bandeau affiché quand tout ce qui concerne ce matériel est déjà appliqué.</summary>
     public string? AllDoneText { get => _allDoneText; private set => Set(ref _allDoneText, value); }
@@ -364,9 +364,9 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
         _ultraExtras = state.Audit.Catalog.Tweaks
             .Where(t => t.Definition.IsDetox || t.Definition.IsDebloat)
             .Where(t => t.Definition.IsDetox
-                ? t.Definition.Severity is DetoxSeverity.Major or DetoxSeverity.Breaking
-                : t.Definition.DebloatLevel <= DebloatLevel.Safe)
-            .Where(t => t.Kind == PertinenceKind.Useful)
+                ? t.Definition.Severity is DetoxSeverity.Security or DetoxSeverity.Harmful
+                : t.Definition.DebloatLevel <= DebloatLevel.Light)
+            .Where(t => t.Kind == PertinenceKind.Pertinent)
             .ToList();
         // The other properties derived from _ultraExtras are raised later by RaiseComplete.
         Raise(nameof(UltraText));
@@ -378,13 +378,13 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
         // just applied.
         var activeCards = Cards.Where(c => Section(c) == ActiveCards).ToList();
         var optional = activeCards
-            .Where(c => c.Kind == PertinenceKind.Optional || (c.Kind == PertinenceKind.Useful && !c.Definition.AutoProfile))
+            .Where(c => c.Kind == PertinenceKind.NeedsParameter || (c.Kind == PertinenceKind.Pertinent && !c.Definition.AutoProfile))
             .Select(c => c.Name).ToList();
 
         // AllDoneText stays null while at least one active card is Useful and AutoProfile.
         // Otherwise it lists the remaining optional names, or says all done when there are none.
         // IsComplete depends on it, and RaiseComplete below republishes it.
-        AllDoneText = activeCards.Any(c => c.Kind == PertinenceKind.Useful && c.Definition.AutoProfile)
+        AllDoneText = activeCards.Any(c => c.Kind == PertinenceKind.Pertinent && c.Definition.AutoProfile)
             ? null
             : optional.Count == 0
                 ? UiText.Get("Optimization.AllDone")
@@ -456,8 +456,8 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
     private ObservableCollection<TweakCardViewModel> Section(TweakCardViewModel card) =>
         card.Kind switch
         {
-            PertinenceKind.Complete or PertinenceKind.RiskerChoice => DoneCards,
-            PertinenceKind.PolicyBlocked => NotConcernedCards,
+            PertinenceKind.AlreadyApplied or PertinenceKind.AlreadyOptimal => DoneCards,
+            PertinenceKind.Blocked => NotConcernedCards,
             _ => ActiveCards,
         };
 
@@ -498,7 +498,7 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
 
         _updating = true;
         foreach (var card in Cards)
-            card.IsSelected = card.Kind == PertinenceKind.Useful && keep.Contains(card.Id);
+            card.IsSelected = card.Kind == PertinenceKind.Pertinent && keep.Contains(card.Id);
         _updating = false;
 
         OnSelectionChanged();
@@ -638,7 +638,7 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
 
         // Les modules de rang Breaking portent un autre risque que la séquence elle-même :
         // ils se confirment à part, nommément.
-        var breaking = toApply.Where(t => t.Definition.Tier == Tier.Breaking).Select(t => t.Definition.Name).ToList();
+        var breaking = toApply.Where(t => t.Definition.Tier == Tier.Advanced).Select(t => t.Definition.Name).ToList();
         if (breaking.Count > 0 && !_ui.Confirm(new ConfirmRequest(
             UiText.Get("Apply.AdvancedTitle"), UiText.Get("Apply.AdvancedMessage"),
             breaking, UiText.Get("Apply.AdvancedButton"), Destructive: true)))

@@ -129,7 +129,7 @@ public sealed partial class ListParameterViewModel : ParameterViewModel
             // WindowsFolder locations are offered. They are sorted by name, ignoring case under
             // the current culture, and all start unchecked.
             var sortedStartupItems = (hardware?.StartupItems ?? [])
-                .Where(s => s.Enabled && !s.Protected && s.Location is StartupLocation.CurrentUser or StartupLocation.LocalMachine or StartupLocation.WindowsFolder)
+                .Where(s => s.Enabled && !s.Protected && s.Location is StartupLocation.UserRun or StartupLocation.MachineRun or StartupLocation.MachineRun32)
                 .OrderBy(static s => s.Name, StringComparer.CurrentCultureIgnoreCase);
             options.AddRange(sortedStartupItems.Select(s =>
                 new ListOption($"{s.Location}|{s.Name}", s.Name, UiText.Get($"Startup.{s.Location}") + " · " + s.Command, false, Changed)));

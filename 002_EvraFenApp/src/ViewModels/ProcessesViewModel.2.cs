@@ -676,7 +676,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
             // The revert runs only when the journal holds cuts made by the app.
             if (restore.Count > 0)
             {
-                await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["bg.startup.items"] }, DriftPolicy.Plan, null));
+                await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["bg.startup.items"] }, DriftPolicy.Restore, null));
             }
 
             // With nothing unchecked, only the revert runs, so every earlier cut is lifted.

@@ -152,9 +152,9 @@ public sealed class StartupRowViewModel : ObservableObject
     /// WindowsFolder, show "protected". Then startup-folder items, then items disabled by this
     /// tool, then enabled items. Whatever is left was disabled elsewhere.
     /// </summary>
-    public StatusText Status => this.Item.Protected || (!StartupManager.CanSwitch(this.Item) && this.Item.Location is StartupLocation.CurrentUser or StartupLocation.LocalMachine or StartupLocation.WindowsFolder)
+    public StatusText Status => this.Item.Protected || (!StartupManager.CanSwitch(this.Item) && this.Item.Location is StartupLocation.UserRun or StartupLocation.MachineRun or StartupLocation.MachineRun32)
         ? new StatusText(UiText.Get("Processes.Startup.Protected"), Tone.Faint)
-        : this.Item.Location is StartupLocation.StartupFolder or StartupLocation.CommonStartupFolder
+        : this.Item.Location is StartupLocation.UserStartupFolder or StartupLocation.CommonStartupFolder
             ? new StatusText(UiText.Get("Processes.Startup.Folder"), Tone.Faint)
             : this.DisabledByGalroza ? new StatusText(UiText.Get("Processes.Startup.DisabledByGalroza"), Tone.Accent)
             : this.Item.Enabled ? new StatusText(UiText.Get("Processes.Startup.Enabled"), Tone.Success)

@@ -172,7 +172,7 @@ public sealed partial class QosToolViewModel : ObservableObject
             // than edited per executable.
             if (old.Count > 0)
             {
-                await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["net.qos.dscp"] }, DriftPolicy.Refuse));
+                await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["net.qos.dscp"] }, DriftPolicy.Keep));
             }
             // When the merged list is empty, for example after removing the last executable, only
             // the revert runs.

@@ -63,7 +63,7 @@ public sealed class RestorePointToolViewModel : ObservableObject
             var outcome = await Task.Run(() => _engine.CreateRestorePoint(out detail));
             _ui.Notify(outcome switch
             {
-                RestorePointOutcome.Created => new Toast(UiText.Get("Tools.RestorePoint.DoneTitle"), UiText.Get("Tools.RestorePoint.DoneMessage"), Tone.Success, "✓"),
+                RestorePointOutcome.Requested => new Toast(UiText.Get("Tools.RestorePoint.DoneTitle"), UiText.Get("Tools.RestorePoint.DoneMessage"), Tone.Success, "✓"),
                 RestorePointOutcome.Disabled => new Toast(UiText.Get("Tools.RestorePoint.FailTitle"), UiText.Get("Tools.RestorePoint.Disabled"), Tone.Warning, "!"),
                 _ => new Toast(UiText.Get("Tools.RestorePoint.FailTitle"), UiText.Format("Tools.RestorePoint.Failed", detail ?? "—"), Tone.Error, "!"),
             });

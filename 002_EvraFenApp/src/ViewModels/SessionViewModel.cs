@@ -78,7 +78,7 @@ public sealed class SessionViewModel : ObservableObject, IPage
         _selections.Changed += OnSelectionsChanged;
 
         // With no agent card, or a rating other than Worthwhile, install stays disabled.
-        InstallAgentCommand = new AsyncCommand(InstallAgentAsync, () => !IsBusy && !AgentInstalled && AgentCard?.Kind == PertinenceKind.Worthwhile);
+        InstallAgentCommand = new AsyncCommand(InstallAgentAsync, () => !IsBusy && !AgentInstalled && AgentCard?.Kind == PertinenceKind.Pertinent);
         RemoveAgentCommand = new AsyncCommand(RemoveAgentAsync, () => !IsBusy && AgentInstalled);
         SaveCommand = new AsyncCommand(SaveAsync, () => !IsBusy);
 
@@ -311,7 +311,7 @@ public sealed class SessionViewModel : ObservableObject, IPage
 
         if (!int.TryParse(ThresholdText.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out var threshold))
         {
-            issues.Add(new(SessionSettingsProblem.InvalidThreshold, ThresholdText));
+            issues.Add(new(SessionSettingsProblem.ThresholdOutOfRange, ThresholdText));
             // A fallback lets the settings still be built and validated; the recorded issue alone
             // already blocks saving.
             threshold = 1024;
@@ -319,7 +319,7 @@ public sealed class SessionViewModel : ObservableObject, IPage
 
         if (!int.TryParse(IntervalText.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out var interval))
         {
-            issues.Add(new(SessionSettingsProblem.InvalidInterval, IntervalText));
+            issues.Add(new(SessionSettingsProblem.IntervalOutOfRange, IntervalText));
             interval = 10;
         }
 

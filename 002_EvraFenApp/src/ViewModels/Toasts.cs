@@ -24,8 +24,8 @@ public static class Celebration
     /// <summary>The result of a pass that writes: in full, partially, or into a no-op.</summary>
     public static Toast Applied(BatchReport report, bool ultra = false)
     {
-        int proven = report.Tweaks.Count(t => t.Outcome == TweakOutcome.Applied);
-        int skipped = report.Tweaks.Count(t => t.Outcome is TweakOutcome.Unsupported or TweakOutcome.Unavailable);
+        int proven = report.Tweaks.Count(t => t.Outcome == TweakOutcome.Committed);
+        int skipped = report.Tweaks.Count(t => t.Outcome is TweakOutcome.RolledBack or TweakOutcome.RollbackFailed);
         // Skipped tweaks take precedence: even with some applied, the toast is a warning naming
         // both counts.
         if (skipped > 0)
@@ -52,7 +52,7 @@ public static class Celebration
     public static Toast Reverted(RevertReport report)
     {
         int restored = report.Tweaks.Count(t => t.Outcome == TweakOutcome.Reverted);
-        int blocked = report.Tweaks.Count(t => t.Outcome == TweakOutcome.Blocked);
+        int blocked = report.Tweaks.Count(t => t.Outcome == TweakOutcome.RevertFailed);
         // With nothing blocked this is a full revert. A restored count of zero takes the plural
         // form.
         if (blocked == 0)

@@ -47,14 +47,14 @@ public sealed class TweakCardViewModel : ObservableObject
             ? new[]
             {
                 new Badge(DomainText.Severity(d.Severity).ToUpper(CultureInfo.CurrentCulture),
-                    d.Severity is DetoxSeverity.Critical or DetoxSeverity.Important ? Tone.Danger : Tone.Info),
+                    d.Severity is DetoxSeverity.Security or DetoxSeverity.Harmful ? Tone.Danger : Tone.Info),
                 new Badge(DomainText.Evidence(d.Evidence)),
                 new Badge(DomainText.ActivationBadge(d.Activation), Tone.Warning),
                 new Badge(DomainText.Status(d.Status), Tone.Warning),
             }
             : new[]
             {
-                new Badge(DomainText.Tier(d.Tier), d.Tier == Tier.Core ? Tone.Info : Tone.Warning),
+                new Badge(DomainText.Tier(d.Tier), d.Tier == Tier.Safe ? Tone.Info : Tone.Warning),
                 new Badge(DomainText.Evidence(d.Evidence)),
                 new Badge(DomainText.ActivationBadge(d.Activation), Tone.Warning),
                 new Badge(DomainText.Status(d.Status), Tone.Warning),
@@ -88,7 +88,7 @@ public sealed class TweakCardViewModel : ObservableObject
         SetPlanned(planned, simulated: false);
         // Ce qui est déjà fait ou hors de portée se referme : le détail technique reste
         // une action volontaire.
-        _isExpanded = IsSelectable || Kind is PertinenceKind.Unknown;
+        _isExpanded = IsSelectable || Kind is PertinenceKind.NeedsParameter;
     }
 
     public TweakDefinition Definition { get; }
@@ -134,7 +134,7 @@ public sealed class TweakCardViewModel : ObservableObject
         private set => Set(ref field, value);
     }
 
-    public bool IsSelectable => Kind is PertinenceKind.Applicable or PertinenceKind.NeedsElevation;
+    public bool IsSelectable => Kind is PertinenceKind.Pertinent or PertinenceKind.NeedsParameter;
 
     private bool _isSelected;
     /// <summary>
@@ -190,7 +190,7 @@ public sealed class TweakCardViewModel : ObservableObject
     public RelayCommand UnlockCommand =>
         _unlockCommand ??= new RelayCommand(() => LockedRequested?.Invoke());
 
-    public bool IsDone => Kind is PertinenceKind.AlreadyApplied or PertinenceKind.NotApplicable;
+    public bool IsDone => Kind is PertinenceKind.AlreadyApplied or PertinenceKind.AlreadyOptimal;
     /// <summary>
     /// Done cards read as ticked even though IsSelected is false; writing goes through IsSelected,
     /// which refuses non-selectable cards.
@@ -255,7 +255,7 @@ public sealed class TweakCardViewModel : ObservableObject
     {
         Kind = planned.Kind;
         Status = new StatusText(DomainText.Kind(planned.Kind), Tones.Of(planned.Kind));
-        Reason = planned.Reason is { Code: not (ReasonCode.Applicable or ReasonCode.AlreadyApplied) }
+        Reason = planned.Reason is { Code: not (ReasonCode.AlreadyOptimal or ReasonCode.AlreadyApplied) }
             ? DomainText.Reason(WithParameterLabel(planned.Reason))
             : null;
 
@@ -294,7 +294,7 @@ public sealed class TweakCardViewModel : ObservableObject
     {
         // Only the two codes that name a parameter are rewritten, and only when Args has a first
         // element to hold that name.
-        if (reason.Code is not (ReasonCode.FormatUnrecognized or ReasonCode.OutOfRange)
+        if (reason.Code is not (ReasonCode.ParameterInvalid or ReasonCode.ParameterRequired)
             || reason.Args.Count == 0)
             return reason;
 

@@ -31,12 +31,12 @@ public sealed class UpgradeViewModel
     /// </summary>
     private static readonly (EditionFeature Feature, string Key)[] Parts =
     [
-        (EditionFeature.EvraFenCore, "Icon.Optimization"),
-        (EditionFeature.EvraFenLiveTweak, "Icon.Debloat"),
-        (EditionFeature.VlooTooling, "Icon.Detox"),
-        (EditionFeature.RStripper, "Icon.Cleaner"),
-        (EditionFeature.DeviceTool, "Icon.Tools"),
-        (EditionFeature.Systrim, "Icon.Processes"),
+        (EditionFeature.Optimization, "Icon.Optimization"),
+        (EditionFeature.Debloat, "Icon.Debloat"),
+        (EditionFeature.Detox, "Icon.Detox"),
+        (EditionFeature.Cleaner, "Icon.Cleaner"),
+        (EditionFeature.Tools, "Icon.Tools"),
+        (EditionFeature.ProcessPrepare, "Icon.Processes"),
     ];
 
     /// <summary>Ce que l'offre achetée rend possible.</summary>

@@ -108,7 +108,7 @@ public sealed partial class AppliedTweakViewModel : ObservableObject
     /// <summary>
     /// Computed on each read: true as soon as one action is predicted Drifted.
     /// </summary>
-    public bool HasDrift => _item.Actions.Any(a => a.Prediction == RevertPrediction.Drifted);
+    public bool HasDrift => _item.Actions.Any(a => a.Prediction == RevertPrediction.Drift);
 
     public bool IsSelected
     {
@@ -374,8 +374,8 @@ public sealed partial class RestoreViewModel : ObservableObject, IPage
                 new ReadOnlyCollection<ReportLine>(lines),
                 UiText.Format(
                     "Report.Summary",
-                    recovery.Recovered.Count(t => t.Outcome == TweakOutcome.Succeeded),
-                    recovery.Recovered.Count(t => t.Outcome != TweakOutcome.Succeeded)));
+                    recovery.Recovered.Count(t => t.Outcome == TweakOutcome.RolledBack),
+                    recovery.Recovered.Count(t => t.Outcome != TweakOutcome.RolledBack)));
         }, "Restore.Recovering");
     }
 

@@ -125,20 +125,20 @@ internal sealed partial class AgentTray : IDisposable
 
             switch (e.Code)
             {
-                case AgentEventCode.SessionStart:
+                case AgentEventCode.SessionStarted:
                     Balloon(UiText.Format("Agent.BalloonStartTitle", title),
                             UiText.Format("Agent.BalloonStart", _agent.Settings.PauseTweaks.Count));
                     break;
-                case AgentEventCode.SessionEnd:
+                case AgentEventCode.SessionEnded:
                     // The matched start is the latest SessionStart at or before this end, and with
                     // none the duration reads 0. Example: a start at 20:00:00 and an end at
                     // 20:44:40 give 44.67 minutes, rounded to 45.
-                    var start = history.LastOrDefault(h => h.Code == AgentEventCode.SessionStart && h.At <= e.At);
+                    var start = history.LastOrDefault(h => h.Code == AgentEventCode.SessionStarted && h.At <= e.At);
                     int minutes = start is null ? 0 : (int)Math.Round((e.At - start.At).TotalMinutes);
                     // The end counts as failed when any aborted or corrupted event is stamped at
                     // or after the matched start, or at or after the end itself when no start was
                     // found.
-                    bool failed = history.Any(h => h.Code is AgentEventCode.SessionAborted or AgentEventCode.SessionCorrupted
+                    bool failed = history.Any(h => h.Code is AgentEventCode.Halted or AgentEventCode.RestoreFailed
                                                    && h.At >= (start?.At ?? e.At));
                     Balloon(UiText.Format("Agent.BalloonEndTitle", title),
                             UiText.Format(failed ? "Agent.BalloonEndFailed" : "Agent.BalloonEnd", minutes));
