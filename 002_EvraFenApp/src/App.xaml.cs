@@ -69,7 +69,7 @@ namespace EvraFen.App
         private static WelcomeFacts Facts()
         {
             int? active;
-            try { active = AppComposition.Create().Context.ReadJournal().journal.ActiveTweakIds.Count; }
+            try { active = AppComposition.Create().Context.ReadJournal().State.ActiveTweakIds.Count; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { active = null; }
             return new WelcomeFacts(TweakCatalog.LoadEmbedded().All.Count, MythCatalog.LoadEmbedded().Count, active);
         }

@@ -389,7 +389,7 @@ internal static class BenchCommands
 
         // The report lists only the catalog definitions whose ids are active in the journal, so
         // tweaks that were reverted or never applied are left out.
-        var active = host.Engine.ReadJournal().Journal.ActiveTweakIds;
+        var active = host.Engine.ReadJournal().State.ActiveTweakIds;
         var definitions = host.Engine.Catalog.All.Where(t => active.Contains(t.Id));
         var input = ReportInputFactory.Create(CliHost.AppVersion, host.Clock.UtcNow, host.Profile, definitions, runs);
         File.WriteAllText(output.FullName, HtmlReport.Build(input));

@@ -44,7 +44,7 @@ public sealed class CliHost
     /// </summary>
     public Func<LicenseInfo?> License { get; init; } = () => new LicenseInfo("TEST", new DateOnly(2026, 1, 1));
 
-    public Func<string, LicenseCheck> ActivateLicense { get; init; } = _ => new LicenseCheck(LicenseState.Missing);
+    public Func<string, LicenseCheck> ActivateLicense { get; init; } = _ => new LicenseCheck(LicenseState.Missing, null);
 
     public Func<bool> AgentRunning { get; init; } = () => false;
 

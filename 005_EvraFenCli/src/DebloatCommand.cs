@@ -146,14 +146,14 @@ internal static class DebloatCommand
         }
 
         // Items that are skipped are still listed, together with the reason they are skipped.
-        foreach (var tweak in plan.Tweaks.Where(t => t.Kind is PertinenceKind.AlreadyApplied or PertinenceKind.NotRelevant))
+        foreach (var tweak in plan.Tweaks.Where(t => t.Kind is PertinenceKind.AlreadyApplied or PertinenceKind.NotPertinent))
         {
             o.WriteLine($"  ○ {tweak.Definition.Id,-30} {Text.Reason(tweak.Reason)}");
         }
 
-        // Items of kind Relevant are counted on their own here; the note printed afterwards says
+        // Items of kind NotPertinent (absent) are counted on their own here; the note printed afterwards says
         // OneDrive is never removed automatically.
-        var onedrive = plan.Tweaks.Count(t => t.Kind == PertinenceKind.Relevant);
+        var onedrive = plan.Tweaks.Count(t => t.Kind == PertinenceKind.NotPertinent);
         o.WriteLine();
         o.WriteLine(Text.DebloatSummary(plan.Tweaks.Count, plan.ToApply.Count(), onedrive));
         o.WriteLine("OneDrive n'est jamais supprimé automatiquement : certains fichiers peuvent n'exister qu'en ligne. Vérifie-les, puis désinstalle-le toi-même (Paramètres > Applications).");

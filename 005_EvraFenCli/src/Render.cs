@@ -9,7 +9,7 @@ namespace EvraFen.Cli;
 internal static class Render
 {
     /// <summary>
-    /// Renders the read-only audit. Windows Server 2025 notices go first as a banner, and every
+    /// Renders the read-only audit. Windows 10 end-of-support notices go first as a banner, and every
     /// other notice is listed later under the journal section, so each notice is printed exactly
     /// once.
     /// </summary>
@@ -17,7 +17,7 @@ internal static class Render
     {
         o.WriteLine(Text.Header("AUDIT (lecture seule)"));
         o.WriteLine();
-        foreach (AuditNotice notice in report.Notices.Where(n => n.Code == AuditNoticeCode.WindowsServer2025))
+        foreach (AuditNotice notice in report.Notices.Where(n => n.Code == AuditNoticeCode.Windows10EndOfSupport))
         {
             o.WriteLine("!! " + Text.Notice(notice));
             o.WriteLine();
@@ -47,7 +47,7 @@ internal static class Render
 
         // This filter is the exact complement of the banner filter above. Change both together, or
         // a notice will be dropped or printed twice.
-        List<AuditNotice> journalNotices = report.Notices.Where(n => n.Code != AuditNoticeCode.WindowsServer2025).ToList();
+        List<AuditNotice> journalNotices = report.Notices.Where(n => n.Code != AuditNoticeCode.Windows10EndOfSupport).ToList();
         if (journalNotices.Count > 0)
         {
             o.WriteLine("AVIS // À LIRE");
@@ -61,23 +61,23 @@ internal static class Render
         if (report.Findings.Count > 0)
         {
             o.WriteLine("MACHINE // CONTRÔLES");
-            // Findings with the ProprietaryPowerSchemeLive code are never printed here. The
+            // Findings with the PowerPlanThirdParty code are never printed here. The
             // section header still appears if they are the only findings, because the count check
             // runs before filtering.
             foreach (AuditFinding finding in report.Findings.Where(
-                f => f.Code is not FindingCode.ProprietaryPowerSchemeLive))
+                f => f.Code is not FindingCode.PowerPlanThirdParty))
             {
                 string mark = finding.Level switch
                 {
                     FindingLevel.Ok => "·",
-                    FindingLevel.Attention => "●",
+                    FindingLevel.Warning => "●",
                     _ => "○",
                 };
                 o.WriteLine($"  {mark} {Text.Level(finding.Level),-11} {Text.Finding(finding)}");
-                // The pattern binds as RelatedTweak not null AND (Attention or Manual). Ok
+                // The pattern binds as RelatedTweak not null AND (Warning or Info). Ok
                 // findings never show the tweak hint.
                 if (finding.RelatedTweak is not null
-                    && finding.Level is FindingLevel.Attention or FindingLevel.Manual)
+                    && finding.Level is FindingLevel.Warning or FindingLevel.Info)
                 {
                     o.WriteLine($"      → tweak : {finding.RelatedTweak}");
                 }
@@ -210,7 +210,7 @@ internal static class Render
 
             // Activation is only reported for tweaks that were actually reverted. A failed or
             // skipped revert needs no reboot or logoff.
-            if (t.Outcome == TweakOutcome.Reverted && t.Activation != Activation.None)
+            if (t.Outcome == TweakOutcome.Reverted && t.Activation != Activation.Immediate)
             {
                 o.WriteLine("      activation : " + Text.Activation(t.Activation));
             }
@@ -225,31 +225,31 @@ internal static class Render
         var counts = plan.Tweaks.GroupBy(t => t.Kind).ToDictionary(g => g.Key, g => g.Count());
         int n(PertinenceKind k) => counts.GetValueOrDefault(k);
 
-        o.WriteLine($"TWEAKS // {n(PertinenceKind.ToApply)} à appliquer · {n(PertinenceKind.AlreadyOptimal)} déjà optimaux · " +
-                    $"{n(PertinenceKind.AlreadyApplied)} déjà appliqués · {n(PertinenceKind.NotRelevant)} non pertinents · " +
-                    $"{n(PertinenceKind.Blocked)} bloqués · {n(PertinenceKind.NeedsChoice)} à choisir · " +
-                    $"{n(PertinenceKind.ManualSteps)} étapes manuelles");
+        o.WriteLine($"TWEAKS // {n(PertinenceKind.Pertinent)} à appliquer · {n(PertinenceKind.AlreadyOptimal)} déjà optimaux · " +
+                    $"{n(PertinenceKind.AlreadyApplied)} déjà appliqués · {n(PertinenceKind.NotPertinent)} non pertinents · " +
+                    $"{n(PertinenceKind.Blocked)} bloqués · {n(PertinenceKind.NeedsParameter)} à choisir · " +
+                    $"{n(PertinenceKind.Guided)} étapes manuelles");
 
         foreach (PlannedTweak pt in plan.Tweaks)
         {
             TweakDefinition def = pt.Definition;
-            string mark = pt.Kind == PertinenceKind.ToApply ? "●" : "○";
+            string mark = pt.Kind == PertinenceKind.Pertinent ? "●" : "○";
             // Only non-Verified statuses get a tag. AutoProfile false adds MANUEL, so a tweak can
             // show both tags.
-            string status = def.Status != VerificationStatus.Verified
+            string status = def.Status != VerificationStatus.Confirmed
                 ? " · " + def.Status.ToString().ToUpperInvariant()
                 : string.Empty;
             string maintenance = status + (def.AutoProfile ? string.Empty : " · MANUEL");
             o.WriteLine($"  {mark} {Text.Kind(pt.Kind),-14} {def.Id}");
             o.WriteLine($"      {def.Name} [{def.Tier.ToString().ToUpperInvariant()} · {def.Evidence.ToString().ToUpperInvariant()}{maintenance}]");
-            // Reason may be null. GeneralNotRelevant is left out as carrying no information beyond
+            // Reason may be null. AlreadyOptimal and AlreadyApplied are left out as carrying no information beyond
             // the kind column.
-            if (pt.Reason is { Code: not ReasonCode.GeneralNotRelevant })
+            if (pt.Reason is { Code: not (ReasonCode.AlreadyOptimal or ReasonCode.AlreadyApplied) })
             {
                 o.WriteLine("      → " + Text.Reason(pt.Reason));
             }
 
-            if (pt.Kind == PertinenceKind.NeedsChoice)
+            if (pt.Kind == PertinenceKind.NeedsParameter)
             {
                 foreach (TweakParameter parameter in def.Parameters)
                 {
@@ -262,7 +262,7 @@ internal static class Render
                 }
             }
 
-            if (pt.Kind == PertinenceKind.ManualSteps)
+            if (pt.Kind == PertinenceKind.Guided)
             {
                 GuidedStep? guided = def.Guided;
                 if (guided is not null)
@@ -279,7 +279,7 @@ internal static class Render
                 o.WriteLine("      " + key + " = " + value.Replace("\n", ", ", StringComparison.Ordinal));
             }
 
-            if (pt.Kind == PertinenceKind.ToApply)
+            if (pt.Kind == PertinenceKind.Pertinent)
             {
                 foreach (PlannedAction action in pt.Actions)
                 {
@@ -293,7 +293,7 @@ internal static class Render
                     o.WriteLine($"        actuel {action.CurrentText} → prévu {action.DesiredText}{note}");
                 }
 
-                if (def.Activation != Activation.None)
+                if (def.Activation != Activation.Immediate)
                 {
                     o.WriteLine("      activation : " + Text.Activation(def.Activation));
                 }

@@ -88,7 +88,7 @@ internal static class SessionCommand
     /// </summary>
     private static string LogonTask(PlannedTweak? task) => task?.Kind switch
     {
-        PertinenceKind.ToApply => "absente (apply --id session.agent pour l'installer)",
+        PertinenceKind.Pertinent => "absente (apply --id session.agent pour l'installer)",
         PertinenceKind.AlreadyOptimal or PertinenceKind.AlreadyApplied => "installée",
         null => "illisible",
         _ => DomainText.Reason(task.Reason!),

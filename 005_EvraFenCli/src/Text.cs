@@ -250,7 +250,7 @@ internal static partial class Text
     /// range throws.
     /// </summary>
     public static string LicenseExpired(Core.Licensing.LicenseInfo? info) =>
-        info is { Edition: Core.Licensing.LicenseEdition.FiftyTest, ExpiresAt: { } trialEnd }
+        info is { Edition: Core.Licensing.LicenseEdition.Test, ExpiresAt: { } trialEnd }
             ? $"Tes 48 h de 50TESTKEY ont pris fin le {trialEnd.ToLocalTime():dd/MM/yyyy HH:mm}. Annuler (revert) reste possible sans clé."
             : $"Clé n° {info!.Serial[..8]} expirée le {info.ExpiresOn:dd/MM/yyyy}. Annuler (revert) reste possible sans clé.";
 
@@ -301,7 +301,7 @@ internal static partial class Text
     /// invalid day, which is why LicenseExpired prints it without subtracting.
     /// </summary>
     private static string Term(Core.Licensing.LicenseInfo info) =>
-        info is { Edition: Core.Licensing.LicenseEdition.FiftyTest, ExpiresAt: { } trialEnd }
+        info is { Edition: Core.Licensing.LicenseEdition.Test, ExpiresAt: { } trialEnd }
             ? $"50TESTKEY : la moitié d'EVRAFEN jusqu'au {trialEnd.ToLocalTime():dd/MM/yyyy HH:mm}"
             : info.IsLifetime ? "à vie" : $"valable jusqu'au {info.ExpiresOn.AddDays(-1):dd/MM/yyyy} inclus";
 

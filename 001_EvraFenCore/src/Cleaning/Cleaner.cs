@@ -1,5 +1,6 @@
 namespace EvraFen.Core.Cleaning;
 
+using EvraFen.Core.Abstractions;
 using EvraFen.Core.Engine;
 
 /// <summary>
@@ -76,7 +77,7 @@ public sealed class Cleaner
         }
         // One decision covers the whole run; later deletions do not ask again.
         var decision = context.WritePolicy.Evaluate(
-            new WriteScope([WriteScopeId], BackupFileCreated: false));
+            new WriteScope([WriteScopeId], HardwareTest: false));
         if (!decision.Allowed) throw new WriteNotAllowedException(decision);
 
         var operations = CleanerCatalog.ForMode(mode, services.Paths());

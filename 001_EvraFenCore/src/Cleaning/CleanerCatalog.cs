@@ -154,7 +154,7 @@ public static class CleanerCatalog
         [
             new CleanTarget.Contents(Path.Combine(local, "Steam", "htmlcache")),
             .. p.SteamFolder is null
-                ? []
+                ? (CleanTarget[])[]
                 :
                 [
                     new CleanTarget.Contents(Path.Combine(p.SteamFolder, "appcache", "httpcache")),

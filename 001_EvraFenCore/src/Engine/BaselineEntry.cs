@@ -11,5 +11,5 @@ public sealed record BaselineEntry(
     int Action,
     string Target,
     PrimitiveState? State,
-    string? Text,
+    string? Description,
     string? Problem);

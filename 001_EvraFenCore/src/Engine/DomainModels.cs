@@ -18,9 +18,9 @@ public sealed record BatchReport(
     /// <summary>Status of the system restore point for this batch.</summary>
     public RestorePointStatus RestorePoint { get; init; }
 
-    /// <summary>Whether any tweak failed or was skipped due to a safety refusal.</summary>
+    /// <summary>Whether any tweak failed, whether or not its change was put back.</summary>
     public bool HasFailures =>
-        Tweaks.Any(t => t.Outcome is TweakOutcome.Failed or TweakOutcome.SkippedSafety);
+        Tweaks.Any(t => t.Outcome is TweakOutcome.RolledBack or TweakOutcome.RollbackFailed);
 }
 
 /// <summary>Which batches the engine should undo.</summary>

@@ -159,14 +159,14 @@ public static class GameSession
         }
 
         // A literal JSON null deserializes to a null object; that case is reported as
-        // UnsupportedFormat with a null value, since there is no format number to show.
+        // FormatUnknown with a null value, since there is no format number to show.
         if (file is null || file.Format != Format)
         {
             // Forward-incompatible (or no usable object at all). Refuse with conservative
             // defaults AND an explanation: silently running with whatever shape we guessed would
             // be exactly the quiet mishap this service must never cause.
             return (GameSessionSettings.Default,
-                [new SessionSettingsIssue(SessionSettingsProblem.UnsupportedFormat, file?.Format.ToString(CultureInfo.InvariantCulture))]);
+                [new SessionSettingsIssue(SessionSettingsProblem.FormatUnknown, file?.Format.ToString(CultureInfo.InvariantCulture))]);
         }
 
         // Normalize: trimmed, non-empty, distinct game names; an absent field takes its default

@@ -385,7 +385,7 @@ public sealed class GameSessionAgent : IDisposable
             _context.EnsureCanWrite(["mem.standby.purge"]);
             _context.Services.MemoryLists.PurgeStandby();
             // Logs the free memory measured before the purge, in whole MB, rounded down.
-            Add(AgentEventCode.Purged, (free.Value / Megabyte).ToString(CultureInfo.InvariantCulture));
+            Add(AgentEventCode.StandbyPurged, (free.Value / Megabyte).ToString(CultureInfo.InvariantCulture));
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {

@@ -189,8 +189,8 @@ public sealed class Planner
                 }
 
                 plannedActions.Add(new PlannedAction(i, primitive.Target,
-                    primitive.Describe(state), primitive.DescribeDesired(), satisfied: false, skipped: true,
-                    requiresReboot: blockedByPlan));
+                    primitive.Describe(state), primitive.DescribeDesired(), Satisfied: false, TargetAbsent: true,
+                    OnPendingPlan: blockedByPlan));
                 continue;
             }
 
@@ -200,8 +200,8 @@ public sealed class Planner
 
 
             plannedActions.Add(new PlannedAction(i, primitive.Target,
-                primitive.Describe(state), primitive.DescribeDesired(), satisfied, skipped: false,
-                requiresReboot: blockedByPlan));
+                primitive.Describe(state), primitive.DescribeDesired(), satisfied, TargetAbsent: false,
+                OnPendingPlan: blockedByPlan));
         }
 
         // Every target was missing and optional, so there is nothing to change.
@@ -238,7 +238,7 @@ public sealed class Planner
         if (guided.Detector is { } detector)
         {
             // A failing detector counts as not done, so the guided step is still offered.
-            try { done = _context.Services.GuidedChecks.IsDone(detector); }
+            try { done = _context.Services.GuidedChecks.IsDone(detector) == true; }
             catch (Exception ex) when (ex is not OutOfMemoryException) { done = false; }
         }
 

@@ -38,6 +38,15 @@ public static partial class ProfileResolver
     // Empty set: the resolver does not narrow by tweak exclusion; detox/debloat/session
     // tweaks are already kept out of auto-profile by the guardrail predicate above.
     private static readonly IReadOnlySet<string> NoTweaks = new HashSet<string>();
+
+    // Each kind takes the risk tiers up to its own, in the tiers' order: Safe takes Safe tweaks,
+    // Competitive adds Moderate ones, Max takes every tier.
+    private static bool Includes(ProfileKind kind, TweakDefinition tweak) => kind switch
+    {
+        ProfileKind.Safe => tweak.Tier == Tier.Safe,
+        ProfileKind.Competitive => tweak.Tier <= Tier.Moderate,
+        _ => true,
+    };
 }
 
 /// <summary>

@@ -36,7 +36,8 @@ public static class StartupManager
     /// </summary>
     public static bool CanSwitch(StartupItemInfo item) =>
         !item.Protected
-        && item.Location is StartupLocation.Run or StartupLocation.RunOnce or StartupLocation.StartupFolder
+        && item.Location is StartupLocation.UserRun or StartupLocation.MachineRun or StartupLocation.MachineRun32
+            or StartupLocation.UserStartupFolder or StartupLocation.CommonStartupFolder
         && !StartupItemsPrimitive.IsProtected(item.Name);
 
     /// <summary>

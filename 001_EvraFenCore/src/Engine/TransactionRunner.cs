@@ -201,7 +201,7 @@ public sealed class TransactionRunner
 
         // Logoff and reboot activations commit as "pending" because the change takes effect only
         // after that event.
-        var pending = tweak.Activation is Activation.LogoffRequired or Activation.RebootRequired;
+        var pending = tweak.Activation is Activation.Logoff or Activation.Reboot;
         journal.Append(new JournalEntry { Batch = batch, Tweak = tweak.Id, Phase = JournalPhase.Committed, Detail = pending ? "pending" : null });
         return new TweakReport(tweak.Id, TweakOutcome.Committed, tweak.Activation, reports);
     }
@@ -251,7 +251,7 @@ public sealed class TransactionRunner
             // restore every remaining action.
             allBackToSnapshot &= matches;
             journal.Append(Entry(batch, tweak, i, matches ? JournalPhase.RolledBack : JournalPhase.RollbackFailed, primitive.Target, restored, trouble));
-            reports.Add(new ActionReport(i, primitive.Target, primitive.Describe(snapshot), restored is null ? null : primitive.Describe(restored), matches ? ActionOutcome.Restored : ActionOutcome.RestoreFailed, trouble));
+            reports.Add(new ActionReport(i, primitive.Target, primitive.Describe(snapshot), restored is null ? null : primitive.Describe(restored), matches ? ActionOutcome.RolledBack : ActionOutcome.RollbackFailed, trouble));
         }
 
         // The tweak-level phase repeats the original error, not any rollback trouble.

@@ -7,7 +7,7 @@ public sealed record TweakReport(string TweakId, TweakOutcome Outcome,
     Activation Activation, IReadOnlyList<ActionReport> Actions, string? Error = null)
 {
     /// <summary>Applied, but the tweak still needs an activation step.</summary>
-    public bool NeedsActivation => Outcome == TweakOutcome.Applied && Activation != Activation.None;
+    public bool NeedsActivation => Outcome == TweakOutcome.Committed && Activation != Activation.Immediate;
 }
 
 /// <param name="TornTailRepaired">The journal ended with the bytes of a write that never completed.</param>

@@ -45,18 +45,24 @@ public sealed record JournalLoadResult(
     JournalIntegrity Integrity,
     string? Problem = null);
 
+/// <summary>The JSON form of journal lines, shared by files that store engine state.</summary>
+public static class JournalJson
+{
+    public static readonly JsonSerializerOptions Options = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Converters = { new JsonStringEnumConverter() },
+    };
+}
+
 /// <summary>
 /// The journal over its storage. Appends are whole lines; nothing is ever rewritten except
 /// cutting off a torn tail.
 /// </summary>
 public sealed class Journal
 {
-    private static readonly JsonSerializerOptions Json = new()
-    {
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-        Converters = { new JsonStringEnumConverter() },
-    };
+    private static readonly JsonSerializerOptions Json = JournalJson.Options;
 
     private readonly IJournalStorage _storage;
     private readonly IClock _clock;

@@ -134,8 +134,8 @@ public sealed class IntelectViewModel : ObservableObject, IPage
         // driver-age finding comes first; equal ids keep their source order, since `OrderBy` is
         // stable.
         var findings = state.Audit.Findings
-            .Where(f => CheckIds.Contains(f.Id))
-            .OrderBy(f => Array.IndexOf(CheckIds, f.Id))
+            .Where(f => CheckIds.Contains(f.Code.ToString()))
+            .OrderBy(f => Array.IndexOf(CheckIds, f.Code.ToString()))
             .Select(Finding)
             .ToList();
         // Only warning-toned findings go to `Attention`; every other tone, error included, lands

@@ -606,7 +606,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
 
         // Holds the (Location, Name) pairs that the journal's tweaks report as cut by the app;
         // tuples compare by value in the set.
-        var disabledByUs = StartupManager.DisabledByGalroza(_engine.Context.ReadJournal().tweaks).ToHashSet();
+        var disabledByUs = StartupManager.DisabledByGalroza(_engine.Context.ReadJournal().State).ToHashSet();
         // Ordering by the negated CanSwitch puts switchable items first, because false sorts
         // before true; names then decide.
         foreach (var item in detected.StartupItems.OrderBy(i => !StartupManager.CanSwitch(i)).ThenBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase))
@@ -650,7 +650,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
             return;
         }
 
-        var committed = _engine.Context.ReadJournal().tweaks;
+        var committed = _engine.Context.ReadJournal().State;
         var restore = StartupManager.DisabledByGalroza(committed);
         // Wanted is the whole set of unchecked switchable entries, not only the changes, because
         // the revert below first restores every earlier cut.
