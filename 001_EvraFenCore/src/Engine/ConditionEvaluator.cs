@@ -33,13 +33,13 @@ public static class ConditionEvaluator
             return new Reason(ReasonCode.BuildTooHigh, maxBuild.ToString(CultureInfo.InvariantCulture));
 
         // The detail lists the accepted families joined by '|', not the machine's family.
-        if (c.Os is { } osFamily && !osFamily.Contains(p.Os.Family))
+        if (c.Os is { Count: > 0 } osFamily && !osFamily.Contains(p.Os.Family))
             return new Reason(ReasonCode.OsMismatch, string.Join('|', osFamily));
 
         if (c.Insider is { } insider && p.Os.IsInsider != insider)
             return new Reason(ReasonCode.InsiderMismatch);
 
-        if (c.FormFactor is { } formFactors)
+        if (c.FormFactor is { Count: > 0 } formFactors)
         {
             // A condition the profile can't answer refuses with DetectionUnavailable naming the
             // field, rather than passing.
@@ -48,14 +48,14 @@ public static class ConditionEvaluator
                 return new Reason(ReasonCode.FormFactorMismatch, form.ToString());
         }
 
-        if (c.CpuClass is { } cpuClasses)
+        if (c.CpuClass is { Count: > 0 } cpuClasses)
         {
             if (p.CpuClass is not { } cpu) return Unknown("cpuClass");
             if (!cpuClasses.Contains(cpu))
                 return new Reason(ReasonCode.CpuClassMismatch, cpu.ToString());
         }
 
-        if (c.GpuVendor is { } gpuVendors)
+        if (c.GpuVendor is { Count: > 0 } gpuVendors)
         {
             if (p.GpuVendors is not { } vendors) return Unknown("gpuVendor");
             // Passes when any one required vendor is present; the detail lists the vendors the

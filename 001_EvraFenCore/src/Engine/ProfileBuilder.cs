@@ -28,7 +28,7 @@ public static class ProfileBuilder
             FormFactor = hardware.Platform.FormFactor,
             GpuVendors = physicalGpus.Count == 0
                 ? null
-                : physicalGpus.Where(g => !g.IsSoftware).Select(g => g.Vendor.Value).ToHashSet(),
+                : physicalGpus.Where(g => !g.IsSoftware).Select(g => g.Vendor).OfType<GpuVendor>().ToHashSet(),
             HasWifi = adapters.Count == 0 ? null : adapters.Any(a => a.Kind == NetAdapterKind.Wifi),
             HasEthernet = adapters.Count == 0 ? null : adapters.Any(a => a.Kind == NetAdapterKind.Ethernet),
             RamGb = hardware.Memory is { } memory
