@@ -1,5 +1,6 @@
 using EvraFen.Catalog;
 using EvraFen.Core.Abstractions;
+using EvraFen.Core.Cleaning;
 using EvraFen.Core.Engine;
 using EvraFen.Core.Journaling;
 using EvraFen.Core.Model;
@@ -87,8 +88,45 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(ReasonCode.OsMismatch, refused?.Code);
     }
 
+    [Fact]
+    public void Cleaner_empties_the_temp_folder_and_logs_the_run()
+    {
+        var temp = Directory.CreateDirectory(Path.Combine(_dir, "Temp", "sub")).Parent!.FullName;
+        File.WriteAllBytes(Path.Combine(temp, "sub", "a.tmp"), new byte[10]);
+        var services = new CleanerServices(new WindowsCleanerFileSystem(), new Tools(),
+            () => new CleanerPaths(temp, _dir, _dir, Path.Combine(_dir, "Windows"), _dir, null!), _dir);
+
+        var report = new Cleaner(_engine, services).Run(CleanerMode.Quick, CleanOptions.None, null);
+
+        Assert.Equal(10, report.Results.Single(r => r.Id == CleanOperationId.UserTemp).BytesFreed);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(temp));
+        Assert.Contains("UserTemp: Ok - 10 B", File.ReadAllText(report.LogFile));
+    }
+
+    [Fact]
+    public void Game_session_settings_round_trip_and_an_unknown_pause_tweak_is_refused()
+    {
+        var store = new GameSessionStore(Path.Combine(_dir, "session.json"));
+        var settings = new GameSessionSettings { Games = ["game.exe"], PurgeStandby = true, PurgeThresholdMb = 2048 };
+
+        store.Save(settings, _engine.Catalog);
+        var (loaded, issues) = store.Load(_engine.Catalog);
+
+        Assert.Empty(issues);
+        Assert.Equal(settings.Games, loaded.Games);
+        Assert.Equal(2048, loaded.PurgeThresholdMb);
+        Assert.Throws<ArgumentException>(() => store.Save(settings with { PauseTweaks = ["no.such.tweak"] }, _engine.Catalog));
+    }
+
     private sealed class Elevated : IElevation
     {
         public bool IsElevated => true;
+    }
+
+    private sealed class Tools : ICleanerTools
+    {
+        public bool FlushDns() => true;
+        public bool EmptyRecycleBin() => false;
+        public int CleanupComponentStore(CancellationToken cancellation) => 0;
     }
 }

@@ -245,9 +245,9 @@ public sealed class Cleaner
         }
     }
 
-    /// <summary>The files under a target, sized.</summary>
+    /// <summary>The files under a target, sized, each with its full path.</summary>
     private IEnumerable<(string Path, long SizeBytes)> Files((string Folder, string? Pattern) target) =>
-        target.Pattern is null ? Fs.AllFiles(target.Folder).ToList() : Fs.Files(target.Folder, target.Pattern).ToList();
+        target.Pattern is null ? Fs.AllFiles(target.Folder).Select(f => (Path.Combine(target.Folder, f.Relative), f.Bytes)).ToList() : Fs.Files(target.Folder, target.Pattern).ToList();
 
     /// <summary>
     /// An empty sub-path means the matched folder itself is the target, as in the Epic webcache
