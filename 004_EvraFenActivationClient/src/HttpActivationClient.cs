@@ -22,6 +22,8 @@ namespace EvraFen.ActivationClient;
 public sealed class HttpActivationClient : IActivationClient, IDisposable
 {
     public const string DefaultEndpoint = "https://licensing-server.example/api/public/activate";
+    /// <summary>The setting that names another endpoint when the caller passes none.</summary>
+    public const string EndpointSetting = "EVRAFEN_ACTIVATION_ENDPOINT";
     /// <summary>
     /// A value of 2 gives one retry after the first call.
     /// </summary>
@@ -49,7 +51,7 @@ public sealed class HttpActivationClient : IActivationClient, IDisposable
     {
         // A relative or malformed string throws UriFormatException here, and the scheme check then
         // rejects plain http.
-        _endpoint = new Uri(endpoint ?? DefaultEndpoint, UriKind.Absolute);
+        _endpoint = new Uri(endpoint ?? Environment.GetEnvironmentVariable(EndpointSetting) ?? DefaultEndpoint, UriKind.Absolute);
         if (_endpoint.Scheme != Uri.UriSchemeHttps)
             throw new ArgumentException("The activation endpoint must be HTTPS.", nameof(endpoint));
         _http = http;

@@ -12,6 +12,7 @@ namespace EvraFen.Tests;
 /// Each job of evrafen-cli, run from its root as the program starts it, on the Windows stand-in
 /// kept in a temporary folder.
 /// </summary>
+[Collection(nameof(WindowsStandIn))]
 public sealed class CliTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("evrafen-cli-").FullName;

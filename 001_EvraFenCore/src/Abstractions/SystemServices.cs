@@ -33,6 +33,7 @@ public sealed record SystemServices(
     public IPackageManager Packages { get; init; } = UnavailableDevices.Instance;
     public IAgentTask AgentTask { get; init; } = UnavailableDevices.Instance;
     public IProcessMonitor Processes { get; init; } = UnavailableDevices.Instance;
+    public IProcessTable ProcessTable { get; init; } = UnavailableDevices.Instance;
     public IMemoryLists MemoryLists { get; init; } = UnavailableDevices.Instance;
     public ITimerResolution Timer { get; init; } = UnavailableDevices.Instance;
     public IQosPolicies Qos { get; init; } = UnavailableDevices.Instance;

@@ -9,7 +9,7 @@ namespace EvraFen.Core.Abstractions;
 internal sealed class UnavailableDevices :
     IDisplayManager, INetAdapterSettings, IDnsSettings,
     IGuidedChecks, ISearchScope, IRestorePoints, IDeviceManager, IMemoryAgent, IBcdStore, IBitLocker,
-    IPackageManager, IAgentTask, IProcessMonitor, IMemoryLists, ITimerResolution, IQosPolicies
+    IPackageManager, IAgentTask, IProcessMonitor, IMemoryLists, ITimerResolution, IQosPolicies, IProcessTable
 {
     /// <summary>
     /// One shared instance stands in for every interface listed, so it can be handed out wherever a
@@ -32,6 +32,8 @@ internal sealed class UnavailableDevices :
     void IAgentTask.Restore(string xml) => throw new NotSupportedException();
     void IAgentTask.Delete() => throw new NotSupportedException();
     public IReadOnlyList<RunningProcess> Running() => Array.Empty<RunningProcess>();
+    IReadOnlyList<ProcessSample> IProcessTable.Sample() => Array.Empty<ProcessSample>();
+    ProcessEndOutcome IProcessTable.End(uint id, long createTime) => throw new NotSupportedException();
     /// <summary>
     /// This throws UnauthorizedAccessException, not NotSupportedException, so a caller that catches
     /// only NotSupportedException will not catch it.

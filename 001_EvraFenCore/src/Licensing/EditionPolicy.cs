@@ -3,8 +3,8 @@ using EvraFen.Core.Model;
 namespace EvraFen.Core.Licensing;
 
 /// <summary>
-/// The parts of the product an edition can hold back. A test key opens the optimization only;
-/// a full key opens everything.
+/// The parts of the product an edition can hold back. A test key opens the optimization's Safe
+/// tweaks only; a full key opens everything.
 /// </summary>
 public enum EditionFeature
 {
@@ -32,14 +32,14 @@ public static class EditionPolicy
 
     /// <summary>
     /// The first feature among the tweaks that the edition does not open, or null when it opens
-    /// them all.
+    /// them all. A test key opens only the Safe tweaks of the optimization.
     /// </summary>
     public static EditionFeature? FirstLocked(LicenseEdition edition, IEnumerable<TweakDefinition> tweaks)
     {
         foreach (var tweak in tweaks)
         {
             var feature = FeatureOf(tweak);
-            if (!Allows(edition, feature)) return feature;
+            if (!Allows(edition, feature) || (edition == LicenseEdition.Test && tweak.Tier != Tier.Safe)) return feature;
         }
         return null;
     }

@@ -17,7 +17,7 @@ namespace EvraFen.Core.Licensing;
 /// publisher's or the one a reseller's credential unwraps, and the ledger
 /// every forged key is recorded in.
 /// </summary>
-public sealed class KeygenSession : IDisposable
+public sealed partial class KeygenSession : IDisposable
 {
     /// <summary>
     /// Upper bound of a single Check or Forge request; a count of 0, or of more than 100, is
@@ -324,7 +324,7 @@ public sealed class KeygenSession : IDisposable
         CodeImport adopted = credential.Add(code, Now, _publicKey);
         // Nothing is written when the code was not imported or the session has no credential file;
         // the import result is then returned as it is.
-        if (adopted != CodeImport.Imported || _credentialFile == null) return adopted;
+        if (adopted != CodeImport.Added || _credentialFile == null) return adopted;
 
         // The file is replaced only once the certificate has been checked.
         try { File.WriteAllText(_credentialFile, credential.ToFileText()); }

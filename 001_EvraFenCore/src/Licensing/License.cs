@@ -12,7 +12,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace EvraFen.Core.Licensing;
 
@@ -253,6 +255,13 @@ public sealed class LicenseStore
         return ToOnlineInfo(claims);
     }
 
+    /// <summary>This machine's hash, as the activation service and the online token name it.</summary>
+    public string MachineHash => OnlineActivation.MachineHashOf(_machine());
+
+    /// <summary>The claims of a token the service returned for this key, checked against the activation key.</summary>
+    public ActivationToken? VerifyOnline(string token, string keyHash) =>
+        OnlineActivation.Verify(token.Trim(), keyHash, MachineHash, _activationKey);
+
     public string? OnlineKey()
     {
         var rows = ReadLines(TokenFile);
@@ -423,3 +432,124 @@ public sealed record OnlineActivationResult(OnlineActivationStatus Status, Licen
 /// becomes the end instant checked against the floored online clock.
 /// </summary>
 public sealed record ActivationToken(string KeyHash, string MachineHash, DateTimeOffset IssuedAt, DateTimeOffset ActivatedAt, DateTimeOffset ExpiresAt);
+
+/*
+ * Online activation of ARXO- keys. The key goes to the activation service with this machine's
+ * hash; the service answers with a token, a compact JWS signed ES256 (header.claims.signature in
+ * Base64url), whose claims name the key hash, the machine hash and the issue, activation and
+ * expiry instants in Unix seconds. A token counts only when its signature checks against the
+ * activation public key and it names this key and this machine; the store then keeps it.
+ */
+public static class OnlineActivation
+{
+    public const string Prefix = "ARXO-";
+
+    /// <summary>The key with spaces dropped and letters upper-cased.</summary>
+    public static string Normalize(string key) =>
+        new string(key.Where(c => !char.IsWhiteSpace(c)).ToArray()).ToUpperInvariant();
+
+    /// <summary>Whether the key is an online one, told by its prefix before any call.</summary>
+    public static bool LooksOnline(string? key) =>
+        key is not null && Normalize(key) is { Length: > 5 } k && k.StartsWith(Prefix, StringComparison.Ordinal);
+
+    /// <summary>Lower-case hex SHA-256 of the normalized key.</summary>
+    public static string KeyHashOf(string key) => Hash(Normalize(key));
+
+    /// <summary>Lower-case hex SHA-256 of the machine identity, or of the machine name without one.</summary>
+    public static string MachineHashOf(string? machine) => Hash(machine ?? Environment.MachineName);
+
+    private static string Hash(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+
+    /// <summary>
+    /// The token's claims when its signature checks against the public key (Base64
+    /// SubjectPublicKeyInfo) and it names this machine and, when given, this key hash; else null.
+    /// </summary>
+    public static ActivationToken? Verify(string token, string? keyHash, string machineHash, string publicKey)
+    {
+        var parts = token.Split('.');
+        if (parts.Length != 3) return null;
+        try
+        {
+            using var header = JsonDocument.Parse(Base64Url(parts[0]));
+            if (header.RootElement.GetProperty("alg").GetString() != "ES256") return null;
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+            if (!key.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), Base64Url(parts[2]), HashAlgorithmName.SHA256))
+                return null;
+            using var body = JsonDocument.Parse(Base64Url(parts[1]));
+            var claims = body.RootElement;
+            var claimed = new ActivationToken(
+                claims.GetProperty("key_hash").GetString()!,
+                claims.GetProperty("machine_hash").GetString()!,
+                DateTimeOffset.FromUnixTimeSeconds(claims.GetProperty("iat").GetInt64()),
+                DateTimeOffset.FromUnixTimeSeconds(claims.GetProperty("activated_at").GetInt64()),
+                DateTimeOffset.FromUnixTimeSeconds(claims.GetProperty("exp").GetInt64()));
+            return string.Equals(claimed.MachineHash, machineHash, StringComparison.OrdinalIgnoreCase) &&
+                   (keyHash is null || string.Equals(claimed.KeyHash, keyHash, StringComparison.OrdinalIgnoreCase))
+                ? claimed
+                : null;
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException or KeyNotFoundException
+            or InvalidOperationException or CryptographicException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
+    private static byte[] Base64Url(string text)
+    {
+        var s = text.Replace('-', '+').Replace('_', '/');
+        return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
+    }
+}
+
+/// <summary>
+/// Activates an online key through the activation client and keeps what the service grants in
+/// the licence store; the Welcome card and Settings both go through it.
+/// </summary>
+public sealed class OnlineActivator
+{
+    private readonly IActivationClient _client;
+    private readonly LicenseStore _store;
+    private readonly string _appVersion;
+
+    public OnlineActivator(IActivationClient client, LicenseStore store, string appVersion)
+    {
+        _client = client;
+        _store = store;
+        _appVersion = appVersion;
+    }
+
+    /// <summary>The service's answer; only a verified token is stored, and then the key is Accepted.</summary>
+    public async Task<OnlineActivationResult> ActivateAsync(string key, CancellationToken cancellationToken)
+    {
+        if (!OnlineActivation.LooksOnline(key)) return new(OnlineActivationStatus.Invalid);
+        var normalized = OnlineActivation.Normalize(key);
+        var response = await _client.ActivateAsync(normalized, _store.MachineHash, _appVersion, cancellationToken)
+            .ConfigureAwait(false);
+        if (response.HttpStatusCode == 200)
+        {
+            return response.Token is { } token && _store.VerifyOnline(token, OnlineActivation.KeyHashOf(normalized)) is { } claims
+                ? new(OnlineActivationStatus.Accepted, _store.StoreOnline(token, normalized, claims))
+                : new(OnlineActivationStatus.Invalid);
+        }
+        // The service's error text names the refusal; the status code stands in where it does not.
+        var status = response.Error?.ToLowerInvariant() switch
+        {
+            "unknown_key" or "unknown" => OnlineActivationStatus.Unknown,
+            "revoked" => OnlineActivationStatus.Revoked,
+            "machine_limit" => OnlineActivationStatus.MachineLimit,
+            "window_closed" => OnlineActivationStatus.WindowClosed,
+            _ => response.HttpStatusCode switch
+            {
+                0 => OnlineActivationStatus.NetworkUnavailable,
+                404 => OnlineActivationStatus.Unknown,
+                410 => OnlineActivationStatus.Revoked,
+                429 => OnlineActivationStatus.RateLimited,
+                >= 500 => OnlineActivationStatus.Unavailable,
+                _ => OnlineActivationStatus.Invalid,
+            },
+        };
+        return new(status, null, status == OnlineActivationStatus.RateLimited ? response.RetryAfter : null);
+    }
+}

@@ -44,6 +44,25 @@ public sealed record LicenseInfo(string Serial, DateOnly IssuedOn)
     /// </summary>
     public DateOnly? ActivatedOn { get; init; }
 
+    /// <summary>What the key opens. A version 3 key is a test key.</summary>
+    public LicenseEdition Edition { get; init; }
+
+    /// <summary>How many hours a test key runs from its activation instant.</summary>
+    public int? TrialHours { get; init; }
+
+    /// <summary>The instant a test or online activation succeeded, if it has.</summary>
+    public DateTimeOffset? ActivatedAt { get; init; }
+
+    /// <summary>The fixed end instant of an online activation.</summary>
+    public DateTimeOffset? EndsAt { get; init; }
+
+    /// <summary>
+    /// The instant the licence stops: the online end, or the test key's activation plus its hours;
+    /// null for a key that runs by days.
+    /// </summary>
+    public DateTimeOffset? ExpiresAt => EndsAt
+        ?? (TrialHours is { } hours && ActivatedAt is { } at ? at.AddHours(hours) : null);
+
     /// <summary>Whether the key ever expires.</summary>
     public bool IsLifetime => DurationDays is null;
 

@@ -33,6 +33,39 @@ public enum LicenseState
     ActivationClosed,
     /// <summary>The license's own signed purchase date is in the future.</summary>
     NotYetValid,
+    /// <summary>The test key was already activated on this machine: it activates once per machine.</summary>
+    TrialUsed,
+}
+
+/// <summary>What a key opens: everything, or the test key's part of it.</summary>
+public enum LicenseEdition
+{
+    Full,
+    Test,
+}
+
+/// <summary>How the activation service answered an online key.</summary>
+public enum OnlineActivationStatus
+{
+    Accepted,
+    /// <summary>Not an online key, or the server's answer did not verify.</summary>
+    Invalid,
+    Unknown,
+    Revoked,
+    MachineLimit,
+    WindowClosed,
+    RateLimited,
+    /// <summary>The server answered with an error of its own.</summary>
+    Unavailable,
+    /// <summary>The server could not be reached.</summary>
+    NetworkUnavailable,
+}
+
+/// <summary>What a Keygen note is about.</summary>
+public enum NoteKind
+{
+    Info,
+    Error,
 }
 
 /// <summary>Why the keygen refuses to create a key.</summary>

@@ -11,7 +11,7 @@ namespace EvraFen.Texts;
 /// tiers, reasons, audit findings and notices, outcomes, predictions, drift, the cleaner and the
 /// game-session agent. A value with no wording of its own prints its code name.
 /// </summary>
-public static partial class DomainText
+public static class DomainText
 {
     public static string Windows10Banner =>
         "Windows 10 n'est plus pris en charge depuis le 14 octobre 2025 : pense à passer à Windows 11.";
@@ -156,6 +156,88 @@ public static partial class DomainText
         FindingLevel.NotMeasured => "non mesuré",
         _ => level.ToString(),
     };
+
+    /// <summary>The finding in words, followed by its detail when it carries one.</summary>
+    public static string Finding(AuditFinding finding)
+    {
+        var text = finding.Code switch
+        {
+            FindingCode.WindowsVersionSupported => "Version de Windows prise en charge.",
+            FindingCode.Windows10EndOfSupport => "Windows 10 n'est plus pris en charge.",
+            FindingCode.InsiderBuild => "Version Insider de Windows.",
+            FindingCode.RebootPending => "Un redémarrage est en attente.",
+            FindingCode.NoRebootPending => "Aucun redémarrage en attente.",
+            FindingCode.DisplayAtMaxRefresh => "Écran à sa fréquence maximale.",
+            FindingCode.DisplayBelowMaxRefresh => "Écran en dessous de sa fréquence maximale.",
+            FindingCode.DisplaysOnDedicatedGpu => "Écrans branchés sur la carte graphique dédiée.",
+            FindingCode.DisplayOnIntegratedGpu => "Un écran est branché sur la carte mère (graphique intégré).",
+            FindingCode.CpuClass => "Type de processeur.",
+            FindingCode.X3dConfigurationOk => "Configuration X3D correcte.",
+            FindingCode.X3dPlanNotBalanced => "X3D : le mode d'alimentation n'est pas « Équilibré ».",
+            FindingCode.X3dGameModeOff => "X3D : le mode Jeu est désactivé.",
+            FindingCode.X3dServiceMissing => "X3D : le service du pilote de puces est absent.",
+            FindingCode.X3dBiosCppcGuided => "X3D : vérifier le réglage CPPC dans le BIOS.",
+            FindingCode.GpuPcieWidthOk => "Lien PCIe de la carte graphique à pleine largeur.",
+            FindingCode.GpuPcieWidthReduced => "Lien PCIe de la carte graphique réduit.",
+            FindingCode.HagsActive => "Planification GPU à accélération matérielle active.",
+            FindingCode.HagsAvailableNotEnabled => "Planification GPU à accélération matérielle disponible mais désactivée.",
+            FindingCode.HagsRequestedButUnsupported => "Planification GPU demandée mais non prise en charge.",
+            FindingCode.HagsUnsupported => "Planification GPU à accélération matérielle non prise en charge.",
+            FindingCode.RamSpeed => "Vitesse de la mémoire vive.",
+            FindingCode.RamProbablyJedec => "Mémoire probablement à sa vitesse de base (XMP/EXPO inactif).",
+            FindingCode.RamSingleModule => "Une seule barrette de mémoire (simple canal).",
+            FindingCode.RamMultipleModules => "Plusieurs barrettes de mémoire.",
+            FindingCode.GpuDriverRecent => "Pilote graphique récent.",
+            FindingCode.GpuDriverOld => "Pilote graphique ancien.",
+            FindingCode.StorageFreeOk => "Espace libre suffisant sur le disque système.",
+            FindingCode.StorageLowFree => "Peu d'espace libre sur le disque système.",
+            FindingCode.SystemDiskHdd => "Windows est installé sur un disque dur mécanique.",
+            FindingCode.GameLibraryOnHdd => "Une bibliothèque de jeux est sur un disque dur mécanique.",
+            FindingCode.TrimEnabled => "TRIM actif.",
+            FindingCode.TrimDisabled => "TRIM désactivé.",
+            FindingCode.VbsHvciRunning => "Intégrité de la mémoire (VBS/HVCI) active.",
+            FindingCode.VbsHvciOff => "Intégrité de la mémoire (VBS/HVCI) inactive.",
+            FindingCode.SecureBootOn => "Démarrage sécurisé actif.",
+            FindingCode.SecureBootOff => "Démarrage sécurisé inactif.",
+            FindingCode.BitLockerOn => "BitLocker actif.",
+            FindingCode.BitLockerOff => "BitLocker inactif.",
+            FindingCode.BitLockerUnknown => "État de BitLocker inconnu.",
+            FindingCode.RestorePointsNeedAdmin => "La lecture des points de restauration demande les droits administrateur.",
+            FindingCode.RestorePointRecent => "Point de restauration récent.",
+            FindingCode.RestorePointOld => "Le dernier point de restauration est ancien.",
+            FindingCode.RestorePointNone => "Aucun point de restauration.",
+            FindingCode.PowerPlanThirdParty => "Mode d'alimentation tiers.",
+            FindingCode.PowerPlanBalancedOnDesktop => "Mode d'alimentation « Équilibré » sur un PC fixe.",
+            FindingCode.PowerPlanOk => "Mode d'alimentation adapté.",
+            FindingCode.AntiCheatDetected => "Anti-triche détecté.",
+            FindingCode.NoAntiCheat => "Aucun anti-triche détecté.",
+            FindingCode.OverlaysRunning => "Des surcouches (overlays) tournent en arrière-plan.",
+            FindingCode.NoOverlays => "Aucune surcouche (overlay) en arrière-plan.",
+            FindingCode.StartupItems => "Programmes lancés au démarrage.",
+            FindingCode.ThermalNotMeasured => "Températures non mesurées.",
+            FindingCode.DetectionIssue => "Problème de détection.",
+            _ => finding.Code.ToString(),
+        };
+        return string.IsNullOrEmpty(finding.Detail) ? text : text + " " + finding.Detail;
+    }
+
+    /// <summary>The notice in words, followed by its detail when it carries one.</summary>
+    public static string Notice(AuditNotice notice)
+    {
+        var text = notice.Code switch
+        {
+            AuditNoticeCode.Windows10EndOfSupport => Windows10Banner,
+            AuditNoticeCode.InsiderBuild => "Version Insider : les réglages peuvent changer d'une build à l'autre.",
+            AuditNoticeCode.NotElevated => "Sans droits administrateur, certaines lectures sont incomplètes.",
+            AuditNoticeCode.JournalUnsafe => "Le journal n'est pas dans un dossier sûr.",
+            AuditNoticeCode.JournalCorrupted => "Le journal est corrompu : il ne peut pas servir.",
+            AuditNoticeCode.JournalTornTail => "La fin du journal est incomplète (interruption) : le début reste valable.",
+            AuditNoticeCode.IncompleteTransactions => "Des opérations interrompues attendent une récupération.",
+            AuditNoticeCode.DriftDetected => "Des réglages ont été modifiés depuis leur application.",
+            _ => notice.Code.ToString(),
+        };
+        return string.IsNullOrEmpty(notice.Detail) ? text : text + " " + notice.Detail;
+    }
 
     public static string Integrity(JournalIntegrity integrity) => integrity switch
     {
