@@ -1017,6 +1017,34 @@ public sealed partial class KeygenViewModel : ObservableObject, IPage
     /// <summary>
     /// Saves the last run's keys as text, with the current local time in the suggested file name.
     /// </summary>
+    /// <summary>
+    /// Creates the reseller named in the form with the three quotas typed, saves the credential
+    /// where the publisher chooses, and shows the pass-phrase that unlocks it, once.
+    /// </summary>
+    private void CreateReseller()
+    {
+        if (Session is not { } session) return;
+        var quotas = new[] { ResellerWeekQuota, ResellerHalfQuota, ResellerMonthQuota }
+            .Select(q => int.TryParse(q, NumberStyles.None, CultureInfo.CurrentCulture, out var n) && n > 0 ? n : 0).ToArray();
+        if (quotas.Contains(0))
+        {
+            ResellerError = UiText.Get("Keygen.ResellerQuotaInvalid");
+            return;
+        }
+        try
+        {
+            var created = session.CreateReseller(ResellerName.Trim(), quotas[0], quotas[1], quotas[2]);
+            var path = _ui.AskSavePath($"{created.Name}.txt", UiText.Get("Keygen.ExportFilter"));
+            if (path is not null) Write(path, created.CredentialText, "Keygen.ExportedTitle");
+            CreatedFor = created.Name;
+            CreatedPassphrase = created.Passphrase;
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or ArgumentException or IOException)
+        {
+            ResellerError = exception.Message;
+        }
+    }
+
     private void Export()
     {
         var name = $"cles-galroza-{DateTime.Now:yyyyMMdd-HHmm}.txt";
