@@ -96,7 +96,8 @@ namespace EvraFen.App
             if (check.State == LicenseState.Valid) { await ShowMainAsync(); return; }
             if (_login is { IsLoaded: true }) { _login.Activate(); return; }
             var model = new LoginViewModel(key => AppComposition.License.Activate(key),
-                check.State == LicenseState.Expired ? check.Info : null, Facts());
+                check.State == LicenseState.Expired ? check.Info : null, Facts(),
+                activateOnline: (key, ct) => AppComposition.OnlineActivator(AppComposition.CreateActivationClient()).ActivateAsync(key, ct));
             LoginWindow? login = null;
             login = new LoginWindow(model, opened: () => OpenFrom(login!, restoreOnly: false));
             model.RestoreRequested += () => OpenFrom(login!, restoreOnly: true);
