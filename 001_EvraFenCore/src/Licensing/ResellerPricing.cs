@@ -14,12 +14,9 @@ public static class ResellerPricing
     public static int ResellerCents(int priceCents) => priceCents - PublisherCents(priceCents);
 
     /// <summary>
-    /// The lowest price a reseller may ask for each term (7, 15 or 30 days), in cents. The figures
-    /// are the publisher's and do not stand in the sources: until they are filled in here, a term's
+    /// The lowest price a reseller may ask for a term (7, 15 or 30 days), in cents. The figures are
+    /// the publisher's and do not stand in the sources: until they are filled in here, every term's
     /// minimum lies above what a key can carry, so no reseller price passes.
     /// </summary>
-    private static readonly IReadOnlyDictionary<int, int> Minimums = new Dictionary<int, int>();
-
-    public static int MinimumCents(int durationDays) =>
-        Minimums.TryGetValue(durationDays, out var cents) ? cents : ushort.MaxValue + 1;
+    public static int MinimumCents(int durationDays) => ushort.MaxValue + 1;
 }
