@@ -17,7 +17,7 @@ namespace EvraFen.Core.Engine;
 /// Reverts. The journal - not the current catalog - is the source of the previously
 /// observed state: a revert must never need the bundled version that introduced the tweak.
 /// </summary>
-public sealed partial class RevertService
+public sealed class RevertService
 {
     /// <summary>
     /// RevertInstance maps any result detail that starts with this prefix to ActionOutcome.Guided,
@@ -272,6 +272,12 @@ public sealed partial class RevertService
             item.Definition.Activation, actions);
     }
 
+    /// <summary>
+    /// Before describes the live state before the revert, After is the read-back state, Detail is a
+    /// result code on success, and Error is set only on failure.
+    /// </summary>
+    private sealed record ActionRevertResult(string? Before, PrimitiveState? After, string? Detail, string? Error);
+
     private static ActionRevertResult RevertAction(string tweakId, IActionPrimitive primitive,
         ActionRecord record, DriftPolicy policy, Func<DriftQuestion, bool>? askRestore)
     {
@@ -339,4 +345,11 @@ public sealed partial class RevertService
             return _context.Catalog.Find(instance.TweakId)?.Category == category;
         return false;
     }
+
+    /// <summary>The perf plans a tweak had the tool make (created power schemes).</summary>
+    private static IEnumerable<Guid> CreatedPlans(TweakInstance instance) =>
+        instance.Actions.Where(a => a.OwnsChange).Select(a => a.Applied)
+            .OfType<PowerSchemeState>()
+            .Select(s => s.Created)
+            .OfType<Guid>();
 }

@@ -14,7 +14,7 @@ namespace EvraFen.Core.Windows;
 
 /// <summary>64-bit hives, regardless of how the helper itself was compiled: the named Registry64 view makes a
 /// 32-bit build on x64 still resolve to the 64-bit hives.</summary>
-public sealed partial class WindowsRegistry : IRegistry
+public sealed class WindowsRegistry : IRegistry
 {
     public bool KeyExists(RegistryLocation key)
     {
@@ -118,4 +118,12 @@ public sealed partial class WindowsRegistry : IRegistry
         using var hive = BaseKey(key.Root);
         return hive.OpenSubKey(key.Path, writable);
     }
+
+    /// <summary>
+    /// Any root other than LocalMachine maps to HKEY_USERS.
+    /// </summary>
+    private static RegistryKey BaseKey(RegistryHiveRoot root) =>
+        RegistryKey.OpenBaseKey(
+            root == RegistryHiveRoot.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.Users,
+            RegistryView.Registry64);
 }

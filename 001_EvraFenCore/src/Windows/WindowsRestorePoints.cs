@@ -16,7 +16,7 @@ namespace EvraFen.Core.Windows;
 /// request is best-effort. A failure's detail is the returned code, not any text Windows wrote in another
 /// language; a query that cannot reach WMI is reported as unavailable, which is not the same as
 /// none.</summary>
-public sealed partial class WindowsRestorePoints : IRestorePoints
+public sealed class WindowsRestorePoints : IRestorePoints
 {
     private const string Scope = @"\\.\root\default";
     private const uint ModifySettings = 12;   // MODIFY_SETTINGS
@@ -59,6 +59,34 @@ public sealed partial class WindowsRestorePoints : IRestorePoints
             // ArgumentOutOfRangeException is caught with the WMI errors, so a bad date also
             // reports unavailable.
             return new RestorePointQuery(false, null);
+        }
+    }
+
+    public RestorePointOutcome Create(string description, out string? detail)
+    {
+        detail = null;
+        try
+        {
+            var scope = new ManagementScope(Scope);
+            using var class_ = new ManagementClass(scope, new ManagementPath("SystemRestore"), null);
+            // Validation is the provider's, not this method's: it reports through the returned code.
+            var value = class_.InvokeMethod("CreateRestorePoint", [description, ModifySettings, BeginSystemChange]);
+            // The return may arrive boxed as uint or as another numeric type; either path gives a
+            // uint code.
+            var code = value as uint? ?? Convert.ToUInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+            if (code is 0)
+                return RestorePointOutcome.Requested;
+            // The token is the code, hexadecimal so it reads the same everywhere.
+            detail = $"0x{code:X8}";
+            // Only the low 16 bits are compared, so both 1058 and 0x80070422 map to Disabled.
+            return (code & 0xFFFFu) == ErrorServiceDisabled ? RestorePointOutcome.Disabled : RestorePointOutcome.Failed;
+        }
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException or InvalidCastException or FormatException)
+        {
+            // An exception's message becomes the detail, while a returned code gives the hex
+            // detail above.
+            detail = ex.Message;
+            return RestorePointOutcome.Failed;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace EvraFen.Hardware.Detection;
 /// at 60 Hz" finding. Uses <c>EnumDisplayDevices</c>/<c>EnumDisplaySettingsEx</c>.
 /// Only devices <c>DISPLAY_DEVICE_ATTACHED_TO_DESKTOP</c> are reported.
 /// </summary>
-internal static partial class DisplayDetector
+internal static class DisplayDetector
 {
     private const uint AttachedToDesktop = 0x00000001;
     private const uint PrimaryDevice = 0x00000004;

@@ -17,7 +17,7 @@ namespace EvraFen.Hardware.Detection;
 /// <summary>
 /// RAM info: total from GlobalMemoryStatusEx and per-module data from the Win32_PhysicalMemory WMI query.
 /// </summary>
-internal static partial class MemoryDetector
+internal static class MemoryDetector
 {
     /// <summary>Total physical memory from GlobalMemoryStatusEx plus the installed modules.</summary>
     public static unsafe MemoryInfo Detect(ICollection<DetectionIssue> issues)
