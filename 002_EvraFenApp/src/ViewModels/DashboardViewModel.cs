@@ -21,6 +21,21 @@ using EvraFen.Texts;
 
 namespace EvraFen.App.ViewModels;
 
+public sealed record Kpi(
+    string Label,
+    string Value,
+    string Unit,
+    StatusText Caption,
+    string? Tooltip = null,
+    int? Score = null);
+
+public sealed record CategoryRow(
+    string Name,
+    StatusText State,
+    string InPlace,
+    string Drifts,
+    string LastMeasure);
+
 /// <summary>
 /// Начальный экран: общая оценка, KPI, категории и следующие шаги. До замера KPI не показывается
 /// нулём — вместо него стоит строка «не измерено».

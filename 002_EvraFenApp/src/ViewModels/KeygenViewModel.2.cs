@@ -16,6 +16,152 @@ using EvraFen.Core.Licensing;
 
 namespace EvraFen.App.ViewModels;
 
+/// <summary>Una línea de la retransmisión. El código se tiñe clave por clave con
+/// su índice; un solo tono para la línea entera lo privaría del arcoíris.</summary>
+public sealed record TerminalLine(
+    TerminalTone Tone, string Step, string Detail, string Value, bool IsHex = false, int KeyIndex = -1);
+
+/// <summary>La retransmisión de una ejecución: las líneas, los estados animados, y
+/// el cierre.</summary>
+public sealed record TerminalRun(
+    string Command, IReadOnlyList<TerminalLine> Lines, int Steps, string Done);
+
+/// <summary>Una clave generada por la suite, con su ficha para copiar.</summary>
+public sealed class ForgedKeyViewModel : ObservableObject
+{
+    /// <summary>
+    /// Starts false, so a new key begins hidden until the view sets IsRevealed.
+    /// </summary>
+    private bool _isRevealed;
+
+    public ForgedKeyViewModel(ForgedKey key, IUserInteraction ui)
+    {
+        Key = key;
+        // The copy confirmation names the key by Serial, its first eight characters, while the
+        // clipboard receives the full key text.
+        CopyCommand = new RelayCommand(() =>
+            KeygenViewModel.Copy(ui, key.Text, UiText.Format("Keygen.CopiedOne", Serial)));
+    }
+
+    public ForgedKey Key { get; }
+
+    public string Text => Key.Text;
+    /// <summary>
+    /// Takes the first eight characters, so a serial "ABCD1234EF56" is shown as "ABCD1234".
+    /// </summary>
+    public string Serial => Key.Info.Serial[..8];
+
+    /// <summary>
+    /// Only commercial keys show a duration; every other edition gets the fixed test label.
+    /// </summary>
+    public string Term => Key.Info.Edition == LicenseEdition.Commercial
+        ? KeygenViewModel.TermLabel(Key.Info.DurationDays)
+        : UiText.Get("Keygen.Term.Test");
+
+    /// <summary>
+    /// Keys not issued by root show their reseller sequence, with 0 when none is recorded.
+    /// </summary>
+    public string Issuer => Key.Info.Issuer == LicenseIssuer.Root
+        ? "ROOT"
+        : UiText.Format("Keygen.IssuerReseller", Key.Info.Sequence ?? 0);
+
+    /// <summary>
+    /// An unpriced key yields an empty string, so the price cell shows nothing.
+    /// </summary>
+    public string Price => Key.Info.PriceCents is { } price ? KeygenViewModel.Money(price) : string.Empty;
+
+    /// <summary>
+    /// Shows the day before ActivationClosesOn, so a close date on the 15th reads as the 14th.
+    /// Other editions show trial hours instead, with 48 when none are recorded.
+    /// </summary>
+    public string Deadline => Key.Info.Edition == LicenseEdition.Commercial
+        ? UiText.Format("Keygen.Deadline",
+            Key.Info.ActivationClosesOn.AddDays(-1).ToString("dd/MM/yyyy", CultureInfo.CurrentCulture))
+        : UiText.Format("Keygen.DeadlineTest", Key.Info.TrialHours ?? 48);
+
+    /// <summary>
+    /// The only mutable member in these rows. It is stored through the base Set helper.
+    /// </summary>
+    public bool IsRevealed
+    {
+        get => _isRevealed;
+        set => Set(ref _isRevealed, value);
+    }
+
+    public RelayCommand CopyCommand { get; }
+}
+
+/// <summary>Alerta descartable de la terminal.</summary>
+public sealed record AlertViewModel(Tone Tone, string Text);
+
+/// <summary>Una clave del registro firmado, con su ficha de copia.</summary>
+public sealed class HistoryKeyViewModel
+{
+    public HistoryKeyViewModel(LedgerKey key, IUserInteraction ui)
+    {
+        // Serials shorter than eight characters are kept whole. The copy message below clamps the
+        // same way.
+        Serial = key.Serial.Length >= 8 ? key.Serial[..8] : key.Serial;
+        Term = key.Edition == LicenseEdition.Commercial
+            ? KeygenViewModel.TermLabel(key.DurationDays)
+            : UiText.Get("Keygen.Term.Test");
+        Date = key.IssuedOn.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);
+        // A missing note shows an em dash rather than an empty cell.
+        Note = key.Note ?? "—";
+        CopyCommand = new RelayCommand(() => KeygenViewModel.Copy(ui, key.Key,
+            UiText.Format("Keygen.CopiedOne", key.Serial[..Math.Min(8, key.Serial.Length)])));
+    }
+
+    public string Serial { get; }
+    public string Term { get; }
+    public string Date { get; }
+    public string Note { get; }
+    public RelayCommand CopyCommand { get; }
+}
+
+/// <summary>Una venta con su precio descompuesto: lo que percibe el editor, lo
+/// que percibe el reseller y el estado del cobro. Es vista — los cálculos los
+/// hace el Core.</summary>
+public sealed class SaleLineViewModel
+{
+    public SaleLineViewModel(LedgerKey key, IUserInteraction ui, Action<LedgerKey> toggle)
+    {
+        // A missing price counts as zero, so the price, publisher and reseller columns all show
+        // zero money.
+        var price = key.PriceCents ?? 0;
+        Date = key.IssuedOn.ToString("dd/MM", CultureInfo.CurrentCulture);
+        Serial = key.Serial[..Math.Min(8, key.Serial.Length)];
+        Term = KeygenViewModel.TermLabel(key.DurationDays);
+        Client = key.Client ?? "—";
+        Payment = key.Payment ?? "—";
+        Price = KeygenViewModel.Money(price);
+        // The publisher and reseller shares come from ResellerPricing; this row only formats them.
+        Publisher = KeygenViewModel.Money(ResellerPricing.PublisherCents(price));
+        Reseller = KeygenViewModel.Money(ResellerPricing.ResellerCents(price));
+        // Any status other than Paid is shown as pending.
+        IsPaid = key.Status == SaleStatus.Paid;
+        Status = UiText.Get(IsPaid ? "Keygen.Sale.Paid" : "Keygen.Sale.Pending");
+        // The row never changes IsPaid itself. The owner receives the ledger key and must rebuild
+        // the row to show the new status.
+        ToggleCommand = new RelayCommand(() => toggle(key));
+        CopyCommand = new RelayCommand(() => KeygenViewModel.Copy(ui, key.Key,
+            UiText.Format("Keygen.CopiedOne", Serial)));
+    }
+
+    public string Date { get; }
+    public string Serial { get; }
+    public string Term { get; }
+    public string Client { get; }
+    public string Payment { get; }
+    public string Price { get; }
+    public string Publisher { get; }
+    public string Reseller { get; }
+    public bool IsPaid { get; }
+    public string Status { get; }
+    public RelayCommand ToggleCommand { get; }
+    public RelayCommand CopyCommand { get; }
+}
+
 /// <summary>Un reseller acreditado, con el vencimiento de su cobertura.</summary>
 public sealed class ResellerRowViewModel
 {
@@ -74,4 +220,36 @@ public sealed class ResellerRowViewModel
         var single = text.ReplaceLineEndings(" ").Trim();
         return single.Length > 90 ? single[..90] + "…" : single;
     }
+}
+
+/// <summary>Un reporte mensual con su conciliación.</summary>
+public sealed class ReportRowViewModel
+{
+    public ReportRowViewModel(LedgerReport report, Action<LedgerReport> toggle)
+    {
+        Reseller = report.ResellerName;
+        Month = KeygenViewModel.MonthLabel(report.Year, report.Month);
+        Sales = report.Sales.ToString(CultureInfo.CurrentCulture);
+        Revenue = KeygenViewModel.Money(report.PriceCents);
+        Publisher = KeygenViewModel.Money(report.PublisherCents);
+        HasAnomalies = report.Anomalies > 0;
+        // Zero anomalies show a check mark instead of a count.
+        Anomalies = report.Anomalies == 0 ? "✓" : UiText.Format("Keygen.AnomalyCount", report.Anomalies);
+        IsReceived = report.CommissionReceived;
+        Commission = UiText.Get(report.CommissionReceived ? "Keygen.Commission.Received" : "Keygen.Commission.Due");
+        // As with sales, toggling hands the report back to the owner. IsReceived and Commission
+        // stay fixed for this row's lifetime.
+        ToggleCommand = new RelayCommand(() => toggle(report));
+    }
+
+    public string Reseller { get; }
+    public string Month { get; }
+    public string Sales { get; }
+    public string Revenue { get; }
+    public string Publisher { get; }
+    public bool HasAnomalies { get; }
+    public string Anomalies { get; }
+    public bool IsReceived { get; }
+    public string Commission { get; }
+    public RelayCommand ToggleCommand { get; }
 }

@@ -7,6 +7,24 @@ namespace EvraFen.App.ViewModels;
 /// One of the machine's devices, and whether Windows delivers its interrupts as
 /// message-signalled interrupts.
 /// </summary>
-public sealed partial class MsiDeviceViewModel
+public sealed class MsiDeviceViewModel(
+    string title,
+    string? devices,
+    StatusText status,
+    RelayCommand? activate,
+    RelayCommand? deactivate)
 {
+    /// <summary>
+    /// Read-only wrapper over constructor values. It raises no change notifications, so an update
+    /// needs a new instance.
+    /// </summary>
+    public string Title => title;
+
+    public string? Devices => devices;
+
+    public StatusText Status => status;
+
+    public RelayCommand? Activate => activate;
+
+    public RelayCommand? Deactivate => deactivate;
 }
