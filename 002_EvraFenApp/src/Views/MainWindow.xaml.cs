@@ -356,7 +356,7 @@ public partial class MainWindow : Window
     switch (e.Key)
     {
       case Key.Escape: p.Close(); e.Handled = true; break;
-      // PaletteList.SelectedItem follows Palette.Selected one way, so the list is scrolled after
+      // PaletteList.SelectedIndex follows Palette.SelectedIndex, so the list is scrolled after
       // Move to keep the new selection in view. Keys not matched here fall through to the TextBox,
       // where typing updates Query.
       case Key.Down: p.Move(1); PaletteList.ScrollIntoView(PaletteList.SelectedItem); e.Handled = true; break;
