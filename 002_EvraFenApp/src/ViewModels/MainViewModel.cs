@@ -287,7 +287,7 @@ public sealed partial class MainViewModel : ObservableObject
         switch (choice)
         {
             case UpgradeChoice.Buy:
-                _ui.OpenUri("https://purchase.example");
+                _ui.OpenUri(UpgradeViewModel.ShopUrl);
                 break;
             case UpgradeChoice.HaveKey:
                 RenewKeyRequested?.Invoke();
