@@ -18,6 +18,13 @@ internal static class CliApp
     {
         var root = new RootCommand(Text.RootDescription)
         {
+            AuditCommand.Create(host),
+            ApplyCommand.Create(host),
+            RevertCommand.Create(host),
+            DetoxCommand.Create(host),
+            HardwareCommand.Create(host),
+            LicenseCommand.CreateActivate(host),
+            LicenseCommand.Create(host),
             BaselineCommand.Create(host),
             BenchCommands.CreateBench(host),
             BenchCommands.CreateReport(host),
@@ -77,6 +84,32 @@ internal static class CliApp
         {
             host.Error.WriteLine(refused.Message);
             return ExitCodes.Refused;
+        }
+    }
+
+    /// <summary>
+    /// Returns with --yes or a yes typed at the prompt. Without --yes and without a terminal the run
+    /// ends with Text.NeedYes and ExitCodes.InvalidArguments; a no ends it with Text.Cancelled and
+    /// exit 0. Either way nothing has been changed.
+    /// </summary>
+    public static void Confirm(CliHost host, bool yes, string question)
+    {
+        if (yes)
+        {
+            return;
+        }
+
+        if (!host.CanPrompt)
+        {
+            host.Error.WriteLine(Text.NeedYes);
+            throw new CliExitException(ExitCodes.InvalidArguments);
+        }
+
+        host.Out.Write(question);
+        if (!IsYes(host.In.ReadLine()))
+        {
+            host.Out.WriteLine(Text.Cancelled);
+            throw new CliExitException(ExitCodes.Success);
         }
     }
 

@@ -3,7 +3,7 @@ namespace EvraFen.Cli;
 /// <summary>
 /// Codes de retour de GALROZA CLI.
 /// </summary>
-public static partial class ExitCodes
+public static class ExitCodes
 {
     /// <summary>Tout s'est bien passé.</summary>
     public const int Success = 0;

@@ -22,6 +22,16 @@ internal static class JsonOutput
     public static void Write(TextWriter output, object document) =>
         output.WriteLine(JsonSerializer.Serialize(document, Options));
 
+    /// <summary>The rows of a plan: each tweak, its decision and its planned actions.</summary>
+    public static object Plan(BatchPlan plan) => plan.Tweaks.Select(t => new
+    {
+        id = t.Definition.Id,
+        kind = t.Kind,
+        reason = t.Reason,
+        parameters = t.Parameters,
+        actions = t.Actions,
+    });
+
     /// <summary>The versioned document of one executed batch.</summary>
     public static object Batch(BatchReport report) => new
     {
