@@ -101,6 +101,7 @@ namespace EvraFen.App
             LoginWindow? login = null;
             login = new LoginWindow(model, opened: () => OpenFrom(login!, restoreOnly: false));
             model.RestoreRequested += () => OpenFrom(login!, restoreOnly: true);
+            model.LinkRequested += LinkOpener.Open;
             model.ResellerRequested += () =>
             {
                 var ui = new WpfUserInteraction(login);
