@@ -76,7 +76,8 @@ namespace EvraFen.App
 
         private void Renew(MainWindow window, MainViewModel main)
         {
-            var login = new LoginViewModel(key => AppComposition.License.Activate(key), null, Facts(), renew: true);
+            var login = new LoginViewModel(key => AppComposition.License.Activate(key), null, Facts(), renew: true,
+                activateOnline: (key, ct) => AppComposition.OnlineActivator(AppComposition.CreateActivationClient()).ActivateAsync(key, ct));
             LoginWindow? dialog = null;
             dialog = new LoginWindow(login, opened: () => dialog!.Close())
             { Owner = window, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };

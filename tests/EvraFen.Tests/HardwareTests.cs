@@ -23,6 +23,20 @@ public class HardwareTests
     }
 
     [Fact]
+    public void Detected_games_list_executables_by_name_and_start_through_the_full_path()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(folder, "game.exe"), "");
+        File.WriteAllText(Path.Combine(folder, "unins000.exe"), "");
+        var sources = new GameSources(null, null, () => [("1", "Game", folder, null)], () => []);
+
+        var game = Assert.Single(GameLibraries.Games(sources));
+
+        Assert.Equal(["game.exe"], game.Executables);
+        Assert.Equal(new GameLaunch(GameLaunchKind.Executable, Path.Combine(folder, "game.exe")), game.Launch);
+    }
+
+    [Fact]
     public void Report_shows_the_machine_and_each_verdict_as_encoded_html()
     {
         var profile = new SystemProfile

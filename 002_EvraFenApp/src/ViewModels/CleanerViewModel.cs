@@ -122,6 +122,8 @@ public sealed class CleanerViewModel : ObservableObject, IPage
         private set => Set(ref _showShaderWarning, value);
     }
 
+    public string ShaderWarning => UiText.Get("Cleaner.ShaderWarning");
+
     public AsyncCommand RunCommand { get; }
 
     /// <summary>Self-refreshing page: the numbers above come from the pass that just ran.</summary>

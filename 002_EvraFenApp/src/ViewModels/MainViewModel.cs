@@ -546,6 +546,8 @@ public sealed partial class MainViewModel : ObservableObject
         private set => Set(ref _tour, value);
     }
 
+    public string TourTip => UiText.Get("Palette.Tour");
+
     public RelayCommand TourCommand => _tourCommand ??= new RelayCommand(
         () => StartTour(), () => !IsRestoreOnly);
 

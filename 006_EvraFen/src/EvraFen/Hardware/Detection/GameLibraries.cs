@@ -73,18 +73,21 @@ internal static partial class GameLibraries
     }
 
     /// <summary>
-    /// A game is kept only when its folder exists; without a launcher URI it starts through its
-    /// first executable, and without one of those it is left out.
+    /// A game is kept only when its folder exists; its executables are file names. Without a
+    /// launcher URI it starts through the full path of its first executable, and without one of
+    /// those it is left out.
     /// </summary>
     private static void Add(List<InstalledGame> games, string id, GameLauncher launcher, string name, string folder, string? uri)
     {
         if (!Directory.Exists(folder)) return;
         var executables = Directory.EnumerateFiles(folder, "*.exe")
-            .Where(path => !GameExecutables.IsNotAGame(Path.GetFileName(path)))
+            .Select(Path.GetFileName)
+            .OfType<string>()
+            .Where(name => !GameExecutables.IsNotAGame(name))
             .Order(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var launch = uri is not null ? new GameLaunch(GameLaunchKind.Uri, uri)
-            : executables.Count > 0 ? new GameLaunch(GameLaunchKind.Executable, executables[0])
+            : executables.Count > 0 ? new GameLaunch(GameLaunchKind.Executable, Path.Combine(folder, executables[0]))
             : null;
         if (launch is null) return;
         games.Add(new InstalledGame(id, launcher, name, folder, executables, launch, ImagePath: null, IconPath: null));
