@@ -181,17 +181,7 @@ internal static class ApplyCommand
 
         CliApp.Confirm(host, flags.Yes, $"Appliquer {toApply.Count} tweak(s) ? [o/N] ");
         host.Engine.HardwareTest = flags.HardwareTest;
-        var report = new TransactionRunner(host.Engine).Execute(plan);
-        if (json)
-        {
-            JsonOutput.Write(host.Out, JsonOutput.Batch(report));
-        }
-        else
-        {
-            Render.Batch(host.Out, report);
-        }
-
-        return report.HasFailures ? ExitCodes.PartialFailure : ExitCodes.Success;
+        return CliApp.Execute(host, plan, json);
     }
 
     private static int Refuse(CliHost host, string message)

@@ -114,6 +114,25 @@ internal static class CliApp
     }
 
     /// <summary>
+    /// Runs the whole plan and prints its report, as text or JSON. Exit code
+    /// ExitCodes.PartialFailure as soon as one tweak failed, even when the others succeeded.
+    /// </summary>
+    public static int Execute(CliHost host, BatchPlan plan, bool json)
+    {
+        var report = new TransactionRunner(host.Engine).Execute(plan);
+        if (json)
+        {
+            JsonOutput.Write(host.Out, JsonOutput.Batch(report));
+        }
+        else
+        {
+            Render.Batch(host.Out, report);
+        }
+
+        return report.HasFailures ? ExitCodes.PartialFailure : ExitCodes.Success;
+    }
+
+    /// <summary>
     /// Only Text.ConfirmYes counts as yes, ignoring case and surrounding spaces; anything else,
     /// end of input included, is no.
     /// </summary>

@@ -73,16 +73,6 @@ internal static class DetoxCommand
         }
 
         CliApp.Confirm(host, yes, Text.DetoxConfirm(toFix.Count));
-        var report = new TransactionRunner(host.Engine).Execute(plan);
-        if (json)
-        {
-            JsonOutput.Write(host.Out, JsonOutput.Batch(report));
-        }
-        else
-        {
-            Render.Batch(host.Out, report);
-        }
-
-        return report.HasFailures ? ExitCodes.PartialFailure : ExitCodes.Success;
+        return CliApp.Execute(host, plan, json);
     }
 }
