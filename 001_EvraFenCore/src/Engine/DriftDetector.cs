@@ -66,12 +66,10 @@ public sealed class DriftDetector
                             primitive.Describe(before)));
                     }
                 }
-                catch (UnauthorizedAccessException) { }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
                 {
-                    // Other read failures become Unverifiable, with the exception message as the
-                    // current value; access-denied reads add no item, and out-of-memory
-                    // propagates.
+                    // Read failures, access-denied ones included, become Unverifiable, with the
+                    // exception message as the current value; out-of-memory propagates.
                     items.Add(new DriftItem(instance.TweakId, record.Index, record.Target,
                         DriftKind.Unverifiable, "?", "?", ex.Message));
                 }
