@@ -174,7 +174,7 @@ public static class GameSession
         var settings = new GameSessionSettings
         {
             Games = [.. (file.Games ?? [])
-                .Select(g => g.Trim())
+                .Select(g => (g ?? string.Empty).Trim())
                 .Where(g => g.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase)],
             PurgeStandby = file.PurgeStandby ?? GameSessionSettings.Default.PurgeStandby,
