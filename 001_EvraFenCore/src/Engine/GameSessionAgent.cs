@@ -146,8 +146,8 @@ public sealed class GameSessionAgent : IDisposable
 
             // Also covers a session whose tracked processes were all cleared elsewhere; the tweaks
             // are reverted even though no event arrived.
-            if (_games.Count == 0) { EndSession(); return; }
-            CheckMemory();
+            if (_games.Count == 0) { EndSession(); }
+            else { CheckMemory(); }
         }
         Notify();
     }
