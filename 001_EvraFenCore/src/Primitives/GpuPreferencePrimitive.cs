@@ -196,6 +196,7 @@ internal sealed class GpuPreferencePrimitive : IActionPrimitive
         var before = ((GpuPreferenceState)Read()).Entries.ToDictionary(e => e.Executable, e => e.Value, StringComparer.OrdinalIgnoreCase);
         var appliedByExe = (applied as GpuPreferenceState)?.Entries.ToDictionary(e => e.Executable, e => e.Value, StringComparer.OrdinalIgnoreCase);
         var entries = ((GpuPreferenceState)snapshot).Entries;
+        var keptValue = false;
         foreach (var entry in entries)
         {
             var target = entry.Value;
@@ -250,12 +251,13 @@ internal sealed class GpuPreferencePrimitive : IActionPrimitive
                 // defaults to a plain string.
                 _registry.SetValue(Key.Key, entry.Executable,
                     new RegistryData(current?.Kind ?? target.Kind ?? RegistryKind.String, text));
+                keptValue = true;
             }
         }
         // Keys missing at snapshot time were created by apply; they go when
-        // no value existed before either.
+        // no value existed before either and none was kept by the merge.
         var firstCreatedRow = entries.FirstOrDefault(e => !e.Value.KeyExists && e.Value.FirstMissingKey is not null);
-        if (firstCreatedRow is not null && entries.All(e => !e.Value.ValueExists))
+        if (firstCreatedRow is not null && !keptValue && entries.All(e => !e.Value.ValueExists))
         {
             Key.DeleteCreatedKeys(firstCreatedRow.Value.FirstMissingKey);
         }
