@@ -38,7 +38,7 @@ internal sealed class AppxPackagePrimitive : IActionPrimitive
         // shields the whole family.
         var shielded = installed.FirstOrDefault(p => p.IsFramework || p.SystemSigned);
         return new AppxState(installed.Count > 0, provisioned,
-            installed.Select(p => p.Version).OrderBy(v => v, StringComparer.Ordinal).LastOrDefault(),
+            installed.Select(p => p.Version).OrderBy(v => Version.TryParse(v, out var parsed) ? parsed : null).LastOrDefault(),
             shielded is not null);
     }
 
@@ -118,7 +118,7 @@ internal sealed class BcdPrimitive : IActionPrimitive
             ["removememory"] = (0x25000031u, BcdValueKind.Integer),
             ["increaseuserva"] = (0x25000032u, BcdValueKind.Integer),
             ["msi"] = (0x25000071u, BcdValueKind.Integer),
-            ["configaccesspolicy"] = (0x15000047u, BcdValueKind.Integer),
+            ["configaccesspolicy"] = (0x25000047u, BcdValueKind.Integer),
             ["debug"] = (0x260000A0u, BcdValueKind.Boolean),
             ["bootdebug"] = (0x16000010u, BcdValueKind.Boolean),
             ["testsigning"] = (0x16000049u, BcdValueKind.Boolean),
@@ -193,10 +193,10 @@ internal sealed class BcdPrimitive : IActionPrimitive
         // BitLocker is checked again at apply time because the status may have changed since
         // construction; this check runs before anything in the store is touched.
         var status = _bitLocker.SystemDrive();
-        if (status.Protected is null)
+        if (status is { Protected: null })
             throw new InvalidOperationException(
                 "BitLocker status of the system drive is unknown: the boot configuration is not changed.");
-        if (status.Protected == true)
+        if (status?.Protected == true)
         {
             if (status.HasRecoveryPassword != true)
                 throw new InvalidOperationException(
