@@ -22,6 +22,6 @@ public static class StandInOsInfo
         var displayVersion = registry.GetValue(CurrentVersion, "DisplayVersion")?.Text ?? string.Empty;
         var editionId = registry.GetValue(CurrentVersion, "EditionID")?.Text ?? string.Empty;
         var startOptions = registry.GetValue(Control, "SystemStartOptions")?.Text ?? string.Empty;
-        return new OsInfo(build, ubr, displayVersion, editionId, startOptions.Contains("FLIGHTSIGNING", StringComparison.OrdinalIgnoreCase));
+        return new OsInfo(build, ubr, displayVersion, editionId, startOptions.Contains("TESTSIGNING", StringComparison.OrdinalIgnoreCase));
     }
 }

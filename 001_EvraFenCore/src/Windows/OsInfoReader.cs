@@ -31,7 +31,7 @@ public static class OsInfoReader
         var startOptions = control?.GetValue("SystemStartOptions") as string ?? string.Empty;
         // A test-signing boot is detected by a case-insensitive substring match on the start
         // options.
-        var isTest = startOptions.Contains("FLIGHTSIGNING", StringComparison.OrdinalIgnoreCase);
+        var isTest = startOptions.Contains("TESTSIGNING", StringComparison.OrdinalIgnoreCase);
 
         return new OsInfo(build, ubr, displayVersion, editionId, isTest);
     }
