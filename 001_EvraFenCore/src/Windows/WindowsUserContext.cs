@@ -29,9 +29,10 @@ public sealed class WindowsUserContext : IUserContext
         get
         {
             var interactive = InteractiveUserSid;
+            using var current = WindowsIdentity.GetCurrent();
             // SIDs compare case-insensitively; with no console user this is always false.
             return interactive is not null
-                && string.Equals(WindowsIdentity.GetCurrent().User?.Value, interactive, StringComparison.OrdinalIgnoreCase);
+                && string.Equals(current.User?.Value, interactive, StringComparison.OrdinalIgnoreCase);
         }
     }
 
