@@ -110,11 +110,12 @@ public sealed class JournalTail : IDisposable
         stream.Seek(_offset, SeekOrigin.Begin);
         var bytes = new byte[stream.Length - _offset];
         var read = stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
-        // The offset moves past every byte read, including an unfinished last line. That text
-        // waits in _partial instead of being read twice.
-        _offset += read;
+        // The offset moves only past the last complete line. An unfinished last line, which may
+        // end mid-character, is read again from the file once its newline arrives.
+        var end = bytes.AsSpan(0, read).LastIndexOf((byte)'\n') + 1;
+        _offset += end;
 
-        var lines = (_partial + Encoding.UTF8.GetString(bytes, 0, read)).Split('\n');
+        var lines = (_partial + Encoding.UTF8.GetString(bytes, 0, end)).Split('\n');
         _partial = lines[^1]; // The tail is incomplete until its newline arrives — the writer may be mid-record.
 
         for (var i = skipFirstLine ? 1 : 0; i < lines.Length - 1; i++)
