@@ -34,6 +34,7 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
     private string _process = string.Empty;
     private string _targets = string.Join(", ", NetworkBench.DefaultPublicTargets);
     private IReadOnlyList<string> _preflight = [];
+    private int _preflightVersion;
     private StatusText? _status;
     private bool _isRunning;
     private CancellationTokenSource? _cancellation;
@@ -256,13 +257,14 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
         var kind = _kind;
         var target = ShowProcess ? _process.Trim() : null;
         var history = _state.BenchRuns;
+        var version = ++_preflightVersion;
         try
         {
             // The request, kind and history were captured before the await, so the background
-            // check sees one consistent form. Its result is dropped if the user picked another
-            // kind meanwhile; only the kind is compared, not the process name.
+            // check sees one consistent form. Its result is dropped if a newer check was started
+            // meanwhile, whether for another kind or another process name.
             var codes = await Task.Run(() => _engine.BenchPreflight(kind, target, history));
-            if (kind == _kind)
+            if (version == _preflightVersion)
                 Preflight = [.. codes.Select(BenchText.Precondition)];
         }
         catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or IOException or JournalIntegrityException)
@@ -270,7 +272,8 @@ public sealed class BenchmarkViewModel : ObservableObject, IPage
             // Preflight is advisory, not a gate: a journal that cannot be read must not turn
             // the page's bench controls dead. Say why they may be unreliable and keep the
             // page usable.
-            Preflight = [ex.Message];
+            if (version == _preflightVersion)
+                Preflight = [ex.Message];
         }
     }
 
