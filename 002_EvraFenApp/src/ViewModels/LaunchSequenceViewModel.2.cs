@@ -94,6 +94,7 @@ public sealed class LaunchSequenceViewModel : ObservableObject
     // --------------------------------------------------------------- timers
 
     private DispatcherTimer? _reveal;
+    private DispatcherTimer? _startDelay;
     private int _nextStep;
 
     /// <summary>When the sequence starts, before the first step is revealed.</summary>
@@ -137,6 +138,8 @@ public sealed class LaunchSequenceViewModel : ObservableObject
     {
         _reveal?.Stop();
         _reveal = null;
+        _startDelay?.Stop();
+        _startDelay = null;
         _timer.Stop();
     }
 
@@ -171,6 +174,7 @@ public sealed class LaunchSequenceViewModel : ObservableObject
     private void StartSessionAfterDelay()
     {
         var start = new DispatcherTimer(DispatcherPriority.Normal) { Interval = TimeSpan.FromMilliseconds(TimerDelayMs) };
+        _startDelay = start;
         start.Tick += (_, _) =>
         {
             start.Stop();
