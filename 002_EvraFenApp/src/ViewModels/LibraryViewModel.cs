@@ -83,7 +83,7 @@ public sealed class LibraryViewModel : ObservableObject, IPage
 
     public string Summary => Cards.Count == 0
         ? UiText.Get("Library.None")
-        : UiText.Format(Cards.Count == 1 ? "Library.CountOne" : "Library.Count",
+        : UiText.Format(Cards.Count(c => !c.IsHidden) == 1 ? "Library.CountOne" : "Library.Count",
             Cards.Count(c => !c.IsHidden),
             string.Join(" · ", Cards.Where(c => !c.IsHidden).GroupBy(c => c.LauncherLabel)
                 .Select(g => $"{g.Key} {g.Count()}")));
