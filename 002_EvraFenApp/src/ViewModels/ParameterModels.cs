@@ -171,7 +171,7 @@ public sealed partial class ListParameterViewModel : ParameterViewModel
     {
         // Every option is set from the parsed set, so options missing from the stored string end
         // up unchecked.
-        HashSet<string> selected = value!.Split('\n').ToHashSet(StringComparer.Ordinal);
+        HashSet<string> selected = (value ?? string.Empty).Split('\n').ToHashSet(StringComparer.Ordinal);
         foreach (var option in this.Options)
             option.IsChecked = selected.Contains(option.Value);
     }
@@ -203,5 +203,5 @@ public sealed partial class TextListParameterViewModel : ParameterViewModel
     /// Stored values use '\n' as separator and are converted to the platform newline for the text
     /// box. `Value` rebuilds the '\n' form from `List.Values`.
     /// </summary>
-    public override void Load(string? value) => this.Text = value!.Replace("\n", Environment.NewLine, StringComparison.Ordinal);
+    public override void Load(string? value) => this.Text = (value ?? string.Empty).Replace("\n", Environment.NewLine, StringComparison.Ordinal);
 }
