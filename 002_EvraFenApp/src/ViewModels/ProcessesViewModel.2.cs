@@ -670,6 +670,28 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
             return;
         }
 
+        // Puts the earlier cuts back when the new plan cannot take their place.
+        async Task PutBackAsync()
+        {
+            if (restore.Count == 0)
+            {
+                return;
+            }
+
+            var previous = new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
+            {
+                ["bg.startup.items"] = new Dictionary<string, string>(StringComparer.Ordinal)
+                {
+                    ["items"] = StartupManager.Parameter([.. restore])
+                }
+            };
+            var again = await Task.Run(() => _engine.Plan([tweak], loaded.Profile, previous));
+            if (again.ToApply.Any())
+            {
+                await Task.Run(() => _engine.Apply(again, progress: null));
+            }
+        }
+
         IsBusy = true;
         try
         {
@@ -694,6 +716,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
                 // shown.
                 if (!plan.ToApply.Any())
                 {
+                    await PutBackAsync();
                     _ui.ShowMessage(UiText.Get("Tools.RefusedTitle"), DomainText.Reason(plan.Tweaks.FirstOrDefault()?.Reason), Tone.Warning);
                     return;
                 }
@@ -701,6 +724,7 @@ public sealed class ProcessesViewModel : ObservableObject, IPage
                 var report = await Task.Run(() => _engine.Apply(plan, progress: null));
                 if (report.HasFailures)
                 {
+                    await PutBackAsync();
                     _ui.ShowMessage(UiText.Get("Tools.RefusedTitle"), UiText.Get("Processes.Startup.Failed"), Tone.Error);
                     return;
                 }
