@@ -312,7 +312,7 @@ public sealed class TweakCardViewModel : ObservableObject
     {
         // Changer un niveau est un choix d'action : sur une carte cochable déjà
         // complète, la carte rejoint le plan sans qu'il faille savoir où se trouve la case.
-        if (!IsSelected && IsSelectable
+        if (!IsSelected && IsSelectable && !IsLocked
             && Parameters.All(p => p.Value is not null))
             IsSelected = true;
         else
