@@ -34,6 +34,7 @@ public partial class OptimizationView : UserControl
     {
         InitializeComponent();
         DataContextChanged += (_, _) => Attach(DataContext as OptimizationViewModel);
+        Loaded += (_, _) => Attach(DataContext as OptimizationViewModel);
         Unloaded += (_, _) => Attach(null);
     }
 
@@ -70,7 +71,7 @@ public partial class OptimizationView : UserControl
         // Only the change to visible animates; hiding leaves the ring as it is.
         if (e.NewValue is not true)
             return;
-        var score = _model?.Score ?? 0;
+        var score = (_model ?? DataContext as OptimizationViewModel)?.Score ?? 0;
         Motion.Fill(HeroRing, RingDash, score / 100.0, TimeSpan.FromMilliseconds(800));
         // The flash begins at 800 ms, when the 800 ms fill ends, and peaks 80 ms into its 200 ms
         // run.
