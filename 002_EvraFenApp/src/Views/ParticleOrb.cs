@@ -340,8 +340,9 @@ public sealed class ParticleOrb : FrameworkElement
     private void Redraw()
     {
         if (SystemParameters.HighContrast || ActualWidth < 2 || ActualHeight < 2) return;
-        // While frames run it uses the live clock; otherwise it draws at t = 4.
-        Draw(_running ? Clock.Elapsed.TotalSeconds : 4);
+        // While frames run it uses the live clock; otherwise it draws at t = 4, or at the end of
+        // the gather-in if that comes later.
+        Draw(_running ? Clock.Elapsed.TotalSeconds : Math.Max(4, _bornAt + GatherSeconds));
     }
 
     private void ApplyBloom(bool on)
