@@ -55,6 +55,10 @@ internal static class BenchCommands
         {
             // Targets are resolved and confirmed inside the request factory, so the prompt and any
             // refusal happen before Run loads runs or starts measuring.
+            if (host.Bench is null)
+            {
+                return new BenchRequest(BenchKind.Network, BenchPhase.Baseline);
+            }
             var resolved = host.Bench.Probes.NetworkTargets(_.GetValue(targets)!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             // This may throw CliExitException: exit 2 when no target is valid or no prompt is
             // possible, exit 0 when the user declines.
