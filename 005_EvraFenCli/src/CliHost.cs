@@ -163,6 +163,8 @@ public sealed class CliHost
 internal sealed class ConsoleConfirmation(TextReader input, TextWriter output, bool canPrompt)
     : IApplyConfirmation
 {
+    private Task<string?>? _pending;
+
     public bool Confirm(ConfirmationRequest request)
     {
         // Without a terminal no question is asked and the change is refused outright.
@@ -175,9 +177,10 @@ internal sealed class ConsoleConfirmation(TextReader input, TextWriter output, b
         // The question is written before the read starts, so the user sees it before the timeout
         // runs.
         output.Write(Text.ConfirmDisplay(request));
-        // ReadLine runs on a worker so the wait can time out; on timeout that read is left pending
-        // and the change is not kept.
-        var pending = Task.Run(input.ReadLine);
+        // ReadLine runs on a worker so the wait can time out; on timeout that read is left pending,
+        // the change is not kept, and the next confirmation waits on that same read.
+        var pending = _pending is { IsCompleted: false } ? _pending : Task.Run(input.ReadLine);
+        _pending = pending;
         // Result is read only after Wait returned true, so it never blocks here.
         var approved = pending.Wait(request.Timeout) && CliApp.IsYes(pending.Result);
         if (!approved)
