@@ -179,7 +179,7 @@ internal static class ApplyCommand
             host.Error.WriteLine(reminder);
         }
 
-        CliApp.Confirm(host, flags.Yes, $"Appliquer {toApply.Count} tweak(s) ? [o/N] ");
+        CliApp.Confirm(host, flags.Yes, $"Appliquer {toApply.Count} tweak(s) ? [o/N] ", json);
         host.Engine.HardwareTest = flags.HardwareTest;
         return CliApp.Execute(host, plan, json);
     }

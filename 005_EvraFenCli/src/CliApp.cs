@@ -92,7 +92,7 @@ internal static class CliApp
     /// ends with Text.NeedYes and ExitCodes.InvalidArguments; a no ends it with Text.Cancelled and
     /// exit 0. Either way nothing has been changed.
     /// </summary>
-    public static void Confirm(CliHost host, bool yes, string question)
+    public static void Confirm(CliHost host, bool yes, string question, bool json = false)
     {
         if (yes)
         {
@@ -105,10 +105,12 @@ internal static class CliApp
             throw new CliExitException(ExitCodes.InvalidArguments);
         }
 
-        host.Out.Write(question);
+        // With --json the question goes to stderr, so stdout holds only the JSON document.
+        var prompt = json ? host.Error : host.Out;
+        prompt.Write(question);
         if (!IsYes(host.In.ReadLine()))
         {
-            host.Out.WriteLine(Text.Cancelled);
+            prompt.WriteLine(Text.Cancelled);
             throw new CliExitException(ExitCodes.Success);
         }
     }

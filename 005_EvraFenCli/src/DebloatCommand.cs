@@ -68,7 +68,9 @@ internal static class DebloatCommand
         // Materialised once so the count and the emptiness test below read the same list.
         var toRemove = plan.ToApply.ToList();
 
-        if (json)
+        // With --json, a run that goes on to remove apps prints only the batch report, so stdout
+        // holds a single JSON document.
+        if (json && (!apply || toRemove.Count == 0))
         {
             JsonOutput.Write(host.Out, new
             {
@@ -84,7 +86,7 @@ internal static class DebloatCommand
                 })
             });
         }
-        else
+        else if (!json)
         {
             Render(host.Out, plan, level);
         }
@@ -111,10 +113,11 @@ internal static class DebloatCommand
 
         if (!yes)
         {
-            host.Out.Write(Text.DebloatConfirm(toRemove.Count));
+            var prompt = json ? host.Error : host.Out;
+            prompt.Write(Text.DebloatConfirm(toRemove.Count));
             if (!CliApp.IsYes(host.In.ReadLine()))
             {
-                host.Out.WriteLine("Annulé : rien n'a été modifié.");
+                prompt.WriteLine("Annulé : rien n'a été modifié.");
                 // Declining is not an error: the exit code stays 0.
                 return 0;
             }

@@ -39,7 +39,8 @@ internal static class DetoxCommand
         var plan = new Planner(host.Engine).Plan(checks, host.Profile, host.Engine.ReadJournal().State);
         var toFix = plan.ToApply.OrderBy(t => t.Definition.Severity).ToList();
 
-        if (json)
+        // With --json the list is the document only when nothing is executed; otherwise the batch is.
+        if (json && (!apply || toFix.Count == 0))
         {
             JsonOutput.Write(host.Out, new
             {
@@ -47,7 +48,7 @@ internal static class DetoxCommand
                 items = plan.Tweaks.Select(t => new { id = t.Definition.Id, severity = t.Definition.Severity, kind = t.Kind, reason = t.Reason }),
             });
         }
-        else
+        else if (!json)
         {
             host.Out.WriteLine(Text.Header("DETOX (lecture seule sans --apply)"));
             host.Out.WriteLine();
@@ -72,7 +73,7 @@ internal static class DetoxCommand
             return ExitCodes.LicenseRequired;
         }
 
-        CliApp.Confirm(host, yes, Text.DetoxConfirm(toFix.Count));
+        CliApp.Confirm(host, yes, Text.DetoxConfirm(toFix.Count), json);
         return CliApp.Execute(host, plan, json);
     }
 }

@@ -66,7 +66,7 @@ internal static class RevertCommand
             return ExitCodes.Success;
         }
 
-        CliApp.Confirm(host, yes, $"Annuler {plan.Items.Count} tweak(s) ? [o/N] ");
+        CliApp.Confirm(host, yes, $"Annuler {plan.Items.Count} tweak(s) ? [o/N] ", json);
         var report = service.Execute(selection, policy, question => AskRestore(host, question));
         if (json)
         {
