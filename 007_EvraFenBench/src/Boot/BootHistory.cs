@@ -67,7 +67,7 @@ public static class BootHistory
                 using var ev = new EvtHandle(handles[i]);
                 // Records whose XML lacks any of the three timings are skipped without counting
                 // towards max.
-                if (records.Count < max && Parse(Render(ev)) is { } boot)
+                if (records.Count < max && Render(ev) is { Length: > 0 } xml && Parse(xml) is { } boot)
                     records.Add(boot);
             }
         }
