@@ -35,10 +35,10 @@ public sealed class CliCommandTests : IDisposable
 
     private string PathOf(string name) => Path.Combine(_dir, name);
 
-    private CliHost Host(StringWriter output, StringWriter error)
+    private CliHost Host(StringWriter output, StringWriter error, string? answer = null)
     {
         Environment.SetEnvironmentVariable(StandInFolder.Setting, PathOf("machine"));
-        return CliHost.CreateDefault(output, error, new StringReader(string.Empty), canPrompt: false);
+        return CliHost.CreateDefault(output, error, new StringReader(answer ?? string.Empty), canPrompt: answer is not null);
     }
 
     private (int Code, string Out, string Error) Run(params string[] args)
@@ -81,6 +81,10 @@ public sealed class CliCommandTests : IDisposable
         new TransactionRunner(host.Engine).Execute(new Planner(host.Engine).Plan([tweak], host.Profile, host.Engine.ReadJournal().State));
 
         Assert.Contains("1 TWEAK(S)", Run("revert", "--all", "--dry-run").Out);
+        // With --json, the question asked at a terminal stays off stdout.
+        var declined = new StringWriter();
+        Assert.Equal(ExitCodes.Success, CliApp.Run(["revert", "--all", "--json"], Host(declined, new StringWriter(), "n")));
+        Assert.Empty(declined.ToString());
         var (code, output, _) = Run("revert", "--all", "--yes", "--json");
 
         Assert.Equal(ExitCodes.Success, code);

@@ -116,6 +116,10 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(settings.Games, loaded.Games);
         Assert.Equal(2048, loaded.PurgeThresholdMb);
         Assert.Throws<ArgumentException>(() => store.Save(settings with { PauseTweaks = ["no.such.tweak"] }, _engine.Catalog));
+
+        // A hand-edited file with a null game entry still loads, without that entry.
+        var (edited, _) = GameSession.Parse("""{"format":1,"games":[null," game.exe "]}""", _engine.Catalog);
+        Assert.Equal(["game.exe"], edited.Games);
     }
 
     private sealed class Elevated : IElevation
