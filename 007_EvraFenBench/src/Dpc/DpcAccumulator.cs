@@ -59,11 +59,11 @@ public sealed class DpcAccumulator
 
         List<HistogramBucket> dpcHistogram = Histogram(dpc);
         List<HistogramBucket> isrHistogram = Histogram(isr);
-        // DPC modules are ranked by total time and ISR modules by worst single event, but both
-        // lists come from the same per-module totals.
-        IReadOnlyList<ModuleLatency> dpcModules = [.. modules.OrderByDescending(m => m.TotalMicroseconds).Take(10)];
-        IReadOnlyList<ModuleLatency> isrModules = [.. modules.OrderByDescending(m => m.MaxMicroseconds).Take(10)];
-        DpcDetail detail = new(dpcCount, isrCount, dpcHistogram, isrHistogram, dpcModules, isrModules, _discarded);
+        // Modules are ranked once by total time and once by worst single event; both lists come
+        // from the same per-module totals, DPC and ISR together.
+        IReadOnlyList<ModuleLatency> topByTotal = [.. modules.OrderByDescending(m => m.TotalMicroseconds).Take(10)];
+        IReadOnlyList<ModuleLatency> topByMax = [.. modules.OrderByDescending(m => m.MaxMicroseconds).Take(10)];
+        DpcDetail detail = new(dpcCount, isrCount, dpcHistogram, isrHistogram, topByTotal, topByMax, _discarded);
         return (metrics, detail);
     }
 
