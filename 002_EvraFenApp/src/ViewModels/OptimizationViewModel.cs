@@ -532,7 +532,7 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
     }
 
     /// <summary>
-    /// La simulation est un <b>calcul pur</b> (ADR-0003 §5) : rien n'est appliqué.
+    /// La simulation est un <b>calcul pur</b> : rien n'est appliqué.
     /// Elle produit néanmoins une séquence complète d'actions et de restaurations.
     /// </summary>
     private async Task SimulateAsync()
@@ -592,7 +592,7 @@ public sealed class OptimizationViewModel : ObservableObject, IPage
     }
 
     /// <summary>
-    /// Applique la séquence. <b>Point de passage unique</b> (ADR-0003 §2) : toujours le même
+    /// Applique la séquence. <b>Point de passage unique</b> : toujours le même
     /// chemin, simulation → confirmation → application.
     /// </summary>
     private async Task ApplyAsync()

@@ -3,15 +3,15 @@ using EvraFen.Bench.Model;
 namespace EvraFen.Bench.Analysis;
 
 /// <summary>
-/// Compares a baseline against an after-optimization series (design §12.3). The comparison runs
+/// Compares a baseline against an after-optimization series. The comparison runs
 /// exactly when both series exist; the verdict rule is the one in the design, unchanged.
 /// </summary>
 public static class BenchComparer
 {
-    /// <summary>Below this many repetitions a verdict is indicative only (§9.2, §12.3).</summary>
+    /// <summary>Below this many repetitions a verdict is indicative only.</summary>
     public const int MinimumRuns = 3;
 
-    /// <summary>The significance level for declaring an improvement or regression (§12.3).</summary>
+    /// <summary>The significance level for declaring an improvement or regression.</summary>
     public const double Alpha = 0.05;
 
     /// <summary>
@@ -38,7 +38,7 @@ public static class BenchComparer
         return results;
     }
 
-    /// <summary>Compare one metric given its per-run value lists (§12.3).</summary>
+    /// <summary>Compare one metric given its per-run value lists.</summary>
     public static MetricComparison Compare(string key, IReadOnlyList<double> baseline, IReadOnlyList<double> after, Metric template)
     {
         double baselineMean = Statistics.Mean(baseline);
@@ -48,7 +48,7 @@ public static class BenchComparer
         // keeps the sign of delta even for negative baselines, e.g. -10 to -8 gives +20%.
         double? percent = baselineMean != 0 ? delta / Math.Abs(baselineMean) * 100 : null;
 
-        // Noise: the range of the baseline series (§12.3).
+        // Noise: the range of the baseline series.
         double noise = baseline.Count == 0 ? 0 : baseline.Max() - baseline.Min();
 
         // The p-value is null when either side has fewer than two values; the pattern below then

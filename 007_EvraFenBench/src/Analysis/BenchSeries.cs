@@ -3,14 +3,14 @@ using EvraFen.Bench.Model;
 namespace EvraFen.Bench.Analysis;
 
 /// <summary>
-/// Forms and compares bench series (design §12): groups a session's runs into one series per
+/// Forms and compares bench series: groups a session's runs into one series per
 /// <see cref="BenchKind"/> × target.
 /// </summary>
 public static class BenchSeries
 {
     /// <summary>
     /// Group a session's runs into one series per bench (a kind × target pair), each with its
-    /// comparison and what differed between its baseline and after-optimization series (§12.3).
+    /// comparison and what differed between its baseline and after-optimization series.
     /// </summary>
     public static IReadOnlyList<BenchGroup> Group(IEnumerable<BenchRun> runs)
     {

@@ -1,6 +1,6 @@
 namespace EvraFen.Bench.Analysis;
 
-/// <summary>Descriptive statistics and the Welch t-test used by the comparison (§12.3).</summary>
+/// <summary>Descriptive statistics and the Welch t-test used by the comparison.</summary>
 public static class Statistics
 {
     private const double Tiny = 1e-300;

@@ -1,6 +1,6 @@
 namespace EvraFen.Bench.Dpc;
 
-/// <summary>Which of the two latency figures a collection is judged by (§16.1).</summary>
+/// <summary>Which of the two latency figures a collection is judged by.</summary>
 public enum LatencyKind
 {
     Dpc,

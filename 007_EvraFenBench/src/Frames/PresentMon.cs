@@ -6,7 +6,7 @@ using EvraFen.Bench.Model;
 namespace EvraFen.Bench.Frames;
 
 /// <summary>
-/// Frame times of one process (design §16.2), captured by the PresentMon console tool into a CSV
+/// Frame times of one process, captured by the PresentMon console tool into a CSV
 /// file and summarised here. PresentMon is looked for beside the application, then on the PATH.
 /// </summary>
 public static class PresentMon

@@ -3,7 +3,7 @@ using EvraFen.Bench.Model;
 namespace EvraFen.Bench.Idle;
 
 /// <summary>
-/// The idle snapshot (design §16.5): CPU busy over a short sample, commit charge and available
+/// The idle snapshot: CPU busy over a short sample, commit charge and available
 /// memory, the process, thread, handle, service and startup counts, and the largest private
 /// memory consumers.
 /// </summary>

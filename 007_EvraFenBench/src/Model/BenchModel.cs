@@ -12,7 +12,7 @@ public enum BenchKind
 
 /// <summary>
 /// Binary on purpose: a run is a baseline (no manipulation) or an after-optimization repeat. The
-/// conditions recorded with every run carry the actual detail (design §11.2).
+/// conditions recorded with every run carry the actual detail.
 /// </summary>
 public enum BenchPhase
 {

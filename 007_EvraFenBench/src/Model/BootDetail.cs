@@ -2,7 +2,7 @@ namespace EvraFen.Bench.Model;
 
 /// <summary>
 /// One measured boot from the System log. Kernel-mode PreBoot is NOT here: the System log records it too late
-/// to be reliable (spec 06 §6.2), so the bench does not claim it.
+/// to be reliable, so the bench does not claim it.
 /// </summary>
 public sealed record BootRecord(
     DateTimeOffset At,

@@ -3,7 +3,7 @@ namespace EvraFen.Bench.Model;
 /// <summary>
 /// Detail payload for the Frames (Perfmon) section. <see cref="CpuBusyMeanMs"/> and <see cref="GpuBusyMeanMs"/>
 /// are optional: they need counters some systems don't expose, and the spec keeps them optional rather than
-/// making a hard claim about the Display Driver (spec 08 §1, "does not claim a hardware architecture").
+/// making a hard claim about the Display Driver.
 /// </summary>
 public sealed record FramesDetail(
     int Frames,

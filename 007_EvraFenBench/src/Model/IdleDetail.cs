@@ -1,7 +1,6 @@
 namespace EvraFen.Bench.Model;
 
-/// <summary>Top consumers named by the Idle section: private working set per correlatable process, descending
-/// (spec 06 §9).</summary>
+/// <summary>Top consumers named by the Idle section: private working set per correlatable process, descending.</summary>
 public sealed record ProcessMemory(string Name, long PrivateBytes);
 
 /// <summary>

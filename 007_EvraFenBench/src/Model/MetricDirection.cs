@@ -2,7 +2,7 @@ namespace EvraFen.Bench.Model;
 
 /// <summary>
 /// A specific condition a measurement was recorded under. The user sees the corresponding English
-/// sentence, never the code (design §11.3.1, §17.3).
+/// sentence, never the code.
 /// </summary>
 public enum PreconditionCode
 {

@@ -6,13 +6,12 @@ namespace EvraFen.Bench.Model;
 public static class MetricKeys
 {
     /// <summary>
-    /// The host's default gateway, so any host on any network can be pinged with no configuration
-    /// (spec 06 §4).
+    /// The host's default gateway, so any host on any network can be pinged with no configuration.
     /// </summary>
     public const string GatewayTarget = "gateway";
 
-    /// <summary>The spec 09 <c>ExportYaml</c> keys. The <c>net.</c><i>name</i><c>.</c><i>stat</i> keys are
-    /// open-set and always additional (spec 09 §2 Formatting rules): unknown keys survive a round trip.</summary>
+    /// <summary>The <c>ExportYaml</c> keys. The <c>net.</c><i>name</i><c>.</c><i>stat</i> keys are
+    /// open-set and always additional: unknown keys survive a round trip.</summary>
     public static readonly IReadOnlyList<string> Fixed =
     [
         "dpc.max_us",

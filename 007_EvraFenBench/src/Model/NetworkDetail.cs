@@ -1,7 +1,7 @@
 namespace EvraFen.Bench.Model;
 
-/// <summary>Detail payload for the Network section. A target that never answered is recorded, not omitted
-/// (spec 06 §4): <c>Received</c> is 0, every statistic is unset, and <see cref="PingTargetResult.LossPercent"/>
+/// <summary>Detail payload for the Network section. A target that never answered is recorded, not omitted:
+/// <c>Received</c> is 0, every statistic is unset, and <see cref="PingTargetResult.LossPercent"/>
 /// is 100.</summary>
 public sealed record PingTargetResult(
     string Name,
