@@ -135,7 +135,7 @@ public sealed class Planner
         {
             var definition = tweak.Actions[i];
             // A scheme-less power setting that follows a planned scheme change targets the pending
-            // scheme. Its action is recorded with requiresReboot set.
+            // scheme. Its action is recorded with OnPendingPlan set.
             var blockedByPlan = definition is PowerSettingAction { Scheme: null } && pendingPlan is not null;
             IActionPrimitive primitive;
             try
