@@ -1,3 +1,6 @@
+using System.Reflection;
+using EvraFen.App.Services;
+using EvraFen.App.ViewModels;
 using EvraFen.Catalog;
 using EvraFen.Core.Abstractions;
 using EvraFen.Core.Cleaning;
@@ -20,6 +23,7 @@ public sealed class EngineTests : IDisposable
         new(RegistryHiveRoot.LocalMachine, @"SOFTWARE\Policies\Microsoft\Windows\DeliveryOptimization");
 
     private readonly string _dir = Directory.CreateTempSubdirectory("evrafen-engine-").FullName;
+    private readonly QosPolicies _qos = new();
     private readonly EngineContext _engine;
     private readonly SystemProfile _profile;
 
@@ -29,7 +33,7 @@ public sealed class EngineTests : IDisposable
         var standIn = new WindowsStandIn(Path.Combine(_dir, "machine"));
         _engine = new EngineContext
         {
-            Services = standIn.Services,
+            Services = standIn.Services with { Qos = _qos },
             Journal = new Journal(new FileJournalStorage(new GalrozaPaths(_dir)), SystemClock.Instance),
             Lock = new NamedMutexEngineLock(),
             WritePolicy = WritePolicies.ForThisBuild(),
@@ -120,6 +124,78 @@ public sealed class EngineTests : IDisposable
         // A hand-edited file with a null game entry still loads, without that entry.
         var (edited, _) = GameSession.Parse("""{"format":1,"games":[null," game.exe "]}""", _engine.Catalog);
         Assert.Equal(["game.exe"], edited.Games);
+    }
+
+    [Fact]
+    public async Task Qos_card_keeps_its_rules_on_a_refused_name_and_tells_of_a_failed_removal()
+    {
+        var (app, state) = ApplyToGame("net.qos.dscp");
+        var ui = DispatchProxy.Create<IUserInteraction, User>();
+        var card = new QosToolViewModel(app, ui, () => Task.CompletedTask) { NewExecutable = "Pokémon.exe" };
+        card.Update(state);
+
+        await card.AddCommand.ExecuteAsync();
+        Assert.Equal("game.exe", Assert.Single(_qos.List()).AppPath);
+
+        _qos.Locked = true;
+        await Assert.Single(card.Rules).Remove!.ExecuteAsync();
+        Assert.Equal([Tone.Warning, Tone.Error], ((User)ui).Shown);
+    }
+
+    [Fact]
+    public async Task Game_priority_stays_on_a_refused_name_and_a_failed_removal_is_no_success()
+    {
+        var (app, state) = ApplyToGame(GamePriority.TweakId);
+        var ui = DispatchProxy.Create<IUserInteraction, User>();
+        var selections = new GameSelections();
+
+        foreach (var refused in new[] { "Pokémon.exe", "EasyAntiCheat.exe" })
+        {
+            selections.Reset([], state.Priority);
+            selections.SetPriority(refused, true);
+            Assert.False(await GameListChanges.ApplyPriorityAsync(app, ui, state, selections, _ => { }));
+            Assert.Equal(["game.exe"], GamePriority.Read(_engine.ReadJournal().State).Executables);
+        }
+
+        // The registry can no longer be read, so the revert fails.
+        File.WriteAllText(Path.Combine(_dir, "machine", "registry.json"), "{");
+        selections.Reset([], GamePriority.None);
+        Assert.False(await GameListChanges.ApplyPriorityAsync(app, ui, state, selections, _ => { }));
+    }
+
+    /// <summary>Applies a per-game tweak to game.exe, then loads the machine as the app does.</summary>
+    private (AppEngine App, MachineState State) ApplyToGame(string id)
+    {
+        var app = new AppEngine(_engine, () => _profile, () => new DataDirectoryInspection(_dir, default), _dir);
+        new TransactionRunner(_engine).Execute(app.Plan([_engine.Catalog.Find(id)!], _profile,
+            new Dictionary<string, IReadOnlyDictionary<string, string>>
+            {
+                [id] = new Dictionary<string, string> { ["executables"] = "game.exe", ["priority"] = GamePriority.High },
+            }));
+        return (app, app.Load());
+    }
+
+    /// <summary>Accepts every question and notes the tone of each message and toast.</summary>
+    public class User : DispatchProxy
+    {
+        public List<Tone> Shown { get; } = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            Shown.AddRange(args!.Select(a => a is Toast toast ? toast.Tone : a).OfType<Tone>());
+            return true;
+        }
+    }
+
+    private sealed class QosPolicies : IQosPolicies
+    {
+        private readonly List<QosPolicyEntry> _rules = [];
+
+        public bool Locked { get; set; }
+
+        public IReadOnlyList<QosPolicyEntry> List() => _rules;
+        public void Create(string name, string appPath, int dscp) => _rules.Add(new(name, appPath, dscp));
+        public void Delete(string name) => _rules.RemoveAll(r => Locked ? throw new UnauthorizedAccessException() : r.Name == name);
     }
 
     private sealed class Elevated : IElevation

@@ -261,7 +261,7 @@ public static class GameSession
             : null;
     }
 
-    private static SessionSettingsIssue? GameIssue(string game)
+    public static SessionSettingsIssue? GameIssue(string game)
     {
         // An entry that is not a valid executable name is reported only as invalid; the protected
         // check runs only on well-formed names.

@@ -73,6 +73,13 @@ internal static class GameListChanges
         var catalog = engine.Context.Catalog;
         var definition = catalog.Find("prio.ifeo.cpu") ?? throw new InvalidOperationException("prio.ifeo.cpu");
 
+        // A name the engine would refuse stops here, before the revert drops the applied list.
+        if (selections.Priority.Select(GameSession.GameIssue).FirstOrDefault(i => i is not null) is { } issue)
+        {
+            ui.ShowMessage(UiText.Get("Library.PriorityRefusedTitle"), DomainText.SessionIssue(issue), Tone.Warning);
+            return false;
+        }
+
         // The old boost is reverted before planning. If the plan is then refused, the boost stays
         // removed.
         if (state.Priority.IsActive)
@@ -80,6 +87,10 @@ internal static class GameListChanges
             // Engine calls run on the thread pool so the UI thread is not blocked.
             var revert = await Task.Run(() => engine.Revert(new RevertSelection { Ids = ["prio.ifeo.cpu"] }));
             report(ReportViewModel.FromRevert(revert, catalog));
+            if (revert.HasFailures)
+            {
+                return false;
+            }
         }
 
         if (selections.Priority.Count == 0)

@@ -86,13 +86,24 @@ internal static partial class GameListChanges
         var catalog = engine.Context.Catalog;
         var definition = catalog.Find("prio.ifeo.cpu")
             ?? throw new InvalidOperationException("prio.ifeo.cpu");
-        // An active tweak is always reverted first, so the new plan starts from the unapplied
+        // A name the engine would refuse stops here, before the revert drops the applied list.
+        if (selections.Priority.Select(GameSession.GameIssue).FirstOrDefault(i => i is not null) is { } issue)
+        {
+            ui.ShowMessage(UiText.Get("Library.PriorityRefusedTitle"), DomainText.SessionIssue(issue), Tone.Warning);
+            return false;
+        }
+
+        // An active tweak is reverted first, so the new plan starts from the unapplied
         // state and its report is sent even if the apply later fails.
         if (state.Priority.IsActive)
         {
             var revert = await Task.Run(() => engine.Revert(
                 new RevertSelection { Ids = ["prio.ifeo.cpu"] }));
             report(ReportViewModel.FromRevert(revert, catalog));
+            if (revert.HasFailures)
+            {
+                return false;
+            }
         }
 
         // An empty selection means only the revert was wanted, which counts as success.

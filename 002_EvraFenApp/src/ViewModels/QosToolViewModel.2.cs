@@ -148,6 +148,13 @@ public sealed class QosToolViewModel : ObservableObject
             return;
         }
 
+        // A name the engine would refuse stops here, before the revert drops the existing rules.
+        if (add is not null && GameSession.GameIssue(add) is { Code: SessionSettingsProblem.GameInvalid } issue)
+        {
+            _ui.ShowMessage(UiText.Get("Tools.RefusedTitle"), DomainText.SessionIssue(issue), Tone.Warning);
+            return;
+        }
+
         var headline = add is not null
             ? UiText.Format("Tools.Qos.ConfirmAdd", add)
             : UiText.Format("Tools.Qos.ConfirmRemove", remove);
@@ -168,7 +175,12 @@ public sealed class QosToolViewModel : ObservableObject
             // reverted when no executables were set.
             if (current.Count > 0)
             {
-                _ = await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["net.qos.dscp"] }));
+                var revert = await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["net.qos.dscp"] }));
+                if (revert.HasFailures)
+                {
+                    _ui.ShowMessage(UiText.Get("Tools.RefusedTitle"), UiText.Get("Tools.Qos.Failed"), Tone.Error);
+                    return;
+                }
             }
 
             // An empty list stops after the revert, leaving no GALROZA rules.

@@ -156,6 +156,13 @@ public sealed partial class QosToolViewModel : ObservableObject
             return;
         }
 
+        // A name the engine would refuse stops here, before the revert drops the existing rules.
+        if (add is not null && GameSession.GameIssue(add) is { Code: SessionSettingsProblem.GameInvalid } issue)
+        {
+            _ui.ShowMessage(UiText.Get("Tools.RefusedTitle"), DomainText.SessionIssue(issue), Tone.Warning);
+            return;
+        }
+
         // Add takes precedence; callers pass exactly one of the two, so remove is non-null on the
         // other branch.
         var what = add is not null ? UiText.Format("Tools.Qos.ConfirmAdd", add) : UiText.Format("Tools.Qos.ConfirmRemove", remove!);
@@ -172,7 +179,12 @@ public sealed partial class QosToolViewModel : ObservableObject
             // than edited per executable.
             if (old.Count > 0)
             {
-                await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["net.qos.dscp"] }, DriftPolicy.Keep));
+                var revert = await Task.Run(() => _engine.Revert(new RevertSelection { Ids = ["net.qos.dscp"] }, DriftPolicy.Keep));
+                if (revert.HasFailures)
+                {
+                    _ui.ShowMessage(UiText.Get("Tools.RefusedTitle"), UiText.Get("Tools.Qos.Failed"), Tone.Error);
+                    return;
+                }
             }
             // When the merged list is empty, for example after removing the last executable, only
             // the revert runs.
